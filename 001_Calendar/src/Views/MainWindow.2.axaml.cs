@@ -1,0 +1,883 @@
+using System;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Media.Immutable;
+using Avalonia.Platform;
+using Avalonia.Styling;
+using Calendar.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
+
+namespace Calendar.Views;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// Builds the whole visual tree in code. Named elements are registered in a NameScope rather
+    /// than loaded from markup.
+    /// </summary>
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// The name scope is attached and completed only after all three rows are built. Every Register
+    /// call must happen before Complete, since a completed scope accepts no further names.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        var names = new NameScope();
+
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Calendar/Assets/calendar.ico")));
+        Title = "Norridor Calendar";
+        BindResource(this, BackgroundProperty, "AppBackground");
+        Width = 1320;
+        Height = 840;
+        MinWidth = 340;
+        MinHeight = 480;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+
+        AddStyles();
+
+        var root = new Grid { RowDefinitions = new RowDefinitions("48,*,Auto") };
+        root.BindClass("compact", new Binding("IsCompact"), null);
+        Content = root;
+
+        root.Children.Add(BuildHeader(names));
+        root.Children.Add(BuildBody(names));
+        root.Children.Add(BuildStatusBar());
+
+        NameScope.SetNameScope(this, names);
+        names.Complete();
+    }
+
+    private void AddStyles()
+    {
+        // Styles added later win over earlier ones of equal specificity, but these compact
+        // selectors are more specific anyway, so each pair of base and compact rules can be
+        // reordered without changing which one applies.
+        Styles.Add(new Style(x => x.OfType<Border>().Class("navPane"))
+        {
+            Setters = { new Setter(Layoutable.WidthProperty, 248d) },
+        });
+        // Compact mode is driven by the "compact" class bound on the root grid, so every compact
+        // override selects a descendant of a Grid carrying that class. NaN clears the fixed 248
+        // width from the plain navPane style, letting the pane stretch when the window is narrow.
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Border>().Class("navPane"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.WidthProperty, double.NaN),
+                new Setter(Border.PaddingProperty, new Thickness(10)),
+            },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Border>().Class("calRow"))
+        {
+            Setters = { new Setter(Layoutable.HeightProperty, 44d) },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Button>().Class("sideCommand"))
+        {
+            Setters = { new Setter(Layoutable.MinHeightProperty, 40d) },
+        });
+        Styles.Add(new Style(x => x.OfType<TextBox>().Class("search"))
+        {
+            Setters = { new Setter(Layoutable.MarginProperty, new Thickness(24, 0, 24, 0)) },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<TextBox>().Class("search"))
+        {
+            Setters = { new Setter(Layoutable.MarginProperty, new Thickness(6, 0, 6, 0)) },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("viewBar"))
+        {
+            Setters = { new Setter(Layoutable.MarginProperty, new Thickness(20, 12, 12, 10)) },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Grid>().Class("viewBar"))
+        {
+            Setters = { new Setter(Layoutable.MarginProperty, new Thickness(14, 10, 8, 8)) },
+        });
+        // The column is set by style rather than on the control so the compact rule can override
+        // it. A value set directly on the control would take precedence over any style setter and
+        // pin the picker in place.
+        Styles.Add(new Style(x => x.OfType<Border>().Class("viewPicker"))
+        {
+            Setters =
+            {
+                new Setter(Grid.ColumnProperty, 1),
+                new Setter(Layoutable.MarginProperty, new Thickness(12, 0, 12, 0)),
+            },
+        });
+        // In compact mode the view picker moves from column 1 of the first row to a second row
+        // spanning all three columns, which is why the view bar defines two rows even though the
+        // wide layout only uses the first.
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Border>().Class("viewPicker"))
+        {
+            Setters =
+            {
+                new Setter(Grid.RowProperty, 1),
+                new Setter(Grid.ColumnProperty, 0),
+                new Setter(Grid.ColumnSpanProperty, 3),
+                new Setter(Layoutable.MarginProperty, new Thickness(0, 10, 0, 0)),
+                new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
+            },
+        });
+        // Reaches into the RadioButton template for a Border named "seg". If the segment template
+        // renames or drops that part, the wider compact padding silently stops applying.
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Border>().Class("viewPicker")
+            .Descendant().OfType<RadioButton>().Class("segment").Template().OfType<Border>().Name("seg"))
+        {
+            Setters = { new Setter(Border.PaddingProperty, new Thickness(18, 7, 18, 7)) },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Button>().Class("round"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.MinWidthProperty, 36d),
+                new Setter(Layoutable.MinHeightProperty, 36d),
+            },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Button>().Class("today"))
+        {
+            Setters = { new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 8, 12, 8)) },
+        });
+        // This is a second style for the same search selector as the margin-only one above. Both
+        // apply together, and the compact margin rule still outranks this one through its more
+        // specific selector.
+        Styles.Add(new Style(x => x.OfType<TextBox>().Class("search"))
+        {
+            Setters =
+            {
+                new Setter(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("HeaderSearchBackground")),
+                new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
+                new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(4)),
+                new Setter(Layoutable.MinHeightProperty, 32d),
+                new Setter(TextBox.VerticalContentAlignmentProperty, VerticalAlignment.Center),
+            },
+        });
+        Styles.Add(new Style(x => x.OfType<CheckBox>().Class("calendar"))
+        {
+            Setters =
+            {
+                new Setter(InputElement.CursorProperty, new Cursor(StandardCursorType.Hand)),
+                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<CheckBox>(BuildCalendarCheckBox)),
+            },
+        });
+        // The calendar check box template from BuildCalendarCheckBox must contain a Border named
+        // "fill" and a Path named "glyph". These styles only make them visible when checked, so
+        // the template has to start them hidden.
+        Styles.Add(new Style(x => x.OfType<CheckBox>().Class("calendar").Class(":checked").Template().OfType<Border>().Name("fill"))
+        {
+            Setters = { new Setter(Visual.IsVisibleProperty, true) },
+        });
+        Styles.Add(new Style(x => x.OfType<CheckBox>().Class("calendar").Class(":checked").Template().OfType<Path>().Name("glyph"))
+        {
+            Setters = { new Setter(Visual.IsVisibleProperty, true) },
+        });
+        // A fully transparent brush instead of no brush keeps the whole row hit-testable, so the
+        // pointerover style below fires anywhere in the row and not just over its text.
+        Styles.Add(new Style(x => x.OfType<Border>().Class("calRow"))
+        {
+            Setters =
+            {
+                new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(Border.CornerRadiusProperty, new CornerRadius(4)),
+                new Setter(Border.PaddingProperty, new Thickness(12, 0, 8, 0)),
+                new Setter(Layoutable.HeightProperty, 30d),
+            },
+        });
+        Styles.Add(new Style(x => x.OfType<Border>().Class("calRow").Class(":pointerover"))
+        {
+            Setters = { new Setter(Border.BackgroundProperty, new DynamicResourceExtension("NavHover")) },
+        });
+        // Transparent background for the same hit-testing reason as calendar rows. The compact
+        // style for "today" only overrides the padding.
+        Styles.Add(new Style(x => x.OfType<Button>().Class("today"))
+        {
+            Setters =
+            {
+                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("PaneStroke")),
+                new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
+                new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 4, 12, 4)),
+                new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(4)),
+            },
+        });
+        Styles.Add(new Style(x => x.OfType<Border>().Class("hairline"))
+        {
+            Setters =
+            {
+                new Setter(Layoutable.HeightProperty, 1d),
+                new Setter(Border.BackgroundProperty, new DynamicResourceExtension("PaneStroke")),
+                new Setter(Layoutable.MarginProperty, new Thickness(0, 10, 0, 10)),
+            },
+        });
+        Styles.Add(new Style(x => x.OfType<TextBlock>().Class("fieldCaption"))
+        {
+            Setters =
+            {
+                new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("SubtleForeground")),
+                new Setter(TextBlock.FontSizeProperty, 12d),
+                new Setter(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center),
+                new Setter(Layoutable.WidthProperty, 56d),
+            },
+        });
+        // A MinHeight of 0 removes the default item minimum so result rows take their content
+        // height inside the 320-high results area.
+        Styles.Add(new Style(x => x.OfType<ListBox>().Class("results").Descendant().OfType<ListBoxItem>())
+        {
+            Setters =
+            {
+                new Setter(TemplatedControl.PaddingProperty, new Thickness(10, 4, 10, 4)),
+                new Setter(Layoutable.MinHeightProperty, 0d),
+            },
+        });
+    }
+
+    /// <summary>
+    /// Builds the header bar. In compact mode the pane toggle, logo, name, refresh, settings and
+    /// about buttons hide, and the single More button shows in their place.
+    /// </summary>
+    private Control BuildHeader(INameScope names)
+    {
+        var header = new Border();
+        Grid.SetRow(header, 0);
+        BindResource(header, Border.BackgroundProperty, "HeaderBackground");
+
+        var bar = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+            Margin = new Thickness(8, 0, 8, 0),
+        };
+        header.Child = bar;
+
+        var leading = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        Grid.SetColumn(leading, 0);
+        bar.Children.Add(leading);
+
+        var paneToggle = new Button
+        {
+            Margin = new Thickness(2, 0, 8, 0),
+            Content = CreateIcon("M4,6.5 L20,6.5 M4,12 L20,12 M4,17.5 L20,17.5"),
+        };
+        paneToggle.Classes.Add("header");
+        paneToggle.Bind(Button.CommandProperty, new Binding("ToggleNavPaneCommand"));
+        ToolTip.SetTip(paneToggle, "Show or hide the calendar list");
+        // The "!" prefix negates the bound boolean, so this button and its siblings are visible
+        // exactly when MoreButton is hidden.
+        paneToggle.Bind(IsVisibleProperty, new Binding("!IsCompact"));
+        AutomationProperties.SetName(paneToggle, "Show or hide the calendar list");
+        leading.Children.Add(paneToggle);
+
+        var backButton = Register(names, new Button { Padding = new Thickness(4, 6, 10, 6) }, "BackButton");
+        backButton.Classes.Add("header");
+        backButton.Bind(Button.CommandProperty, new Binding("GoBackCommand"));
+        backButton.Bind(IsVisibleProperty, new Binding("CanGoBack"));
+        AutomationProperties.SetName(backButton, "Back");
+        var backContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
+        backContent.Children.Add(CreateIcon("M15,6 L9,12 L15,18"));
+        var backLabel = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            FontSize = 14,
+            MaxWidth = 150,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        backLabel.Bind(TextBlock.TextProperty, new Binding("BackLabel"));
+        BindResource(backLabel, TextBlock.ForegroundProperty, "HeaderForeground");
+        backContent.Children.Add(backLabel);
+        backButton.Content = backContent;
+        leading.Children.Add(backButton);
+
+        var logo = new Image
+        {
+            Source = new Bitmap(AssetLoader.Open(new Uri("avares://Calendar/Assets/calendar.png"))),
+            Width = 24,
+            Height = 24,
+            Margin = new Thickness(0, 0, 10, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        logo.Bind(IsVisibleProperty, new Binding("!IsCompact"));
+        RenderOptions.SetBitmapInterpolationMode(logo, BitmapInterpolationMode.HighQuality);
+        leading.Children.Add(logo);
+
+        var appName = new TextBlock
+        {
+            Text = "Calendar",
+            FontSize = 15,
+            FontWeight = FontWeight.SemiBold,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        BindResource(appName, TextBlock.ForegroundProperty, "HeaderForeground");
+        appName.Bind(IsVisibleProperty, new Binding("!IsCompact"));
+        leading.Children.Add(appName);
+
+        var searchBox = Register(names, new TextBox
+        {
+            MaxWidth = 520,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Center,
+            PlaceholderText = "Search events",
+        }, "SearchBox");
+        Grid.SetColumn(searchBox, 1);
+        searchBox.Classes.Add("search");
+        searchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        searchBox.Bind(IsVisibleProperty, new Binding("IsSearchBoxVisible"));
+        // Handled is included for direct and bubbling key events so the handler still runs when
+        // the TextBox itself handles a key first.
+        searchBox.AddHandler(InputElement.KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        AutomationProperties.SetName(searchBox, "Search events");
+
+        // The ring is drawn as an arc ending 0.01 short of its start because an arc whose
+        // endpoints coincide renders nothing. The same trick draws the circles in the about and
+        // more icons.
+        var searchIcon = CreateIcon("M10.5,4 A6.5,6.5 0 1 1 10.49,4 Z M15.5,15.5 L20,20", "small");
+        searchIcon.Margin = new Thickness(10, 0, 2, 0);
+        searchIcon.Opacity = 0.7;
+        searchBox.InnerLeftContent = searchIcon;
+
+        var clearButton = new Button
+        {
+            Padding = new Thickness(6),
+            Margin = new Thickness(0, 0, 2, 0),
+            Content = CreateIcon("M6,6 L18,18 M18,6 L6,18", "tiny"),
+        };
+        clearButton.Classes.Add("command");
+        clearButton.Bind(Button.CommandProperty, new Binding("ClearSearchCommand"));
+        clearButton.Bind(IsVisibleProperty, new Binding("IsSearching"));
+        ToolTip.SetTip(clearButton, "Clear search");
+        AutomationProperties.SetName(clearButton, "Clear search");
+        searchBox.InnerRightContent = clearButton;
+        bar.Children.Add(searchBox);
+
+        var trailing = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            VerticalAlignment = VerticalAlignment.Center,
+            Spacing = 2,
+        };
+        Grid.SetColumn(trailing, 2);
+        bar.Children.Add(trailing);
+
+        var refreshButton = Register(names, new Button
+        {
+            Content = CreateIcon("M19.5,12 A7.5,7.5 0 1 1 17.3,6.7 M18,2.8 L17.6,6.9 L13.5,6.5"),
+        }, "RefreshButton");
+        refreshButton.Classes.Add("header");
+        refreshButton.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
+        AutomationProperties.SetName(refreshButton, "Refresh calendars");
+        refreshButton.Bind(IsVisibleProperty, new Binding("!IsCompact"));
+        trailing.Children.Add(refreshButton);
+
+        var settingsButton = new Button
+        {
+            Content = CreateIcon("M4,7 L14,7 M18,7 L20,7 M4,17 L6,17 M10,17 L20,17 M14,5 L14,9 M18,5 L18,9 M6,15 L6,19 M10,15 L10,19 M4,12 L20,12"),
+        };
+        settingsButton.Classes.Add("header");
+        settingsButton.Bind(Button.CommandProperty, new Binding("OpenSettingsCommand"));
+        ToolTip.SetTip(settingsButton, "Settings");
+        AutomationProperties.SetName(settingsButton, "Settings");
+        settingsButton.Bind(IsVisibleProperty, new Binding("!IsCompact"));
+        trailing.Children.Add(settingsButton);
+
+        var aboutButton = new Button
+        {
+            Content = CreateIcon("M12,3 A9,9 0 1 1 11.99,3 Z M12,11 L12,16.5 M12,7.6 L12,7.9"),
+        };
+        aboutButton.Classes.Add("header");
+        aboutButton.Click += OnAboutClick;
+        ToolTip.SetTip(aboutButton, "About Norridor Calendar");
+        AutomationProperties.SetName(aboutButton, "About Norridor Calendar");
+        aboutButton.Bind(IsVisibleProperty, new Binding("!IsCompact"));
+        trailing.Children.Add(aboutButton);
+
+        var moreButton = Register(names, new Button(), "MoreButton");
+        moreButton.Classes.Add("header");
+        moreButton.Click += OnMoreClick;
+        ToolTip.SetTip(moreButton, "More");
+        AutomationProperties.SetName(moreButton, "More commands");
+        moreButton.Bind(IsVisibleProperty, new Binding("IsCompact"));
+        // The dots are near-zero arcs with a thick stroke. Stretch.None keeps the 24-unit path
+        // coordinates, and the Viewbox scales them down to 20.
+        var moreIcon = CreateIcon("M5.5,12 A1,1 0 1 1 5.49,12 Z M12,12 A1,1 0 1 1 11.99,12 Z M18.5,12 A1,1 0 1 1 18.49,12 Z");
+        moreIcon.Width = 24;
+        moreIcon.Height = 24;
+        moreIcon.Stretch = Stretch.None;
+        moreIcon.StrokeThickness = 2.2;
+        moreButton.Content = new Viewbox { Width = 20, Height = 20, Child = moreIcon };
+        trailing.Children.Add(moreButton);
+
+        return header;
+    }
+
+    /// <summary>
+    /// The body columns are nav pane, calendar pane and inspector. Auto side columns collapse to
+    /// nothing when their pane is hidden.
+    /// </summary>
+    private Control BuildBody(INameScope names)
+    {
+        var body = Register(names, new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") }, "Body");
+        Grid.SetRow(body, 1);
+
+        body.Children.Add(BuildNavPane(names));
+        body.Children.Add(BuildCalendarPane(names));
+        body.Children.Add(BuildInspector(names));
+
+        return body;
+    }
+
+    /// <summary>
+    /// The width comes from the navPane style, 248, or from stretching in compact mode. It is not
+    /// set here, because a local value would override both styles.
+    /// </summary>
+    private Control BuildNavPane(INameScope names)
+    {
+        var navPane = Register(names, new Border { Padding = new Thickness(10, 12, 8, 12) }, "NavPane");
+        Grid.SetColumn(navPane, 0);
+        navPane.Classes.Add("navPane");
+        navPane.Bind(IsVisibleProperty, new Binding("IsNavPaneVisible"));
+
+        var dock = new DockPanel();
+        navPane.Child = dock;
+
+        var newEventButton = Register(names, new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+            Padding = new Thickness(12, 8, 12, 8),
+            Margin = new Thickness(0, 0, 0, 12),
+        }, "NewEventButton");
+        DockPanel.SetDock(newEventButton, Dock.Top);
+        newEventButton.Classes.Add("accent");
+        newEventButton.Classes.Add("primary");
+        newEventButton.Bind(Button.CommandProperty, new Binding("NewEventCommand"));
+        AutomationProperties.SetName(newEventButton, "New event");
+        var newEventContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        newEventContent.Children.Add(CreateIcon("M4,7 C4,5.9 4.9,5 6,5 L18,5 C19.1,5 20,5.9 20,7 L20,11 M4,7 L4,18 C4,19.1 4.9,20 6,20 L11,20 M4,9.5 L20,9.5 M8.5,3 L8.5,6.5 M15.5,3 L15.5,6.5 M17.5,14 L17.5,21 M14,17.5 L21,17.5"));
+        newEventContent.Children.Add(new TextBlock
+        {
+            Text = "New Event",
+            VerticalAlignment = VerticalAlignment.Center,
+            FontWeight = FontWeight.SemiBold,
+        });
+        newEventButton.Content = newEventContent;
+        dock.Children.Add(newEventButton);
+
+        var miniMonthPanel = new StackPanel { Margin = new Thickness(2, 0, 0, 10) };
+        DockPanel.SetDock(miniMonthPanel, Dock.Top);
+        dock.Children.Add(miniMonthPanel);
+
+        var miniMonthBar = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
+            Margin = new Thickness(6, 0, 0, 2),
+        };
+        miniMonthPanel.Children.Add(miniMonthBar);
+
+        var miniMonthTitle = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold,
+            FontSize = 13,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        miniMonthTitle.Bind(TextBlock.TextProperty, new Binding("MiniMonthTitle"));
+        miniMonthBar.Children.Add(miniMonthTitle);
+
+        var previousMonthButton = new Button { Content = CreateIcon("M15,6 L9,12 L15,18", "tiny") };
+        Grid.SetColumn(previousMonthButton, 1);
+        previousMonthButton.Classes.Add("round");
+        previousMonthButton.Bind(Button.CommandProperty, new Binding("PreviousMiniMonthCommand"));
+        ToolTip.SetTip(previousMonthButton, "Previous month");
+        AutomationProperties.SetName(previousMonthButton, "Previous month");
+        miniMonthBar.Children.Add(previousMonthButton);
+
+        var nextMonthButton = new Button { Content = CreateIcon("M9,6 L15,12 L9,18", "tiny") };
+        Grid.SetColumn(nextMonthButton, 2);
+        nextMonthButton.Classes.Add("round");
+        nextMonthButton.Bind(Button.CommandProperty, new Binding("NextMiniMonthCommand"));
+        ToolTip.SetTip(nextMonthButton, "Next month");
+        AutomationProperties.SetName(nextMonthButton, "Next month");
+        miniMonthBar.Children.Add(nextMonthButton);
+
+        var miniMonth = Register(names, new MonthGrid
+        {
+            CellSize = 32,
+            HorizontalAlignment = HorizontalAlignment.Left,
+        }, "MiniMonth");
+        miniMonth.Bind(MonthGrid.MonthProperty, new Binding("MiniMonth"));
+        miniMonth.Bind(MonthGrid.SelectedDateProperty, new Binding("SelectedDate"));
+        miniMonth.Bind(MonthGrid.FirstDayOfWeekProperty, new Binding("FirstDayOfWeek"));
+        miniMonth.Bind(MonthGrid.HighlightStartProperty, new Binding("HighlightStart"));
+        miniMonth.Bind(MonthGrid.HighlightEndProperty, new Binding("HighlightEnd"));
+        miniMonthPanel.Children.Add(miniMonth);
+
+        var separator = new Border
+        {
+            Height = 1,
+            Margin = new Thickness(6, 2, 6, 4),
+        };
+        DockPanel.SetDock(separator, Dock.Top);
+        BindResource(separator, Border.BackgroundProperty, "PaneStroke");
+        dock.Children.Add(separator);
+
+        var commands = new StackPanel
+        {
+            Margin = new Thickness(0, 8, 0, 0),
+            Spacing = 2,
+        };
+        // Docked to the bottom before the ScrollViewer is added, so the account list, as the last
+        // child, fills the remaining space between the month and the commands.
+        DockPanel.SetDock(commands, Dock.Bottom);
+        dock.Children.Add(commands);
+
+        var addAccountButton = CreateSideCommand("M12,5 L12,19 M5,12 L19,12", "Add Account");
+        addAccountButton.Bind(Button.CommandProperty, new Binding("AddAccountCommand"));
+        ToolTip.SetTip(addAccountButton, "Add an iCloud, Google, Microsoft 365, Exchange or CalDAV account");
+        AutomationProperties.SetName(addAccountButton, "Add account");
+        commands.Children.Add(addAccountButton);
+
+        var subscribeButton = CreateSideCommand("M5,19 L5,18.9 M5,12 C8.9,12 12,15.1 12,19 M5,5 C12.7,5 19,11.3 19,19", "Subscribe to Calendar");
+        subscribeButton.Bind(Button.CommandProperty, new Binding("SubscribeCommand"));
+        ToolTip.SetTip(subscribeButton, "Subscribe to a published calendar (.ics or webcal://)");
+        AutomationProperties.SetName(subscribeButton, "Subscribe to a calendar");
+        commands.Children.Add(subscribeButton);
+
+        var accounts = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<AccountViewModel>(BuildAccountItem),
+        };
+        accounts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Accounts"));
+        // Horizontal scrolling is disabled so long account names are constrained to the pane width
+        // instead of widening it.
+        dock.Children.Add(new ScrollViewer
+        {
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Content = accounts,
+        });
+
+        return navPane;
+    }
+
+    /// <summary>
+    /// ClipToBounds keeps view content from drawing past the pane's rounded area when views
+    /// overflow during resize.
+    /// </summary>
+    private Control BuildCalendarPane(INameScope names)
+    {
+        var calendarPane = Register(names, new Border
+        {
+            Padding = new Thickness(0),
+            ClipToBounds = true,
+        }, "CalendarPane");
+        Grid.SetColumn(calendarPane, 1);
+        calendarPane.Classes.Add("pane");
+        calendarPane.Bind(MarginProperty, new Binding("CalendarPaneMargin"));
+        calendarPane.Bind(IsVisibleProperty, new Binding("IsCalendarPaneVisible"));
+
+        var dock = new DockPanel();
+        calendarPane.Child = dock;
+
+        var viewBar = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
+            RowDefinitions = new RowDefinitions("Auto,Auto"),
+        };
+        DockPanel.SetDock(viewBar, Dock.Top);
+        viewBar.Classes.Add("viewBar");
+        dock.Children.Add(viewBar);
+
+        var titles = new DockPanel { VerticalAlignment = VerticalAlignment.Center };
+        viewBar.Children.Add(titles);
+
+        var pageTitle = new TextBlock
+        {
+            TextTrimming = TextTrimming.CharacterEllipsis,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        DockPanel.SetDock(pageTitle, Dock.Left);
+        pageTitle.Classes.Add("pageTitle");
+        pageTitle.Bind(TextBlock.TextProperty, new Binding("PeriodTitle"));
+        titles.Children.Add(pageTitle);
+
+        var subtitle = new TextBlock
+        {
+            FontSize = 13,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(10, 3, 0, 0),
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        subtitle.Classes.Add("muted");
+        subtitle.Bind(TextBlock.TextProperty, new Binding("PeriodSubtitle"));
+        subtitle.Bind(IsVisibleProperty, new Binding("HasPeriodSubtitle"));
+        titles.Children.Add(subtitle);
+
+        var viewPicker = new Border
+        {
+            CornerRadius = new CornerRadius(6),
+            Padding = new Thickness(2),
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        viewPicker.Classes.Add("viewPicker");
+        BindResource(viewPicker, Border.BackgroundProperty, "ChipBackground");
+        viewBar.Children.Add(viewPicker);
+
+        var segments = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
+        viewPicker.Child = segments;
+        segments.Children.Add(CreateSegment(names, "Day", "IsDayView", "DayButton"));
+        segments.Children.Add(CreateSegment(names, "Week", "IsWeekView", "WeekButton"));
+        segments.Children.Add(CreateSegment(names, "Month", "IsMonthView", "MonthButton"));
+        segments.Children.Add(CreateSegment(names, "Year", "IsYearView", "YearButton"));
+
+        var navigation = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 4,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        Grid.SetColumn(navigation, 2);
+        viewBar.Children.Add(navigation);
+
+        var previousButton = Register(names, new Button { Content = CreateIcon("M15,6 L9,12 L15,18", "small") }, "PreviousButton");
+        previousButton.Classes.Add("round");
+        previousButton.Bind(Button.CommandProperty, new Binding("PreviousCommand"));
+        AutomationProperties.SetName(previousButton, "Previous");
+        navigation.Children.Add(previousButton);
+
+        var todayButton = Register(names, new Button { Content = "Today" }, "TodayButton");
+        todayButton.Classes.Add("today");
+        todayButton.Bind(Button.CommandProperty, new Binding("TodayCommand"));
+        navigation.Children.Add(todayButton);
+
+        var nextButton = Register(names, new Button { Content = CreateIcon("M9,6 L15,12 L9,18", "small") }, "NextButton");
+        nextButton.Classes.Add("round");
+        nextButton.Bind(Button.CommandProperty, new Binding("NextCommand"));
+        AutomationProperties.SetName(nextButton, "Next");
+        navigation.Children.Add(nextButton);
+
+        var searchResults = new Border
+        {
+            BorderThickness = new Thickness(0, 1, 0, 1),
+            MaxHeight = 320,
+        };
+        DockPanel.SetDock(searchResults, Dock.Top);
+        searchResults.Bind(IsVisibleProperty, new Binding("IsSearching"));
+        BindResource(searchResults, Border.BorderBrushProperty, "PaneStroke");
+        BindResource(searchResults, Border.BackgroundProperty, "PaneBackground");
+        dock.Children.Add(searchResults);
+
+        var resultsDock = new DockPanel();
+        searchResults.Child = resultsDock;
+
+        var summary = new TextBlock { Margin = new Thickness(20, 8, 20, 4) };
+        DockPanel.SetDock(summary, Dock.Top);
+        summary.Classes.Add("muted");
+        summary.Bind(TextBlock.TextProperty, new Binding("SearchSummary"));
+        resultsDock.Children.Add(summary);
+
+        var resultsList = new ListBox
+        {
+            Margin = new Thickness(8, 0, 8, 6),
+            ItemTemplate = new FuncDataTemplate<SearchResultViewModel>(BuildSearchResultItem),
+        };
+        resultsList.Classes.Add("list");
+        resultsList.Classes.Add("results");
+        resultsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SearchResults"));
+        ScrollViewer.SetHorizontalScrollBarVisibility(resultsList, ScrollBarVisibility.Disabled);
+        resultsDock.Children.Add(resultsList);
+
+        // The three views share one Panel and overlap. Their visibility bindings are expected to
+        // leave only one shown at a time.
+        var views = new Panel();
+        // As the last child of the DockPanel, this panel fills what remains below the view bar and
+        // search results.
+        dock.Children.Add(views);
+
+        var timeGrid = Register(names, new TimeGridView(), "TimeGrid");
+        timeGrid.Bind(IsVisibleProperty, new Binding("IsTimeGridVisible"));
+        timeGrid.Bind(TimeGridView.DaysProperty, new Binding("VisibleDays"));
+        timeGrid.Bind(TimeGridView.OccurrencesProperty, new Binding("Occurrences"));
+        timeGrid.Bind(TimeGridView.DayStartHourProperty, new Binding("DayStartHour"));
+        // A nested path, so the binding yields no value while Settings is null.
+        timeGrid.Bind(TimeGridView.DefaultDurationProperty, new Binding("Settings.DefaultDuration"));
+        views.Children.Add(timeGrid);
+
+        var month = Register(names, new MonthView { Margin = new Thickness(0) }, "Month");
+        month.Bind(IsVisibleProperty, new Binding("IsMonthView"));
+        month.Bind(MonthView.DaysProperty, new Binding("VisibleDays"));
+        month.Bind(MonthView.OccurrencesProperty, new Binding("Occurrences"));
+        month.Bind(MonthView.SelectedDateProperty, new Binding("SelectedDate"));
+        views.Children.Add(month);
+
+        var year = Register(names, new YearView(), "Year");
+        year.Bind(IsVisibleProperty, new Binding("IsYearView"));
+        // Bound through SelectedDate.Year, so changing the selected date into another year moves
+        // the year view with it.
+        year.Bind(YearView.YearProperty, new Binding("SelectedDate.Year"));
+        year.Bind(YearView.SelectedDateProperty, new Binding("SelectedDate"));
+        year.Bind(YearView.FirstDayOfWeekProperty, new Binding("FirstDayOfWeek"));
+        year.Bind(YearView.BusyDaysProperty, new Binding("BusyDays"));
+        views.Children.Add(year);
+
+        return calendarPane;
+    }
+
+    /// <summary>
+    /// Width, margin and visibility all come from the view model. The editor template only renders
+    /// when Editor holds an EventEditorViewModel.
+    /// </summary>
+    private Control BuildInspector(INameScope names)
+    {
+        var inspector = Register(names, new Border { Padding = new Thickness(0) }, "Inspector");
+        Grid.SetColumn(inspector, 2);
+        inspector.Classes.Add("pane");
+        inspector.Bind(WidthProperty, new Binding("InspectorWidth"));
+        inspector.Bind(MarginProperty, new Binding("InspectorMargin"));
+        inspector.Bind(IsVisibleProperty, new Binding("IsInspectorOpen"));
+
+        var editor = new ContentControl
+        {
+            ContentTemplate = new FuncDataTemplate<EventEditorViewModel>(BuildEventEditor),
+        };
+        editor.Bind(ContentControl.ContentProperty, new Binding("Editor"));
+        inspector.Child = editor;
+
+        return inspector;
+    }
+
+    private Control BuildStatusBar()
+    {
+        var statusBar = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
+            Margin = new Thickness(14, 0, 14, 8),
+            MinHeight = 24,
+        };
+        Grid.SetRow(statusBar, 2);
+
+        var progress = new ProgressBar
+        {
+            IsIndeterminate = true,
+            Width = 120,
+            Margin = new Thickness(0, 0, 12, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        Grid.SetColumn(progress, 0);
+        progress.Bind(IsVisibleProperty, new Binding("IsBusy"));
+        statusBar.Children.Add(progress);
+
+        var status = new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis,
+        };
+        Grid.SetColumn(status, 1);
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Classes.Add("muted");
+        // With no fallback, the "error" class is removed whenever IsStatusError is false or
+        // unavailable.
+        status.BindClass("error", new Binding("IsStatusError"), null);
+        status.Bind(ToolTip.TipProperty, new Binding("StatusText"));
+        statusBar.Children.Add(status);
+
+        var actionButton = new Button { Margin = new Thickness(12, 0, 0, 0) };
+        Grid.SetColumn(actionButton, 2);
+        actionButton.Classes.Add("command");
+        // Every StatusAction property is read through a nested path, so when StatusAction is null
+        // the button has no content and no command.
+        actionButton.Bind(ContentControl.ContentProperty, new Binding("StatusAction.Label"));
+        BindResource(actionButton, TemplatedControl.ForegroundProperty, "BrandBrush");
+        actionButton.Bind(Button.CommandProperty, new Binding("StatusAction.Command"));
+        actionButton.Bind(IsVisibleProperty, new Binding("StatusAction.IsVisible"));
+        actionButton.Bind(ToolTip.TipProperty, new Binding("StatusAction.ToolTip"));
+        statusBar.Children.Add(actionButton);
+
+        return statusBar;
+    }
+
+    private static Button CreateSideCommand(string iconData, string text)
+    {
+        var button = new Button
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+        };
+        button.Classes.Add("command");
+        button.Classes.Add("sideCommand");
+
+        var content = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 12,
+            Margin = new Thickness(4, 0, 0, 0),
+        };
+        content.Children.Add(CreateIcon(iconData));
+        content.Children.Add(new TextBlock
+        {
+            Text = text,
+            VerticalAlignment = VerticalAlignment.Center,
+        });
+        button.Content = content;
+        return button;
+    }
+
+    /// <summary>
+    /// All segments share the "view" group, so checking one clears the others. The IsChecked
+    /// bindings then have to stay consistent with the view model's view flags.
+    /// </summary>
+    private static RadioButton CreateSegment(INameScope names, string text, string isCheckedPath, string name)
+    {
+        var segment = Register(names, new RadioButton
+        {
+            GroupName = "view",
+            Content = text,
+        }, name);
+        segment.Classes.Add("segment");
+        segment.Bind(ToggleButton.IsCheckedProperty, new Binding(isCheckedPath));
+        return segment;
+    }
+
+    /// <summary>
+    /// Geometry.Parse throws on malformed path data, and that would surface during window
+    /// construction.
+    /// </summary>
+    private static Path CreateIcon(string data, params string[] classes)
+    {
+        var path = new Path { Data = Geometry.Parse(data) };
+        path.Classes.Add("icon");
+        path.Classes.AddRange(classes);
+        return path;
+    }
+
+    /// <summary>
+    /// Sets Name as well as registering it, so lookups through the scope and the element's own Name
+    /// agree. A duplicate name makes Register throw.
+    /// </summary>
+    private static T Register<T>(INameScope names, T element, string name)
+        where T : StyledElement
+    {
+        element.Name = name;
+        names.Register(name, element);
+        return element;
+    }
+
+    /// <summary>
+    /// Subscribes to the resource key so brushes follow theme or resource changes. While the key is
+    /// missing, the property gets no value from the resource.
+    /// </summary>
+    private static void BindResource(Control target, AvaloniaProperty property, string key)
+    {
+        target.Bind(property, target.GetResourceObservable(key));
+    }
+}

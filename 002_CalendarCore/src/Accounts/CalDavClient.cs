@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Xml.Linq;
-using IxvaRen;
+using RedCedar;
 
 namespace Calendar.Core.Accounts;
 

@@ -63,8 +63,8 @@ public class App : Avalonia.Application
 			var windowUi = new WindowUiServices(mainWindow);
 
 			_vm = new MainWindowViewModel(store, accounts, windowUi, AppUpdates.Service(CalendarApp.Updates, typeof(App).Assembly, Metadata),
-				// Quit: save first, then shut down.
-				quit: () =>
+				// Close: save first, then shut down.
+				close: () =>
 				{
 					// Saving before Shutdown keeps the quit command from losing unsaved state.
 					_vm?.SaveNow();

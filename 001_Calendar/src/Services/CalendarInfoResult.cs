@@ -2,11 +2,6 @@ using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Calendar.Core;
-using IxvaRen.Core;
-using IxvaRen.UI;
-using IxvaRen.UI.Calendar;
-using IxvaRen.UI.Forms;
-using CoreStrings = Calendar.Core.Strings;
 
 namespace Calendar.Services;
 

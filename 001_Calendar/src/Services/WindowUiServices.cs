@@ -3,6 +3,7 @@ namespace Calendar.Services;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Calendar.ViewModels;
 using Calendar.Views;
@@ -26,7 +27,7 @@ public sealed class WindowUiServices : IUiServices
     /// <inheritdoc />
     public async Task<string> AskAsync(string title, string message, params string[] buttons)
     {
-        return await IxvaRen.UI.MessageDialog.ShowAsync(ActiveWindow(), title, message, buttons);
+        return await RedCedar.UI.MessageDialog.ShowAsync(ActiveWindow(), title, message, buttons);
     }
 
     /// <summary>The application's active window, falling back to the designated one.</summary>
@@ -86,7 +87,7 @@ public sealed class WindowUiServices : IUiServices
     public async Task<bool> EditAccountAsync(AccountEditorViewModel editor)
     {
         var window = new AccountEditorWindow { DataContext = editor };
-        IxvaRen.UI.DialogFit.Apply(window, this.ActiveWindow());
+        RedCedar.UI.DialogFit.Apply(window, this.ActiveWindow());
         // The editor closes the dialog through this callback, and the saved flag becomes the
         // result of ShowDialog.
         editor.Close = saved => window.Close(saved);
@@ -101,7 +102,7 @@ public sealed class WindowUiServices : IUiServices
     {
         var window = new SettingsWindow { DataContext = settings };
         // Settings always open over the designated window, not the active one.
-        IxvaRen.UI.DialogFit.Apply(window, this.window);
+        RedCedar.UI.DialogFit.Apply(window, this.window);
         await window.ShowDialog(this.window);
     }
 

@@ -49,7 +49,7 @@ public static class Fmt
     public static string MonthYear(DateTime d)
         => d.ToString(Culture.DateTimeFormat.YearMonthPattern, Culture);
 
-    public static string MonthName(DateTime d) => Culture.DateTimeFormat.GetMonthName(d.Month);
+    public static string MonthName(this DateTime d) => Culture.DateTimeFormat.GetMonthName(d.Month);
 
     public static string DayTitle(DateTime d)
     {
@@ -68,7 +68,7 @@ public static class Fmt
 
     public static string ShortDay(DayOfWeek d) => Culture.DateTimeFormat.GetAbbreviatedDayName(d);
 
-    public static string InitialDay(DayOfWeek d) => Culture.DateTimeFormat.GetShortestDayName(d);
+    public static string InitialDay(this DayOfWeek d) => Culture.DateTimeFormat.GetShortestDayName(d);
 
     public static string ShortDate(DateTime d)
         => d.ToString(Culture.TwoLetterISOLanguageName == "en" ? "ddd, MMM d" : "ddd d MMM", Culture);
@@ -108,7 +108,7 @@ public static class Fmt
     /// The modulo keeps the offset in 0–6 whatever the week start. Example: a Sunday with Monday
     /// first gives (0 - 1 + 7) % 7 = 6 days back.
     /// </summary>
-    public static DateTime StartOfWeek(DateTime d, DayOfWeek first)
+    public static DateTime StartOfWeek(this DateTime d, DayOfWeek first)
         => d.Date.AddDays(-(((int)d.DayOfWeek - (int)first + 7) % 7));
 
     /// <summary>

@@ -12,9 +12,9 @@ using Calendar.Core.Accounts;
 using Calendar.Core.ICal;
 using Calendar.Services;
 using Calendar.Views;
-using IxvaRen;
-using IxvaRen.Updates;
-using IxvaRen.UI;
+using RedCedar;
+using RedCedar.Updates;
+using RedCedar.UI;
 
 namespace Calendar.ViewModels;
 
@@ -716,7 +716,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var data = account.Data;
             var impl = account.Account;
             // The account's sync work runs off the UI thread.
-            await Task.Run(() => impl.SyncAsync(data));
+            await Task.Run(() => impl.SyncAsync(data, CancellationToken.None));
             account.Error = null;
             SaveAccount(account);
             account.Reload(Hidden, OnCalendarVisibilityChanged);
@@ -750,7 +750,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         try
         {
             var ics = resource.Serialize();
-            var saved = await account.Account.PutAsync(cal.Info, stored.Href, ics, stored.ETag, ifNoneMatch: false);
+            var saved = await account.Account.PutAsync(cal.Info, stored.Href, ics, stored.ETag, isNew: false, CancellationToken.None);
             var index = cal.Info.Resources.IndexOf(stored);
             var updated = new StoredResource { Href = saved.Href, ETag = saved.ETag, Ics = saved.Ics ?? ics };
             // A sync may have replaced the stored entry in the meantime. When the old one is gone,
@@ -770,7 +770,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         try
         {
             var ics = resource.Serialize();
-            var saved = await account.Account.PutAsync(cal.Info, resource.Href, ics, ifNoneMatch: true);
+            var saved = await account.Account.PutAsync(cal.Info, resource.Href, ics, null, isNew: true, CancellationToken.None);
             resource.Href = saved.Href;
             // Any entry with the returned href is dropped first, so the calendar never holds two
             // copies of one resource.
@@ -788,7 +788,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         await account.Gate.WaitAsync();
         try
         {
-            await account.Account.DeleteAsync(cal.Info, stored.Href, stored.ETag);
+            await account.Account.DeleteAsync(cal.Info, stored.Href, stored.ETag, CancellationToken.None);
             cal.Info.Resources.Remove(stored);
             SaveAccount(account);
             cal.Reload();
@@ -847,8 +847,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Only This Event", "All Future Events", "Cancel");
         return action switch
         {
-            "Only This Event" or "Delete This Event Only" => EditScope.ThisOccurrence,
-            "All Future Events" or "Delete All Future Events" => EditScope.ThisAndFuture,
+            "Only This Event" or "Delete This Event Only" => EditScope.ThisEvent,
+            "All Future Events" or "Delete All Future Events" => EditScope.FutureEvents,
             _ => null
         };
     }
@@ -886,11 +886,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 var vm = editor.Occurrence!;
                 var occurrence = vm.Occurrence!;
-                var scope = EditScope.All;
+                var scope = EditScope.AllEvents;
                 if (occurrence.IsRecurring)
                 {
                     // A changed repeat rule applies from this occurrence on.
-                    if (editor.RuleChanged) scope = EditScope.ThisAndFuture;
+                    if (editor.RuleChanged) scope = EditScope.FutureEvents;
                     else if (await AskScopeAsync(false, title) is { } chosen) scope = chosen;
                     else return false;
                 }
@@ -952,7 +952,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
         var draft = EventDraft.From(occurrence) with { Start = start, End = end };
-        var scope = EditScope.All;
+        var scope = EditScope.AllEvents;
         if (occurrence.IsRecurring)
         {
             if (await AskScopeAsync(false, vm.Title) is not { } chosen) { Rebuild(); return; }
@@ -993,7 +993,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 $"It will be deleted from {vm.Calendar.Name}{(vm.Calendar.Account.IsLocal ? "" : $" on {vm.Calendar.Account.DisplayName}")}.",
                 "Delete", "Cancel");
             if (delete != "Delete") return;
-            scope = EditScope.All;
+            scope = EditScope.AllEvents;
         }
         try
         {
@@ -1003,7 +1003,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var resource = occurrence.Resource.Clone();
             // Deleting one occurrence, or the future ones, rewrites the resource; the resource is
             // deleted only when nothing remains.
-            if (EventEditing.Delete(resource, occurrence, scope, TimeZoneInfo.Local) == DeleteOutcome.DeletedResource)
+            if (EventEditing.Delete(resource, occurrence, scope, TimeZoneInfo.Local) == DeleteOutcome.DeleteResource)
                 await DeleteStoredAsync(vm.Calendar, stored);
             else
                 await PutExistingAsync(vm.Calendar, stored, resource);
@@ -1030,7 +1030,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private async Task AddAccountOfKindAsync(AccountKind kind, string? subscriptionUrl = null)
     {
-        var editor = new AccountEditorViewModel(_factory, editing: null, kind);
+        var editor = new AccountEditorViewModel(_factory, existing: null, kind);
         if (subscriptionUrl is not null) editor.SubscriptionUrl = subscriptionUrl;
         if (!await _ui.EditAccountAsync(editor)) return;
         var settings = editor.Settings;
@@ -1136,7 +1136,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             await target.Gate.WaitAsync();
             try
             {
-                var info = await target.Account.CreateCalendarAsync(created.Name, created.Color);
+                var info = await target.Account.CreateCalendarAsync(created.Name, created.Color, CancellationToken.None);
                 // A new calendar sorts after the existing ones: one past the highest order, or 0
                 // when there are none.
                 info.Order = target.Data.Calendars.Count == 0 ? 0 : target.Data.Calendars.Max(c => c.Order) + 1;
@@ -1177,7 +1177,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         // Read-only server calendars change only locally, because the server would
                         // reject the update.
                         if (!cal.Info.ReadOnly)
-                            await account.Account.UpdateCalendarAsync(cal.Info, edit.Name, edit.Color);
+                            await account.Account.UpdateCalendarAsync(cal.Info, edit.Name, edit.Color, CancellationToken.None);
                         else
                             cal.Info.LocalAppearance = true;
                         break;
@@ -1217,7 +1217,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             await account.Gate.WaitAsync();
             try
             {
-                await account.Account.DeleteCalendarAsync(cal.Info);
+                await account.Account.DeleteCalendarAsync(cal.Info, CancellationToken.None);
                 account.Data.Calendars.Remove(cal.Info);
                 SaveAccount(account);
                 account.Reload(Hidden, OnCalendarVisibilityChanged);

@@ -116,7 +116,7 @@ namespace Calendar.ViewModels
 
         public IReadOnlyList<WeekStartOption> WeekStarts { get; } =
         [
-            new(WeekStartSetting.Default,
+            new(WeekStartSetting.System,
                 $"System setting ({CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek)})"),
             new(WeekStartSetting.Sunday, "Sunday"),
             new(WeekStartSetting.Monday, "Monday"),

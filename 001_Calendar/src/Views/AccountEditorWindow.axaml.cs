@@ -1,7 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Calendar.ViewModels;
-using IxvaRen.UI;
+using RedCedar.UI;
 namespace Calendar.Views;
 public partial class AccountEditorWindow : Window {
   /// <summary>

@@ -7,7 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Calendar.Services;
 using Calendar.ViewModels;
-using IxvaRen.UI;
+using RedCedar.UI;
 
 namespace Calendar.Views;
 

@@ -8,6 +8,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -21,14 +22,26 @@ namespace Calendar.Views;
 
 public partial class MainWindow : Window
 {
-    /// <summary>
-    /// Builds the whole visual tree in code. Named elements are registered in a NameScope rather
-    /// than loaded from markup.
-    /// </summary>
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
+    // Named elements live in the NameScope rather than in generated fields, so the code that
+    // drives them looks each one up by the name it was registered under.
+    private TimeGridView TimeGrid => this.Get<TimeGridView>(nameof(TimeGrid));
+    private MonthView Month => this.Get<MonthView>(nameof(Month));
+    private YearView Year => this.Get<YearView>(nameof(Year));
+    private MonthGrid MiniMonth => this.Get<MonthGrid>(nameof(MiniMonth));
+    private Grid Body => this.Get<Grid>(nameof(Body));
+    private Control NavPane => this.Get<Control>(nameof(NavPane));
+    private Control CalendarPane => this.Get<Control>(nameof(CalendarPane));
+    private Control Inspector => this.Get<Control>(nameof(Inspector));
+    private TextBox SearchBox => this.Get<TextBox>(nameof(SearchBox));
+    private Button NewEventButton => this.Get<Button>(nameof(NewEventButton));
+    private Button RefreshButton => this.Get<Button>(nameof(RefreshButton));
+    private Button TodayButton => this.Get<Button>(nameof(TodayButton));
+    private Button PreviousButton => this.Get<Button>(nameof(PreviousButton));
+    private Button NextButton => this.Get<Button>(nameof(NextButton));
+    private RadioButton DayButton => this.Get<RadioButton>(nameof(DayButton));
+    private RadioButton WeekButton => this.Get<RadioButton>(nameof(WeekButton));
+    private RadioButton MonthButton => this.Get<RadioButton>(nameof(MonthButton));
+    private RadioButton YearButton => this.Get<RadioButton>(nameof(YearButton));
 
     /// <summary>
     /// The name scope is attached and completed only after all three rows are built. Every Register
@@ -36,6 +49,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void InitializeComponent()
     {
+        // MainWindow.axaml holds the window's shared styles; the tree itself is built below.
+        AvaloniaXamlLoader.Load(this);
         var names = new NameScope();
 
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Calendar/Assets/calendar.ico")));
@@ -273,7 +288,7 @@ public partial class MainWindow : Window
             Content = CreateIcon("M4,6.5 L20,6.5 M4,12 L20,12 M4,17.5 L20,17.5"),
         };
         paneToggle.Classes.Add("header");
-        paneToggle.Bind(Button.CommandProperty, new Binding("ToggleNavPaneCommand"));
+        paneToggle.Bind(Button.CommandProperty, new Binding("ToggleNavCommand"));
         ToolTip.SetTip(paneToggle, "Show or hide the calendar list");
         // The "!" prefix negates the bound boolean, so this button and its siblings are visible
         // exactly when MoreButton is hidden.
@@ -283,8 +298,8 @@ public partial class MainWindow : Window
 
         var backButton = Register(names, new Button { Padding = new Thickness(4, 6, 10, 6) }, "BackButton");
         backButton.Classes.Add("header");
-        backButton.Bind(Button.CommandProperty, new Binding("GoBackCommand"));
-        backButton.Bind(IsVisibleProperty, new Binding("CanGoBack"));
+        backButton.Bind(Button.CommandProperty, new Binding("BackCommand"));
+        backButton.Bind(IsVisibleProperty, new Binding("ShowsBack"));
         AutomationProperties.SetName(backButton, "Back");
         var backContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
         backContent.Children.Add(CreateIcon("M15,6 L9,12 L15,18"));
@@ -334,7 +349,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(searchBox, 1);
         searchBox.Classes.Add("search");
         searchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
-        searchBox.Bind(IsVisibleProperty, new Binding("IsSearchBoxVisible"));
+        searchBox.Bind(IsVisibleProperty, new Binding("ShowsSearch"));
         // Handled is included for direct and bubbling key events so the handler still runs when
         // the TextBox itself handles a key first.
         searchBox.AddHandler(InputElement.KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -447,7 +462,7 @@ public partial class MainWindow : Window
         var navPane = Register(names, new Border { Padding = new Thickness(10, 12, 8, 12) }, "NavPane");
         Grid.SetColumn(navPane, 0);
         navPane.Classes.Add("navPane");
-        navPane.Bind(IsVisibleProperty, new Binding("IsNavPaneVisible"));
+        navPane.Bind(IsVisibleProperty, new Binding("ShowsNav"));
 
         var dock = new DockPanel();
         navPane.Child = dock;
@@ -498,7 +513,7 @@ public partial class MainWindow : Window
         var previousMonthButton = new Button { Content = CreateIcon("M15,6 L9,12 L15,18", "tiny") };
         Grid.SetColumn(previousMonthButton, 1);
         previousMonthButton.Classes.Add("round");
-        previousMonthButton.Bind(Button.CommandProperty, new Binding("PreviousMiniMonthCommand"));
+        previousMonthButton.Bind(Button.CommandProperty, new Binding("MiniPreviousCommand"));
         ToolTip.SetTip(previousMonthButton, "Previous month");
         AutomationProperties.SetName(previousMonthButton, "Previous month");
         miniMonthBar.Children.Add(previousMonthButton);
@@ -506,7 +521,7 @@ public partial class MainWindow : Window
         var nextMonthButton = new Button { Content = CreateIcon("M9,6 L15,12 L9,18", "tiny") };
         Grid.SetColumn(nextMonthButton, 2);
         nextMonthButton.Classes.Add("round");
-        nextMonthButton.Bind(Button.CommandProperty, new Binding("NextMiniMonthCommand"));
+        nextMonthButton.Bind(Button.CommandProperty, new Binding("MiniNextCommand"));
         ToolTip.SetTip(nextMonthButton, "Next month");
         AutomationProperties.SetName(nextMonthButton, "Next month");
         miniMonthBar.Children.Add(nextMonthButton);
@@ -519,8 +534,8 @@ public partial class MainWindow : Window
         miniMonth.Bind(MonthGrid.MonthProperty, new Binding("MiniMonth"));
         miniMonth.Bind(MonthGrid.SelectedDateProperty, new Binding("SelectedDate"));
         miniMonth.Bind(MonthGrid.FirstDayOfWeekProperty, new Binding("FirstDayOfWeek"));
-        miniMonth.Bind(MonthGrid.HighlightStartProperty, new Binding("HighlightStart"));
-        miniMonth.Bind(MonthGrid.HighlightEndProperty, new Binding("HighlightEnd"));
+        miniMonth.Bind(MonthGrid.HighlightStartProperty, new Binding("WeekHighlightStart"));
+        miniMonth.Bind(MonthGrid.HighlightEndProperty, new Binding("WeekHighlightEnd"));
         miniMonthPanel.Children.Add(miniMonth);
 
         var separator = new Border
@@ -549,14 +564,14 @@ public partial class MainWindow : Window
         commands.Children.Add(addAccountButton);
 
         var subscribeButton = CreateSideCommand("M5,19 L5,18.9 M5,12 C8.9,12 12,15.1 12,19 M5,5 C12.7,5 19,11.3 19,19", "Subscribe to Calendar");
-        subscribeButton.Bind(Button.CommandProperty, new Binding("SubscribeCommand"));
+        subscribeButton.Bind(Button.CommandProperty, new Binding("AddSubscriptionCommand"));
         ToolTip.SetTip(subscribeButton, "Subscribe to a published calendar (.ics or webcal://)");
         AutomationProperties.SetName(subscribeButton, "Subscribe to a calendar");
         commands.Children.Add(subscribeButton);
 
         var accounts = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<AccountViewModel>(BuildAccountItem),
+            ItemTemplate = new FuncDataTemplate<AccountViewModel>((_, _) => BuildAccountRow()),
         };
         accounts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Accounts"));
         // Horizontal scrolling is disabled so long account names are constrained to the pane width
@@ -583,8 +598,8 @@ public partial class MainWindow : Window
         }, "CalendarPane");
         Grid.SetColumn(calendarPane, 1);
         calendarPane.Classes.Add("pane");
-        calendarPane.Bind(MarginProperty, new Binding("CalendarPaneMargin"));
-        calendarPane.Bind(IsVisibleProperty, new Binding("IsCalendarPaneVisible"));
+        calendarPane.Bind(MarginProperty, new Binding("CalendarMargin"));
+        calendarPane.Bind(IsVisibleProperty, new Binding("ShowsCalendar"));
 
         var dock = new DockPanel();
         calendarPane.Child = dock;
@@ -608,7 +623,7 @@ public partial class MainWindow : Window
         };
         DockPanel.SetDock(pageTitle, Dock.Left);
         pageTitle.Classes.Add("pageTitle");
-        pageTitle.Bind(TextBlock.TextProperty, new Binding("PeriodTitle"));
+        pageTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
         titles.Children.Add(pageTitle);
 
         var subtitle = new TextBlock
@@ -619,8 +634,8 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         subtitle.Classes.Add("muted");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("PeriodSubtitle"));
-        subtitle.Bind(IsVisibleProperty, new Binding("HasPeriodSubtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(IsVisibleProperty, new Binding("ShowsSubtitle"));
         titles.Children.Add(subtitle);
 
         var viewPicker = new Border
@@ -689,7 +704,7 @@ public partial class MainWindow : Window
         var resultsList = new ListBox
         {
             Margin = new Thickness(8, 0, 8, 6),
-            ItemTemplate = new FuncDataTemplate<SearchResultViewModel>(BuildSearchResultItem),
+            ItemTemplate = new FuncDataTemplate<SearchResultViewModel>((_, _) => BuildSearchResultItem()),
         };
         resultsList.Classes.Add("list");
         resultsList.Classes.Add("results");
@@ -705,17 +720,17 @@ public partial class MainWindow : Window
         dock.Children.Add(views);
 
         var timeGrid = Register(names, new TimeGridView(), "TimeGrid");
-        timeGrid.Bind(IsVisibleProperty, new Binding("IsTimeGridVisible"));
-        timeGrid.Bind(TimeGridView.DaysProperty, new Binding("VisibleDays"));
+        timeGrid.Bind(IsVisibleProperty, new Binding("IsTimeGrid"));
+        timeGrid.Bind(TimeGridView.DaysProperty, new Binding("Days"));
         timeGrid.Bind(TimeGridView.OccurrencesProperty, new Binding("Occurrences"));
         timeGrid.Bind(TimeGridView.DayStartHourProperty, new Binding("DayStartHour"));
         // A nested path, so the binding yields no value while Settings is null.
-        timeGrid.Bind(TimeGridView.DefaultDurationProperty, new Binding("Settings.DefaultDuration"));
+        timeGrid.Bind(TimeGridView.DefaultDurationProperty, new Binding("State.DefaultDurationMinutes"));
         views.Children.Add(timeGrid);
 
         var month = Register(names, new MonthView { Margin = new Thickness(0) }, "Month");
         month.Bind(IsVisibleProperty, new Binding("IsMonthView"));
-        month.Bind(MonthView.DaysProperty, new Binding("VisibleDays"));
+        month.Bind(MonthView.DaysProperty, new Binding("Days"));
         month.Bind(MonthView.OccurrencesProperty, new Binding("Occurrences"));
         month.Bind(MonthView.SelectedDateProperty, new Binding("SelectedDate"));
         views.Children.Add(month);
@@ -744,7 +759,7 @@ public partial class MainWindow : Window
         inspector.Classes.Add("pane");
         inspector.Bind(WidthProperty, new Binding("InspectorWidth"));
         inspector.Bind(MarginProperty, new Binding("InspectorMargin"));
-        inspector.Bind(IsVisibleProperty, new Binding("IsInspectorOpen"));
+        inspector.Bind(IsVisibleProperty, new Binding("ShowsInspector"));
 
         var editor = new ContentControl
         {
@@ -787,7 +802,7 @@ public partial class MainWindow : Window
         status.Classes.Add("muted");
         // With no fallback, the "error" class is removed whenever IsStatusError is false or
         // unavailable.
-        status.BindClass("error", new Binding("IsStatusError"), null);
+        status.BindClass("error", new Binding("StatusIsError"), null);
         status.Bind(ToolTip.TipProperty, new Binding("StatusText"));
         statusBar.Children.Add(status);
 
@@ -805,6 +820,54 @@ public partial class MainWindow : Window
 
         return statusBar;
     }
+
+    /// <summary>
+    /// The template behind the "calendar" check box class: a box drawn in the calendar's colour,
+    /// with the "fill" and "glyph" parts that the checked styles reveal.
+    /// </summary>
+    private static Control BuildCalendarCheckBox(CheckBox check, INameScope names)
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), Background = Brushes.Transparent };
+        var mark = new Panel { Width = 15, Height = 15, VerticalAlignment = VerticalAlignment.Center };
+        var box = Register(names, new Border { CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(1.6) }, "box");
+        box.Bind(Border.BorderBrushProperty, check.GetObservable(TemplatedControl.BorderBrushProperty));
+        var fill = Register(names, new Border { CornerRadius = new CornerRadius(4), IsVisible = false }, "fill");
+        fill.Bind(Border.BackgroundProperty, check.GetObservable(TemplatedControl.BorderBrushProperty));
+        var glyph = Register(names, new Path
+        {
+            Data = Geometry.Parse("M3.8,7.8 L6.5,10.4 L11.3,4.9"),
+            Stroke = Brushes.White,
+            StrokeThickness = 1.8,
+            StrokeLineCap = PenLineCap.Round,
+            StrokeJoin = PenLineJoin.Round,
+            IsVisible = false,
+        }, "glyph");
+        mark.Children.AddRange([box, fill, glyph]);
+        grid.Children.Add(mark);
+        var content = new ContentPresenter { Margin = new Thickness(11, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        content.Bind(ContentPresenter.ContentProperty, check.GetObservable(ContentControl.ContentProperty));
+        Grid.SetColumn(content, 1);
+        grid.Children.Add(content);
+        return grid;
+    }
+
+    /// <summary>A ⋯ menu entry; the gesture shown is the one the window binds for the command.</summary>
+    private static MenuItem Item(string header, System.Windows.Input.ICommand command, Key key = Key.None, KeyModifiers modifiers = KeyModifiers.None)
+        => new()
+        {
+            Header = header,
+            Command = command,
+            InputGesture = key == Key.None ? null : new KeyGesture(key, modifiers),
+        };
+
+    /// <summary>A ⋯ menu entry that switches the view, with its Ctrl (⌘) + digit gesture.</summary>
+    private MenuItem Mode(string header, Calendar.Core.CalendarViewMode mode, Key key)
+        => Item(header, new RelayAction(() => { if (Vm is { } vm) vm.ViewMode = mode; }), key,
+            OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control);
+
+    /// <summary>The inspector's form, bound to the editor it is given.</summary>
+    private static Control BuildEventEditor(EventEditorViewModel editor, INameScope names)
+        => new EventEditorView { DataContext = editor };
 
     private static Button CreateSideCommand(string iconData, string text)
     {

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
         };
         // Transparent background (set above) makes the whole header hit-testable, so hovering
         // empty space shows the status tooltip and right-clicking anywhere opens the menu.
-        header.Bind(ToolTip.TipProperty, new Binding("StatusText"));
+        header.Bind(ToolTip.TipProperty, new Binding("Error"));
 
         var menu = new ContextMenu();
         header.ContextMenu = menu;
@@ -45,12 +45,12 @@ public partial class MainWindow : Window
         newCalendar.Click += OnAccountNewCalendar;
         // Both menu items hide for read-only accounts; when both are hidden the menu still opens,
         // but empty.
-        newCalendar.Bind(Visual.IsVisibleProperty, new Binding("!IsReadOnly"));
+        newCalendar.Bind(Visual.IsVisibleProperty, new Binding("Account.CanCreateCalendars"));
         menu.Items.Add(newCalendar);
 
         var accountSettings = new MenuItem { Header = "Account Settings…" };
         accountSettings.Click += OnAccountSettings;
-        accountSettings.Bind(Visual.IsVisibleProperty, new Binding("!IsReadOnly"));
+        accountSettings.Bind(Visual.IsVisibleProperty, new Binding("!IsLocal"));
         menu.Items.Add(accountSettings);
 
         var name = new TextBlock

@@ -4,8 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using Calendar.Services;
-using Calendar.Validation;
 using Calendar.ViewModels;
 
 namespace Calendar.Views;
@@ -16,16 +14,8 @@ namespace Calendar.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private MainWindowModel? Vm => DataContext as MainWindowModel;
-    /// <summary>
-    /// Reads the entry from the sender's DataContext, so handlers work for whichever row raised the
-    /// event without keeping per-row state.
-    /// </summary>
-    private CalendarEntry? RowEntry(object? sender) =>
-        (sender as Avalonia.Controls.Control)?.DataContext as CalendarEntry;
-
     /// <summary>Builds one calendar row: a checkbox with the calendar name and a context menu.</summary>
-    private Control BuildCalendarRow()
+    private Control BuildCalendarItem()
     {
         var row = new Border();
         row.Classes.Add("calRow");
@@ -46,7 +36,7 @@ public partial class MainWindow : Window
         var useDefault = new MenuItem { Header = "Use for New Events" };
         useDefault.Click += OnCalendarDefault;
         // Hidden while the row is already the default, so the menu never offers a no-op.
-        useDefault.Bind(Visual.IsVisibleProperty, new Binding("IsNotDefault"));
+        useDefault.Bind(Visual.IsVisibleProperty, new Binding("!IsDefault"));
         menu.Items.Add(useDefault);
 
         menu.Items.Add(new Separator());
@@ -59,8 +49,8 @@ public partial class MainWindow : Window
 
         var check = new CheckBox();
         check.Classes.Add("calendar");
-        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsShown"));
-        check.Bind(CheckBox.BorderBrushProperty, new Binding("ColorBrush"));
+        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsVisible"));
+        check.Bind(CheckBox.BorderBrushProperty, new Binding("Brush"));
         // The checkbox content is a TextBlock, so the accessible name is bound separately to the
         // same Name.
         check.Bind(AutomationProperties.NameProperty, new Binding("Name"));
@@ -75,56 +65,5 @@ public partial class MainWindow : Window
 
         row.Child = check;
         return row;
-    }
-
-    private void OnToggleVisibility(object? sender, RoutedEventArgs e)
-    {
-        // Both the view model and the row's CalendarEntry are required; a click arriving before
-        // DataContext is set, or from a control without an entry, is ignored.
-        if (Vm is null || RowEntry(sender) is not { } entry) return;
-        if (entry.IsDefault) return; // cannot hide the default calendar
-        Vm.SetShown(entry.CalendarId, !entry.IsShown);
-    }
-
-    private void OnSetDefault(object? sender, RoutedEventArgs e)
-    {
-        if (Vm is null || RowEntry(sender) is not { } entry) return;
-        Vm.SetDefault(entry.CalendarId);
-    }
-
-    private void OnOpenCalendarEditor(object? sender, RoutedEventArgs e)
-    {
-        if (Vm?.App is not { } app || RowEntry(sender) is not { } entry) return;
-        // Without a factory the editor cannot be built, so the click does nothing.
-        if (VmFactory(Vm) is not { } factory) return;
-        var host = new CalendarEditorHost(factory, app, entry.CalendarId);
-        app.Navigator.Open(host);
-    }
-
-    /// <summary>Row context menu → Get Info… (calendar properties).</summary>
-    private void OnCalendarInfo(object? sender, RoutedEventArgs e)
-    {
-        if (Vm is null || RowEntry(sender) is not { } entry) return;
-        OpenCalendarEditor(entry);
-    }
-
-    /// <summary>Row context menu → Show Only This Calendar (hides all other calendars).</summary>
-    private void OnCalendarShowOnly(object? sender, RoutedEventArgs e)
-    {
-        if (Vm is null || RowEntry(sender) is not { } entry) return;
-        foreach (var calendar in Vm.Calendars)
-        {
-            // Only calendars whose state actually changes are updated, so calling this again on an
-            // already isolated calendar makes no SetShown calls.
-            bool show = calendar.CalendarId == entry.CalendarId;
-            if (calendar.IsShown != show) Vm.SetShown(calendar.CalendarId, show);
-        }
-    }
-
-    /// <summary>Row context menu → Use for New Events (marks this calendar as the default).</summary>
-    private void OnCalendarDefault(object? sender, RoutedEventArgs e)
-    {
-        if (Vm is null || RowEntry(sender) is not { } entry) return;
-        Vm.SetDefault(entry.CalendarId);
     }
 }

@@ -20,8 +20,8 @@ public partial class MainWindow : Window
 
         var header = new TextBlock();
         root.Children.Add(header);
-        header.Bind(IsVisibleProperty, new Binding("IsHeader"));
-        header.Bind(TextBlock.TextProperty, new Binding("HeaderText"));
+        header.Bind(IsVisibleProperty, new Binding("IsHeading"));
+        header.Bind(TextBlock.TextProperty, new Binding("Heading"));
         header.Classes.Add("h2");
         header.FontSize = 12;
         header.Margin = new Thickness(2, 8, 0, 2);
@@ -30,7 +30,7 @@ public partial class MainWindow : Window
 
         var row = new Grid();
         root.Children.Add(row);
-        row.Bind(IsVisibleProperty, new Binding("IsResult"));
+        row.Bind(IsVisibleProperty, new Binding("IsItem"));
         // The star column takes the remaining width, so the title and detail trim before the date
         // and calendar name do.
         row.ColumnDefinitions = new ColumnDefinitions("4,*,Auto");
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         stripe.CornerRadius = new CornerRadius(2);
         // Header items have no event, so the fallbacks here and below leave the stripe unpainted
         // and texts empty.
-        stripe.Bind(Border.BackgroundProperty, new Binding("Event.Calendar.ColorBrush") { FallbackValue = null });
+        stripe.Bind(Border.BackgroundProperty, new Binding("Item.Calendar.Brush") { FallbackValue = null });
         stripe.Margin = new Thickness(0, 4, 0, 4);
 
         var textStack = new StackPanel();
@@ -60,14 +60,14 @@ public partial class MainWindow : Window
 
         var title = new TextBlock();
         textStack.Children.Add(title);
-        title.Bind(TextBlock.TextProperty, new Binding("Event.Title") { FallbackValue = "" });
+        title.Bind(TextBlock.TextProperty, new Binding("Item.Title") { FallbackValue = "" });
         title.FontWeight = FontWeight.SemiBold;
         title.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var detail = new TextBlock();
         textStack.Children.Add(detail);
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Event.Location") { FallbackValue = "" });
+        detail.Bind(TextBlock.TextProperty, new Binding("Item.Location") { FallbackValue = "" });
         detail.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var infoStack = new StackPanel();
@@ -80,14 +80,14 @@ public partial class MainWindow : Window
         var date = new TextBlock();
         infoStack.Children.Add(date);
         date.Classes.Add("muted");
-        date.Bind(TextBlock.TextProperty, new Binding("Event.DateText") { FallbackValue = "" });
+        date.Bind(TextBlock.TextProperty, new Binding("Item.Start") { StringFormat = "d", FallbackValue = "" });
         date.HorizontalAlignment = HorizontalAlignment.Right;
 
         var calendarName = new TextBlock();
         infoStack.Children.Add(calendarName);
         calendarName.Classes.Add("muted");
         calendarName.FontSize = 11;
-        calendarName.Bind(TextBlock.TextProperty, new Binding("Event.Calendar.Name") { FallbackValue = "" });
+        calendarName.Bind(TextBlock.TextProperty, new Binding("Item.Calendar.Name") { FallbackValue = "" });
         calendarName.HorizontalAlignment = HorizontalAlignment.Right;
         calendarName.Opacity = 0.8;
 

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
             panel.Children.Add(new TextBlock
             {
                 Classes = { "muted" },
-                [!TextBlock.TextProperty] = new Binding("Account.Name"),
+                [!TextBlock.TextProperty] = new Binding("Account.DisplayName"),
                 VerticalAlignment = VerticalAlignment.Center,
             });
             return panel;

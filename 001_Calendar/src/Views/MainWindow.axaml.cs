@@ -11,26 +11,6 @@ namespace Calendar.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        DataContextChanged += WireUp;
-        Closing += (_, _) => Vm?.SaveNow();
-        ActualThemeVariantChanged += (_, _) =>
-            Vm?.ThemeChanged(ActualThemeVariant == ThemeVariant.Dark);
-        SizeChanged += (_, _) => ApplyLayout();
-    }
-
-    void WireUp(object? sender, System.EventArgs e)
-    {
-        // DataContextChanged can fire more than once with the same view model; the reference check
-        // keeps shortcuts and handlers from being wired twice, and a null context is ignored.
-        if (Vm is not { } vm || ReferenceEquals(vm, _wired)) return;
-        _wired = vm;
-        Wire(vm);
-        SetUpShortcuts(vm);
-    }
-
     void SetUpShortcuts(MainWindowViewModel vm)
     {
         // Command is the primary modifier on macOS and Control elsewhere, so every gesture and

@@ -189,8 +189,9 @@ public partial class MainWindow : Window
             Header = "New Event",
             Command = new RelayAction(() =>
             {
-                // The event page opens only once the running new-event task has finished. With no
-                // task, the item does nothing here.
+                // The item starts the new event itself, then opens the event page once that task
+                // has finished.
+                vm.NewEventCommand.Execute(null);
                 if (vm.NewEventCommand.ExecutionTask is { } created)
                     Avalonia.Threading.Dispatcher.UIThread.Post(async () =>
                     {
@@ -200,17 +201,17 @@ public partial class MainWindow : Window
             }),
             InputGesture = new KeyGesture(Key.N, cmd),
         });
-        menu.Items.Add(Item("New Calendar…", vm.NewCalendarCommand, Key.N, KeyModifiers.Alt));
-        menu.Items.Add(Item("New Calendar Subscription…", vm.AddSubscriptionCommand, Key.S, KeyModifiers.Alt));
-        menu.Items.Add(Item("Import…", vm.ImportCommand, Key.I, KeyModifiers.Shift));
+        menu.Items.Add(Item("New Calendar…", vm.NewCalendarCommand, Key.N, cmd | KeyModifiers.Shift));
+        menu.Items.Add(Item("New Calendar Subscription…", vm.AddSubscriptionCommand, Key.L, cmd | KeyModifiers.Shift));
+        menu.Items.Add(Item("Import…", vm.ImportCommand, Key.I, cmd | KeyModifiers.Alt));
         menu.Items.Add(new Separator());
         menu.Items.Add(Mode("Day", CalendarViewMode.Day, Key.D1));
         menu.Items.Add(Mode("Week", CalendarViewMode.Week, Key.D2));
         menu.Items.Add(Mode("Month", CalendarViewMode.Month, Key.D3));
         menu.Items.Add(Mode("Year", CalendarViewMode.Year, Key.D4));
         menu.Items.Add(new Separator());
-        menu.Items.Add(Item("Go to Today", vm.TodayCommand, Key.T, KeyModifiers.None));
-        menu.Items.Add(Item("Refresh Calendars", vm.RefreshCommand, Key.R, KeyModifiers.None));
+        menu.Items.Add(Item("Go to Today", vm.TodayCommand, Key.T, cmd));
+        menu.Items.Add(Item("Refresh Calendars", vm.RefreshCommand, Key.R, cmd));
         menu.Items.Add(new Separator());
         menu.Items.Add(Item("Add Account…", vm.AddAccountCommand));
         menu.Items.Add(Item("Settings…", vm.OpenSettingsCommand));
@@ -285,83 +286,6 @@ public partial class MainWindow : Window
         vm.ShowEventPage();
     }
 
-    // ---- the inspector ---------------------------------------------------------------------------
-
-    private EventEditorViewModel Editor => Vm?.Editor;
-
-    /// Return saves, Escape cancels.
-    private void OnInspectorKeyDown(object sender, KeyEventArgs e)
-    {
-        if (Editor is not { } ed) return;
-        // Modified Enter is left for the text box; a read-only event is never saved.
-        if (e.Key == Key.Enter && e.KeyModifiers == KeyModifiers.None && ed.CanEdit)
-        {
-            e.Handled = true;
-            ed.SaveCommand.Execute(null);
-        }
-        else if (e.Key == Key.Escape)
-        {
-            e.Handled = true;
-            ed.CancelCommand.Execute(null);
-        }
-    }
-
-    /// The text a time box held when it was focused, so a changed one can be committed on the way
-    /// out without re-testing what the view model already knew.
-    private string _timeBefore;
-
-    private void OnTimeGotFocus(object sender, Avalonia.Input.FocusChangedEventArgs e)
-        => _timeBefore = (sender as TextBox)?.Text;
-
-    private void OnStartTimeLostFocus(object sender, RoutedEventArgs e)
-        => Editor?.CommitStartTime(_timeBefore);
-
-    private void OnEndTimeLostFocus(object sender, RoutedEventArgs e)
-        => Editor?.CommitEndTime(_timeBefore);
-
-    private void OnTimeKeyDown(object sender, KeyEventArgs e)
-    {
-        if (sender is not TextBox box || Editor is not { } ed) return;
-        // The box's Tag tells start from end, so one handler serves both boxes.
-        var start = Equals(box.Tag, "start");
-
-        // Up and down nudge by a quarter hour.
-        if (e.Key is Key.Up or Key.Down && Fmt.TryParseTime(box.Text, out var span))
-        {
-            var mins = (int)span.TotalMinutes;
-            // Up goes to the next quarter hour strictly above, and Down to the one strictly below.
-            // For example, 9:07 (547) goes up to 555 (9:15) and down to 540 (9:00). From 9:15
-            // (555), Up gives 570 and Down gives 540.
-            mins = e.Key == Key.Up ? (mins / 15 + 1) * 15 : ((mins + 14) / 15 - 1) * 15;
-            // Wraps around midnight within one day. Down from 0:00 gives -15, which becomes 1425
-            // (23:45). Up from 23:50 gives 1440, which becomes 0.
-            mins = (mins + 1440) % 1440;
-            // The text from before the nudge is kept so the commit can compare the new time with
-            // the one it replaced.
-            var was = box.Text;
-            box.Text = Fmt.Time(DateTime.Today.AddMinutes(mins));
-            if (start) ed.CommitStartTime(was);
-            else ed.CommitEndTime(was);
-            box.CaretIndex = box.Text?.Length ?? 0;
-            e.Handled = true;
-        }
-        else if (e.Key == Key.Enter)
-        {
-            if (start) ed.CommitStartTime(_timeBefore);
-            else ed.CommitEndTime(_timeBefore);
-            // After Enter commits, the committed text becomes the new baseline. The lost-focus
-            // commit that follows then sees no change.
-            _timeBefore = box.Text;
-            e.Handled = true;
-            if (e.KeyModifiers == KeyModifiers.None && ed.CanEdit) ed.SaveCommand.Execute(null);
-        }
-        else if (e.Key == Key.Escape)
-        {
-            e.Handled = true;
-            ed.CancelCommand.Execute(null);
-        }
-    }
-
     private static T ContextOf<T>(object sender) where T : class
         => (sender as Control)?.DataContext as T;
 
@@ -385,6 +309,6 @@ public partial class MainWindow : Window
 
     private void OnAboutClick(object sender, RoutedEventArgs e) => ShowAbout();
 
-    public void ShowAbout() => IxvaRen.UI.AboutDialog.ShowAsync(this, Product.About,
-        IxvaRen.UI.AppUpdates.AboutControls(Vm?.Updates));
+    public void ShowAbout() => RedCedar.UI.AboutDialog.ShowAsync(this, Calendar.Core.Accounts.CalendarApp.Updates,
+        RedCedar.UI.AppUpdates.AboutControls(Vm?.Updates));
 }

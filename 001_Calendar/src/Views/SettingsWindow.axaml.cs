@@ -1,7 +1,7 @@
 using System.Linq;
 using Avalonia.LogicalTree;
 using Avalonia.Controls;
-using IxvaRen.UI;
+using RedCedar.UI;
 using Avalonia.Input;
 using Calendar.ViewModels;
 
@@ -10,7 +10,7 @@ namespace Calendar.Views;
 /// <summary>
 /// Settings window, opened as a secondary window over the main one.
 ///
-/// In the narrow layout (IxvaRen.UI.Narrow) the sidebar collapses into a
+/// In the narrow layout (RedCedar.UI.Narrow) the sidebar collapses into a
 /// combo box and the page margin shrinks. Each settings page uses Grid.form
 /// two-column tables; when narrow, their second column stretches to the
 /// remaining width, and otherwise it sizes to its content again.

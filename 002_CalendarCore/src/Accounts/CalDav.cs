@@ -105,7 +105,7 @@ public sealed class CalDavAccount(AccountSettings settings, CalDavClient client)
         {
             var key = Key(href);
             if (fetchedByKey.TryGetValue(key, out var entry))
-                resources.Add(new StoredResource { Href = href, ETag = entry.ETag ?? etag, Ics = entry.Ics });
+                resources.Add(new StoredResource { Href = href, ETag = entry.ETag ?? etag, Ics = entry.ICalendar });
             else if (cached.TryGetValue(key, out var existing))
                 resources.Add(existing);
         }

@@ -157,11 +157,11 @@ public sealed class CalDavClient
             var version = (string?)props.Element(CalServer + "getctag") ?? (string?)props.Element(Dav + "sync-token");
 
             result.Add(new RemoteCalendar(
-                Url: Resolve(at, href).AbsoluteUri,
+                Href: Resolve(at, href).AbsoluteUri,
                 Name: name,
                 Color: CalendarColors.Normalize((string?)props.Element(Apple + "calendar-color")),
-                Version: version,
-                CanWrite: canWrite,
+                CTag: version,
+                ReadOnly: !canWrite,
                 Order: int.TryParse((string?)props.Element(Apple + "calendar-order"), out var order) ? order : null));
         }
 

@@ -32,7 +32,7 @@ public sealed class MicrosoftAuth
     /// Takes an explicit client ID because it runs while an account is being added, before any
     /// AccountSettings exist to derive one from.
     /// </summary>
-    public Task<(string Token, string AccountId)> SignInAsync(string clientId, string? loginHint,
+    public Task<(string AccountId, string Email)> SignInAsync(string clientId, string? loginHint,
         CancellationToken ct)
         => _signIn.SignInAsync(clientId, loginHint, ct);
 

@@ -24,6 +24,8 @@ public sealed class OpenRequests : IDisposable
     public static OpenRequests Start(Application app, AppIdentity identity, string dataDir, Window main,
         string[] args, Func<IReadOnlyList<string>, Task> open)
     {
+        // The mailbox lives in the data folder, which a first start may not have made yet.
+        Directory.CreateDirectory(dataDir);
         var requests = new OpenRequests(SingleInstance.SocketPath(identity, dataDir));
         // SingleInstance found nobody listening, so a file still here is stale and would block Bind.
         File.Delete(requests._path);

@@ -844,8 +844,8 @@ public partial class MainWindow : Window
         }, "glyph");
         mark.Children.AddRange([box, fill, glyph]);
         grid.Children.Add(mark);
-        var content = new ContentPresenter { Margin = new Thickness(11, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-        content.Bind(ContentPresenter.ContentProperty, check.GetObservable(ContentControl.ContentProperty));
+        var content = new Avalonia.Controls.Presenters.ContentPresenter { Margin = new Thickness(11, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        content.Bind(Avalonia.Controls.Presenters.ContentPresenter.ContentProperty, check.GetObservable(ContentControl.ContentProperty));
         Grid.SetColumn(content, 1);
         grid.Children.Add(content);
         return grid;

@@ -831,7 +831,7 @@ public partial class MainWindow : Window
         var mark = new Panel { Width = 15, Height = 15, VerticalAlignment = VerticalAlignment.Center };
         var box = Register(names, new Border { CornerRadius = new CornerRadius(4), BorderThickness = new Thickness(1.6) }, "box");
         box.Bind(Border.BorderBrushProperty, check.GetObservable(TemplatedControl.BorderBrushProperty));
-        var fill = Register(names, new Border { CornerRadius = new CornerRadius(4), IsVisible = false }, "fill");
+        var fill = Register(names, new Border { CornerRadius = new CornerRadius(4) }, "fill");
         fill.Bind(Border.BackgroundProperty, check.GetObservable(TemplatedControl.BorderBrushProperty));
         var glyph = Register(names, new Path
         {
@@ -840,8 +840,10 @@ public partial class MainWindow : Window
             StrokeThickness = 1.8,
             StrokeLineCap = PenLineCap.Round,
             StrokeJoin = PenLineJoin.Round,
-            IsVisible = false,
         }, "glyph");
+        // Hidden at template priority, so the checked styles can still show them.
+        fill.SetValue(IsVisibleProperty, false, BindingPriority.Template);
+        glyph.SetValue(IsVisibleProperty, false, BindingPriority.Template);
         mark.Children.AddRange([box, fill, glyph]);
         grid.Children.Add(mark);
         var content = new Avalonia.Controls.Presenters.ContentPresenter { Margin = new Thickness(11, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };

@@ -27,8 +27,7 @@ sealed class Graph(Store store)
                 string text = await new StreamReader(http.Request.Body).ReadToEndAsync();
                 // Anything the request did not say as Graph would is a bad request, not a crash.
                 try { lock (store) (status, reply) = graph.Handle(http.Request.Method, path, QueryHelpers.ParseQuery(http.Request.QueryString.Value), text.Length > 0 ? JsonNode.Parse(text) : null); }
-                catch (Exception e)
-                { (status, reply) = (400, Error("ErrorInvalidRequest", e.Message)); }
+                catch (Exception e) { (status, reply) = (400, Error("ErrorInvalidRequest", e.Message)); }
             }
             http.Response.StatusCode = status;
             if (reply is not null) await http.Response.WriteAsJsonAsync(reply);
@@ -36,26 +35,23 @@ sealed class Graph(Store store)
     }
 
     /// <summary>One request, also one inside a $batch.</summary>
-    (int, JsonNode?) Handle(string method, string path, Dictionary<string, StringValues> query, JsonNode? body)
+    (int, JsonNode?) Handle(string method, string path, Dictionary<string, StringValues> query, JsonNode? body) => (method, path.Split('/')) switch
     {
-        return (method, path.Split('/')) switch
-        {
-            ("GET", ["me", "calendars"]) => Page(store.Folders.Values.Select(Json), "me/calendars", query, CalendarPage),
-            ("POST", ["me", "calendars"]) => (201, Json(Rename(store.AddFolder("", ""), body!))),
-            ("PATCH", ["me", "calendars", var id]) => store.Folders.TryGetValue(id, out var f) ? (200, Json(Rename(f, body!))) : NotFound,
-            ("DELETE", ["me", "calendars", var id]) => DeleteCalendar(id),
-            ("GET", ["me", "calendars", var id, "calendarView"]) => store.Folders.ContainsKey(id)
-                ? Page(store.View(store.Items.Values.Where(i => i.Folder == id), At(query["startDateTime"]), At(query["endDateTime"])).Select(Json), path, query, EventPage) : NotFound,
-            ("POST", ["me", "calendars", var id, "events"]) => store.Folders.ContainsKey(id) ? (201, Json(store.Add(Apply(new Item(), body!), id))) : NotFound,
-            ("GET", ["me", "events", var id]) => store.Find(id) is { } e ? (200, Json(e)) : NotFound,
-            ("PATCH", ["me", "events", var id]) => store.Find(id) is { } e ? (200, Json(Change(store.Edit(e), body!))) : NotFound,
-            ("DELETE", ["me", "events", var id]) => store.Delete(id) ? (204, null) : NotFound,
-            ("GET", ["me", "events", var id, "instances"]) => store.Find(id) is { Recurrence: not null } e
-                ? Page(store.View([e], At(query["startDateTime"]), At(query["endDateTime"])).Select(Json), path, query, EventPage) : NotFound,
-            ("POST", ["$batch"]) => (200, new JsonObject { ["responses"] = new JsonArray(body!["requests"]!.AsArray().Select(Batched).ToArray()) }),
-            _ => (400, Error("BadRequest", $"Unsupported request: {method} {path}")),
-        };
-    }
+        ("GET", ["me", "calendars"]) => Page(store.Folders.Values.Select(Json), path, query, CalendarPage),
+        ("POST", ["me", "calendars"]) => (201, Json(Rename(store.AddFolder("", ""), body!))),
+        ("PATCH", ["me", "calendars", var id]) => store.Folders.TryGetValue(id, out var f) ? (200, Json(Rename(f, body!))) : NotFound,
+        ("DELETE", ["me", "calendars", var id]) => DeleteCalendar(id),
+        ("GET", ["me", "calendars", var id, "calendarView"]) => store.Folders.ContainsKey(id)
+            ? Page(store.View(store.Items.Values.Where(i => i.Folder == id), At(query["startDateTime"]), At(query["endDateTime"])).Select(Json), path, query, EventPage) : NotFound,
+        ("POST", ["me", "calendars", var id, "events"]) => store.Folders.ContainsKey(id) ? (201, Json(store.Add(Apply(new Item(), body!), id))) : NotFound,
+        ("GET", ["me", "events", var id]) => store.Find(id) is { } e ? (200, Json(e)) : NotFound,
+        ("PATCH", ["me", "events", var id]) => store.Find(id) is { } e ? (200, Json(Change(store.Edit(e), body!))) : NotFound,
+        ("DELETE", ["me", "events", var id]) => store.Delete(id) ? (204, null) : NotFound,
+        ("GET", ["me", "events", var id, "instances"]) => store.Find(id) is { Recurrence: not null } e
+            ? Page(store.View([e], At(query["startDateTime"]), At(query["endDateTime"])).Select(Json), path, query, EventPage) : NotFound,
+        ("POST", ["$batch"]) => (200, new JsonObject { ["responses"] = new JsonArray(body!["requests"]!.AsArray().Select(Batched).ToArray()) }),
+        _ => (400, Error("BadRequest", $"Unsupported request: {method} {path}")),
+    };
 
     /// <summary>Each request of a batch is answered as if sent alone; its url is relative to the root.</summary>
     JsonNode Batched(JsonNode? request)

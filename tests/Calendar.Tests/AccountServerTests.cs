@@ -16,7 +16,7 @@ public sealed class AccountServerTests
     /// <summary>One server for the whole run, as the Graph account reads its root once.</summary>
     static readonly Lazy<Task<string>> Server = new(async () =>
     {
-        var app = Servers.StandIns.Build(["--urls", "http://127.0.0.1:0"]);
+        var app = Servers.StandIns.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync();
         var url = app.Urls.First();
         Environment.SetEnvironmentVariable("CALENDAR_GRAPH_ROOT", url + "/v1.0/");

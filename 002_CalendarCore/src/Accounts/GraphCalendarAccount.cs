@@ -33,7 +33,7 @@ public sealed class GraphCalendarAccount : ICalendarAccount
     static readonly string[] DayNames = ["sunday", "monday", "tuesday", "wednesday", "thursday", "friday", "saturday"];
 
     public const string Service = "Microsoft 365";
-    const string Root = "https://graph.microsoft.com/v1.0/";
+    static readonly string Root = Environment.GetEnvironmentVariable("CALENDAR_GRAPH_ROOT") ?? "https://graph.microsoft.com/v1.0/";
     const string Fields = "id,changeKey,iCalUId,type,seriesMasterId,subject,body,location,start,end,isAllDay,isReminderOn,reminderMinutesBeforeStart,showAs,recurrence,originalStart,originalStartTimeZone,isCancelled,organizer,attendees";
     const string Prefer = "outlook.timezone=\"UTC\", outlook.body-content-type=\"text\"";
 

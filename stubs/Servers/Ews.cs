@@ -108,7 +108,7 @@ sealed class Ews(Store store)
         {
             var view = op.Element(M + "CalendarView")!;
             string folder = FolderOf(id).Id;
-            var found = store.View(store.Items.Values.Where(i => i.Folder == folder), Utc(view.Attribute("StartDate")!.Value), Utc(view.Attribute("EndDate")!.Value)).ToList();
+            var found = store.View(store.Items.Values.Where(i => i.Folder == folder), Store.Utc(view.Attribute("StartDate")!.Value), Store.Utc(view.Attribute("EndDate")!.Value)).ToList();
             int max = (int?)view.Attribute("MaxEntriesReturned") ?? int.MaxValue;
             return new XElement(M + "RootFolder", new XAttribute("TotalItemsInView", found.Count), new XAttribute("IncludesLastItemInRange", found.Count <= max),
                 new XElement(T + "Items", found.Take(max).Select(i => Shape(ItemXml(i), op.Element(M + "ItemShape")))));
@@ -192,13 +192,13 @@ sealed class Ews(Store store)
     static XElement ItemXml(Item i)
     {
         var changed = i.Overrides.Where(o => o.Value is not null).Select(o => new XElement(T + "Occurrence", IdXml(o.Value!),
-            new XElement(T + "Start", Iso(o.Value!.Start)), new XElement(T + "End", Iso(o.Value.End)), new XElement(T + "OriginalStart", Iso(o.Key)))).ToList();
-        var deleted = i.Overrides.Where(o => o.Value is null).Select(o => new XElement(T + "DeletedOccurrence", new XElement(T + "Start", Iso(o.Key)))).ToList();
+            new XElement(T + "Start", Store.Iso(o.Value!.Start)), new XElement(T + "End", Store.Iso(o.Value.End)), new XElement(T + "OriginalStart", Store.Iso(o.Key)))).ToList();
+        var deleted = i.Overrides.Where(o => o.Value is null).Select(o => new XElement(T + "DeletedOccurrence", new XElement(T + "Start", Store.Iso(o.Key)))).ToList();
         return new XElement(T + "CalendarItem", IdXml(i),
             new XElement(T + "Subject", i.Subject), new XElement(T + "Body", new XAttribute("BodyType", "Text"), i.Body),
             new XElement(T + "ReminderIsSet", i.ReminderOn), new XElement(T + "ReminderMinutesBeforeStart", i.ReminderMinutes),
-            new XElement(T + "UID", i.Uid), new XElement(T + "Start", Iso(i.Start)), new XElement(T + "End", Iso(i.End)),
-            i.OriginalStart is { } original ? new XElement(T + "OriginalStart", Iso(original)) : null,
+            new XElement(T + "UID", i.Uid), new XElement(T + "Start", Store.Iso(i.Start)), new XElement(T + "End", Store.Iso(i.End)),
+            i.OriginalStart is { } original ? new XElement(T + "OriginalStart", Store.Iso(original)) : null,
             new XElement(T + "IsAllDayEvent", i.IsAllDay),
             new XElement(T + "LegacyFreeBusyStatus", i.ShowAs == "oof" ? "OOF" : Cap(i.ShowAs)),
             new XElement(T + "Location", i.Location), new XElement(T + "IsCancelled", false),
@@ -219,8 +219,8 @@ sealed class Ews(Store store)
                 case "Body": item.Body = f.Value; break;
                 case "ReminderIsSet": item.ReminderOn = (bool)f; break;
                 case "ReminderMinutesBeforeStart": item.ReminderMinutes = (int)f; break;
-                case "Start": item.Start = Utc(f.Value); break;
-                case "End": item.End = Utc(f.Value); break;
+                case "Start": item.Start = Store.Utc(f.Value); break;
+                case "End": item.End = Store.Utc(f.Value); break;
                 case "IsAllDayEvent": item.IsAllDay = (bool)f; break;
                 case "LegacyFreeBusyStatus": item.ShowAs = f.Value == "OOF" ? "oof" : char.ToLowerInvariant(f.Value[0]) + f.Value[1..]; break;
                 case "Location": item.Location = f.Value; break;
@@ -261,8 +261,4 @@ sealed class Ews(Store store)
     }
 
     static string Cap(string word) => char.ToUpperInvariant(word[0]) + word[1..];
-
-    static DateTime Utc(string text) => DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-
-    static string Iso(DateTime utc) => Store.Text(utc, "yyyy-MM-dd'T'HH:mm:ss'Z'");
 }

@@ -42,13 +42,13 @@ sealed class Graph(Store store)
         ("PATCH", ["me", "calendars", var id]) => store.Folders.TryGetValue(id, out var f) ? (200, Json(Rename(f, body!))) : NotFound,
         ("DELETE", ["me", "calendars", var id]) => DeleteCalendar(id),
         ("GET", ["me", "calendars", var id, "calendarView"]) => store.Folders.ContainsKey(id)
-            ? Page(store.View(store.Items.Values.Where(i => i.Folder == id), At(query["startDateTime"]), At(query["endDateTime"])).Select(Json), path, query, EventPage) : NotFound,
+            ? Page(store.View(store.Items.Values.Where(i => i.Folder == id), Store.Utc(query["startDateTime"]!), Store.Utc(query["endDateTime"]!)).Select(Json), path, query, EventPage) : NotFound,
         ("POST", ["me", "calendars", var id, "events"]) => store.Folders.ContainsKey(id) ? (201, Json(store.Add(Apply(new Item(), body!), id))) : NotFound,
         ("GET", ["me", "events", var id]) => store.Find(id) is { } e ? (200, Json(e)) : NotFound,
         ("PATCH", ["me", "events", var id]) => store.Find(id) is { } e ? (200, Json(Change(store.Edit(e), body!))) : NotFound,
         ("DELETE", ["me", "events", var id]) => store.Delete(id) ? (204, null) : NotFound,
         ("GET", ["me", "events", var id, "instances"]) => store.Find(id) is { Recurrence: not null } e
-            ? Page(store.View([e], At(query["startDateTime"]), At(query["endDateTime"])).Select(Json), path, query, EventPage) : NotFound,
+            ? Page(store.View([e], Store.Utc(query["startDateTime"]!), Store.Utc(query["endDateTime"]!)).Select(Json), path, query, EventPage) : NotFound,
         ("POST", ["$batch"]) => (200, new JsonObject { ["responses"] = new JsonArray(body!["requests"]!.AsArray().Select(Batched).ToArray()) }),
         _ => (400, Error("BadRequest", $"Unsupported request: {method} {path}")),
     };
@@ -117,8 +117,6 @@ sealed class Graph(Store store)
 
     static DateTime Time(JsonNode value) => Store.ToUtc(DateTime.Parse((string)value["dateTime"]!, CultureInfo.InvariantCulture), Store.Zone((string?)value["timeZone"]));
 
-    static DateTime At(StringValues text) => DateTime.Parse(text.ToString(), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-
     static Pattern Pattern(JsonNode r)
     {
         JsonNode p = r["pattern"]!, range = r["range"]!;
@@ -141,7 +139,7 @@ sealed class Graph(Store store)
     {
         ["id"] = e.Id, ["changeKey"] = e.ChangeKey, ["iCalUId"] = e.Uid,
         ["type"] = e.Type switch { "Single" => "singleInstance", "RecurringMaster" => "seriesMaster", var t => t.ToLowerInvariant() },
-        ["seriesMasterId"] = e.MasterId, ["originalStart"] = e.OriginalStart is { } o ? Store.Text(o, "yyyy-MM-dd'T'HH:mm:ss'Z'") : null,
+        ["seriesMasterId"] = e.MasterId, ["originalStart"] = e.OriginalStart is { } o ? Store.Iso(o) : null,
         ["originalStartTimeZone"] = e.Zone.Id,
         ["subject"] = e.Subject, ["body"] = new JsonObject { ["contentType"] = "text", ["content"] = e.Body },
         ["location"] = new JsonObject { ["displayName"] = e.Location },

@@ -194,6 +194,11 @@ sealed class Store
         return TimeZoneInfo.ConvertTimeToUtc(zone.IsInvalidTime(wall) ? wall.AddHours(1) : wall, zone);
     }
 
+    /// <summary>An instant as both services write one.</summary>
+    public static string Iso(DateTime utc) => Text(utc, "yyyy-MM-dd'T'HH:mm:ss'Z'");
+
+    public static DateTime Utc(string text) => DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+
     public static string Text(DateTime value, string format) => value.ToString(format, CultureInfo.InvariantCulture);
     public static string Text(DateOnly value) => value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     public static DateOnly Date(string text) => DateOnly.ParseExact(text[..10], "yyyy-MM-dd", CultureInfo.InvariantCulture);

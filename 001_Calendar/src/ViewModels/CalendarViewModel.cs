@@ -22,6 +22,11 @@ public sealed partial class CalendarViewModel : ObservableObject
     [ObservableProperty]
     private bool _isVisible;
 
+    /// <summary>Whether new events go here; the main view model marks it, so the row's menu
+    /// doesn't offer "Use for New Events" for the calendar that already is.</summary>
+    [ObservableProperty]
+    private bool _isDefault;
+
     public CalendarViewModel(AccountViewModel account, CalendarInfo info, bool visible,
         Action<CalendarViewModel> visibilityChanged)
     {

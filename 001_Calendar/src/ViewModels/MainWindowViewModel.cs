@@ -392,6 +392,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(Subtitle));
         OnPropertyChanged(nameof(HasSubtitle));
         OnPropertyChanged(nameof(HasNoWritableCalendars));
+        // The calendar rows' menus follow where new events go, which visibility and accounts change.
+        var target = DefaultCalendar();
+        foreach (var c in Accounts.SelectMany(a => a.Calendars)) c.IsDefault = c == target;
     }
 
     public bool HasNoWritableCalendars => !WritableCalendars().Any();
@@ -504,6 +507,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         SelectedOccurrence = Occurrences.FirstOrDefault(o => o.IsDraft);
         // The view jumps only when the new event would fall outside the visible range.
         if (start.Date < Range.Start || start.Date >= Range.End) SelectedDate = start.Date;
+        ShowEventPage();
         FocusTitleRequested?.Invoke();
     }
 
@@ -1232,6 +1236,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         _state.DefaultCalendar = cal.Key;
         SaveNow();
+        Rebuild();
         Status($"New events will go in “{cal.Name}”.");
     }
 

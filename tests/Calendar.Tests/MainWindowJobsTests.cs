@@ -294,4 +294,78 @@ public class MainWindowJobsTests
         vm.IsCompact = false;
         Assert.Equal((true, true), (vm.ShowsNav, vm.ShowsCalendar));
     }
+
+    // ---- the rules the jobs rest on ----
+
+    [Fact]
+    public async Task The_form_refuses_what_cannot_be_saved_and_knows_when_it_changed()
+    {
+        var vm = (await AppHarness.StartAsync()).Vm;
+        await AddAsync(vm, Day.AddHours(9), "Talk");
+        var ed = vm.Editor!;
+        Assert.False(ed.IsDirty);
+        ed.EndDate = Day.AddDays(-1);
+        Assert.False(ed.TryDraft(out _, out var error));
+        Assert.Equal("The event ends before it starts.", error);
+        ed.StartDate = Day.AddDays(-2);              // the end date moves with the start date
+        Assert.Equal(Day.AddDays(-3), ed.EndDate);
+        (ed.StartDate, ed.EndDate) = (Day, Day);
+        ed.StartTime = "noon-ish";
+        ed.CommitStartTime(Fmt.Time(Day.AddHours(9)));  // unreadable: put back
+        Assert.Equal(Fmt.Time(Day.AddHours(9)), ed.StartTime);
+        ed.StartTime = Fmt.Time(Day.AddHours(23.5));
+        ed.CommitStartTime(Fmt.Time(Day.AddHours(9)));  // the end follows across midnight
+        Assert.Equal((Day.AddDays(1), Fmt.Time(Day.AddHours(0.5))), (ed.EndDate, ed.EndTime));
+        ed.Repeat = ed.RepeatOptions.Single(r => r.Kind == RepeatKind.Weekly);
+        ed.RepeatEnd = ed.RepeatEndOptions.Single(r => r.Kind == RepeatEndKind.OnDate);
+        ed.RepeatUntil = Day.AddDays(-7);
+        Assert.False(ed.TryDraft(out _, out error));
+        Assert.Equal("The repeat ends before the event starts.", error);
+        ed.RepeatEnd = ed.RepeatEndOptions.Single(r => r.Kind == RepeatEndKind.AfterCount);
+        ed.RepeatCount = "0";
+        Assert.False(ed.TryDraft(out _, out error));
+        ed.RepeatCount = "3";
+        Assert.True(ed.IsDirty);
+        ed.IsAllDay = true;                          // timed alerts make no sense all day
+        Assert.Equal("On day of event (9 AM)", ed.AlertOptions[1].Label);
+    }
+
+    [Fact]
+    public async Task Leaving_an_edit_can_be_cancelled_and_an_untitled_draft_goes_quietly()
+    {
+        var h = await AppHarness.StartAsync();
+        var vm = h.Vm;
+        var talk = await AddAsync(vm, Day.AddHours(9), "Talk");
+        vm.Editor!.Location = "Hall";
+        h.Ui.Answers.Enqueue("Cancel");
+        await vm.NewEventCommand.ExecuteAsync(null);
+        Assert.Equal("Hall", vm.Editor!.Location);
+        h.Ui.Answers.Enqueue("Save");
+        await vm.NewEventCommand.ExecuteAsync(null);
+        Assert.Equal("Hall", Shown(vm, "Talk").Single().Location);
+        Assert.True(vm.Editor!.IsNew);
+        var asked = h.Ui.Asked.Count;
+        await vm.SelectOccurrenceAsync(Shown(vm, "Talk").Single());
+        Assert.Equal(asked, h.Ui.Asked.Count);
+        Assert.DoesNotContain(vm.Occurrences, o => o.IsDraft);
+    }
+
+    [Fact]
+    public async Task New_events_start_at_the_next_hour_today_and_go_to_a_writable_calendar()
+    {
+        var h = await AppHarness.StartAsync();
+        var vm = h.Vm;
+        vm.TodayCommand.Execute(null);
+        await vm.NewEventCommand.ExecuteAsync(null);
+        var start = vm.Occurrences.Single(o => o.IsDraft).Start;
+        Assert.Equal(DateTime.Now.Hour == 23 ? DateTime.Today.AddHours(9) : DateTime.Today.AddHours(DateTime.Now.Hour + 1), start);
+        vm.CloseEditor();
+        vm.SetDefaultCalendar(h.Calendar("Work"));
+        h.Calendar("Work").Info.ReadOnly = true;     // a default that became read-only is passed over
+        Assert.Same(h.Calendar("Home"), vm.DefaultCalendar());
+        h.Calendar("Home").Info.ReadOnly = true;
+        await vm.NewEventCommand.ExecuteAsync(null);
+        Assert.Null(vm.Editor);
+        Assert.Equal("No calendar to add to", h.Ui.Asked.Last());
+    }
 }

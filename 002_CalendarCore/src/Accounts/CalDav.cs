@@ -12,7 +12,7 @@ public sealed class CalDavAccount(AccountSettings settings, CalDavClient client)
     public bool CanCreateCalendars => !IsGoogle;
 
     public static string GoogleServerUrl(string email) =>
-        $"https://apidata.googleusercontent.com/caldav/v2/{Uri.EscapeDataString(email.Trim())}/user";
+        $"{Environment.GetEnvironmentVariable("CALENDAR_GOOGLE_CALDAV") ?? "https://apidata.googleusercontent.com"}/caldav/v2/{Uri.EscapeDataString(email.Trim())}/user";
 
     Uri ServerUri => NormalizeServer(Settings.ServerUrl);
 

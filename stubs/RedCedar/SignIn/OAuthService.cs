@@ -31,7 +31,6 @@ public sealed class OAuthService
     // Access tokens live in memory only, as the real service's do; the refresh token is the
     // caller's to keep.
     readonly ConcurrentDictionary<Guid, string> _access = new();
-    readonly ConcurrentDictionary<Guid, bool> _forgotten = new();
 
     public OAuthService(HttpClient http, Func<Uri, Task> openBrowser,
         IReadOnlyDictionary<string, OAuthClient> builtIn, AppIdentity app)
@@ -63,7 +62,7 @@ public sealed class OAuthService
     {
         ct.ThrowIfCancellationRequested();
         if (_access.TryGetValue(account.Id, out var token)) return Task.FromResult(token);
-        if (_forgotten.ContainsKey(account.Id) || string.IsNullOrEmpty(account.RefreshToken))
+        if (string.IsNullOrEmpty(account.RefreshToken))
             throw new AppException("The sign-in for this account has expired. Choose Edit Account… and sign in again.")
             { IsAuthentication = true };
         account.SaveRefreshToken(NewToken("refresh"));
@@ -71,21 +70,14 @@ public sealed class OAuthService
     }
 
     /// <summary>Takes a sign-in just made for the account, so its next token request succeeds.</summary>
-    public void Remember(Guid accountId, OAuthSignIn signIn)
-    {
-        _forgotten.TryRemove(accountId, out _);
-        _access.TryRemove(accountId, out _);
-    }
+    public void Remember(Guid accountId, OAuthSignIn signIn) => _access.TryRemove(accountId, out _);
 
     /// <summary>
-    /// Drops the account's tokens after the server refused them (or the account was removed): it
-    /// has to sign in again before another token is handed out.
+    /// Drops the account's access token after the server refused it (or the account was removed):
+    /// the next request exchanges the stored refresh token again, and one removed with the account
+    /// leaves nothing to exchange.
     /// </summary>
-    public void Forget(Guid accountId)
-    {
-        _access.TryRemove(accountId, out _);
-        _forgotten[accountId] = true;
-    }
+    public void Forget(Guid accountId) => _access.TryRemove(accountId, out _);
 
     internal static string NewToken(string kind) => $"stand-in-{kind}-{Convert.ToHexString(RandomNumberGenerator.GetBytes(16))}";
 }

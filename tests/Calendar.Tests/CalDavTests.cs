@@ -1,0 +1,283 @@
+using System.Net;
+using Calendar.Core;
+using Calendar.Core.Accounts;
+using RedCedar;
+using RedCedar.Secrets;
+using RedCedar.SignIn;
+
+namespace Calendar.Tests;
+
+/// <summary>CalDAV and Google accounts against Radicale, built as the program builds them.</summary>
+public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<RadicaleServers>, IDisposable
+{
+    static readonly CancellationToken Ct = CancellationToken.None;
+    static readonly TimeZoneInfo Local = TimeZoneInfo.Local;
+    readonly string _dir = Directory.CreateTempSubdirectory("caldav-test-").FullName;
+    Radicale Server => servers.CalDav;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>As App.axaml.cs joins them; the secret store reads its file afresh each time.</summary>
+    CalendarAccountFactory Factory(bool googleClient = true)
+    {
+        var http = CalDavClient.CreateHttpClient("Calendar/test");
+        var clients = new Dictionary<string, OAuthClient>();
+        if (googleClient) clients[SignInProviders.Google.Id] = new OAuthClient("test", null);
+        return new CalendarAccountFactory(new PlatformSecretStore(_dir, CalendarApp.Identity), http,
+            new OAuthService(http, _ => Task.CompletedTask, clients, CalendarApp.Identity), new MicrosoftAuth(_dir, ""));
+    }
+
+    static string Ics(string uid, string title) =>
+        $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:{uid}\r\nDTSTAMP:20240101T000000Z\r\n" +
+        $"DTSTART:20240108T100000Z\r\nDTEND:20240108T110000Z\r\nSUMMARY:{title}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+
+    static Task MakeCalendarAsync(Radicale server, string path, string name, string? user = null)
+        => server.SendAsync("MKCALENDAR", path, "<C:mkcalendar xmlns:D='DAV:' xmlns:C='urn:ietf:params:xml:ns:caldav'><D:set><D:prop>" +
+            $"<D:displayname>{name}</D:displayname></D:prop></D:set></C:mkcalendar>", user);
+
+    static AccountSettings Other(string user, string server)
+        => new() { Kind = AccountKind.CalDav, Provider = CalDavProvider.Other.Id, UserName = user, ServerUrl = server };
+
+    static IEnumerable<string> Titles(CalendarInfo calendar) => calendar.Resources
+        .Select(r => EventResource.Parse(r.Href, r.ETag, r.Ics).Primary!.Summary).Order();
+
+    /// <summary>A user with a calendar "work" holding the given events, added and synced once.</summary>
+    async Task<(ICalendarAccount Account, AccountData Data)> AddAsync(params string[] titles)
+    {
+        var user = Server.NewUser();
+        await MakeCalendarAsync(Server, $"/{user}/work/", "work", user);
+        foreach (var title in titles) await Server.SendAsync("PUT", $"/{user}/work/{title}.ics", Ics(title, title), user);
+        var settings = Other(user, Server.Url);
+        var factory = Factory();
+        factory.Secrets.Set(SecretKeys.Password(settings.Id), "secret");
+        var account = factory.Create(settings);
+        var data = new AccountData();
+        await account.SyncAsync(data, Ct);
+        return (account, data);
+    }
+
+    [Fact]
+    public async Task OtherCalDavIsVerifiedListsCalendarsAndFirstSyncShowsEventsWithThePasswordKeptAsASecret()
+    {
+        var user = Server.NewUser();
+        await MakeCalendarAsync(Server, $"/{user}/work/", "work", user);
+        await Server.SendAsync("PUT", $"/{user}/work/a.ics", Ics("a", "Standup"), user);
+
+        var settings = Other(user, Server.Url);
+        var factory = Factory();
+        var found = await ((CalDavAccount)factory.CreateWithPassword(settings, "secret")).VerifyAsync(Ct);
+        Assert.Equal("work", Assert.Single(found).Name);
+        Assert.Equal($"{Server.Url}{user}/", settings.HomeUrl);
+
+        // Saved as the window saves a new account: settings in state.json, the password in the store.
+        var store = new AppDataStore(_dir);
+        var state = store.Load();
+        state.Accounts.Add(settings);
+        store.Save(state);
+        factory.Secrets.Set(SecretKeys.Password(settings.Id), "secret");
+        Assert.DoesNotContain("secret", File.ReadAllText(store.FilePath));
+
+        var data = new AccountData();
+        await Factory().Create(store.Load().Accounts.Single(a => a.Id == settings.Id)).SyncAsync(data, Ct);
+        Assert.Equal(["Standup"], Titles(Assert.Single(data.Calendars)));
+    }
+
+    [Fact]
+    public async Task WrongPasswordNamesTheServerAndTheAppPasswordHint()
+    {
+        var account = (CalDavAccount)Factory().CreateWithPassword(Other(Server.NewUser(), Server.Url), "wrong");
+        var error = await Assert.ThrowsAsync<AppException>(() => account.VerifyAsync(Ct));
+        Assert.True(error.IsAuthentication);
+        Assert.StartsWith("127.0.0.1 didn't accept the user name or password", error.Message);
+        Assert.Contains("app-specific password", error.Message);
+    }
+
+    [Fact]
+    public async Task WrongAddressFindsNoCalendars()
+    {
+        // A WebDAV server that is no CalDAV server: a folder, no calendars, no principal.
+        using var web = new WebServer(c =>
+        {
+            c.Response.StatusCode = 207;
+            WebServer.Write(c, "<multistatus xmlns='DAV:'><response><href>/</href><propstat><prop><resourcetype><collection/></resourcetype>" +
+                "</prop><status>HTTP/1.1 200 OK</status></propstat></response></multistatus>");
+        });
+        var account = (CalDavAccount)Factory().CreateWithPassword(Other("someone", web.Url), "secret");
+        var error = await Assert.ThrowsAsync<AppException>(() => account.VerifyAsync(Ct));
+        Assert.Equal("Calendar couldn't find any calendars at 127.0.0.1. Check the server address.", error.Message);
+        // Radicale finds the home from its root whatever path was typed; a user without calendars has none to list.
+        Assert.Empty(await ((CalDavAccount)Factory().CreateWithPassword(Other(Server.NewUser(), Server.Url + "wrong/"), "secret")).VerifyAsync(Ct));
+    }
+
+    [Fact]
+    public async Task SyncFetchesOnlyCalendarsWhoseCTagChanged()
+    {
+        var (account, data) = await AddAsync("a");
+        var user = account.Settings.UserName;
+        await MakeCalendarAsync(Server, $"/{user}/home/", "home", user);
+        await account.SyncAsync(data, Ct);
+        var work = data.Calendars.Single(c => c.Name == "work");
+        var home = data.Calendars.Single(c => c.Name == "home");
+        // A fetch of "home" would drop what the server doesn't have.
+        home.Resources.Add(new StoredResource { Href = home.Id + "kept.ics", Ics = Ics("kept", "Kept") });
+
+        await Server.SendAsync("PUT", $"/{user}/work/b.ics", Ics("b", "b"), user);
+        await account.SyncAsync(data, Ct);
+        Assert.Equal(["a", "b"], Titles(work));
+        Assert.Equal(["Kept"], Titles(home));
+    }
+
+    [Fact]
+    public async Task EventsWrittenBackAreOnTheServer()
+    {
+        var (account, data) = await AddAsync();
+        var work = data.Calendars.Single();
+        var draft = new EventDraft
+        {
+            Title = "Sync", Start = new DateTime(2024, 1, 8, 10, 0, 0), End = new DateTime(2024, 1, 8, 11, 0, 0),
+            Rule = new Core.ICal.RecurrenceRule { Frequency = Core.ICal.Frequency.Weekly, Count = 4 },
+        };
+        var evt = EventEditing.NewEvent(draft, Local);
+        var series = EventResource.Create(account.NewHref(work, evt.Uid), evt);
+        var saved = await account.PutAsync(work, series.Href, series.Serialize(), null, isNew: true, Ct);
+        Assert.NotNull(saved.ETag);
+
+        List<Occurrence> January(EventResource r) => r.Occurrences(new(2024, 1, 1), new(2024, 2, 1), Local).OrderBy(o => o.Start).ToList();
+        var second = January(series)[1];
+        EventEditing.Edit(series, second, EventDraft.From(second) with { Title = "Moved" }, EditScope.ThisEvent, Local, () => "");
+        saved = await account.PutAsync(work, series.Href, series.Serialize(), saved.ETag, isNew: false, Ct);
+        series = EventResource.Parse(series.Href, saved.ETag, series.Serialize());
+        var third = January(series)[2];
+        var rest = EventEditing.Edit(series, third, EventDraft.From(third) with { Title = "Later" }, EditScope.FutureEvents, Local,
+            () => account.NewHref(work, Guid.NewGuid().ToString()))!;
+        await account.PutAsync(work, rest.Href, rest.Serialize(), null, isNew: true, Ct);
+        saved = await account.PutAsync(work, series.Href, series.Serialize(), saved.ETag, isNew: false, Ct);
+
+        await account.SyncAsync(data, Ct);
+        work = data.Calendars.Single();
+        var titles = work.Resources.SelectMany(r => January(EventResource.Parse(r.Href, r.ETag, r.Ics)))
+            .OrderBy(o => o.Start).Select(o => o.Event.Summary);
+        Assert.Equal(["Sync", "Moved", "Later", "Later"], titles);
+
+        await account.DeleteAsync(work, series.Href, saved.ETag, Ct);
+        Assert.Equal(HttpStatusCode.NotFound, (await Server.SendAsync("GET", series.Href, user: account.Settings.UserName)).Status);
+    }
+
+    [Fact]
+    public async Task EventChangedOnTheServerMeanwhileIsAConflict()
+    {
+        var (account, data) = await AddAsync("a");
+        var work = data.Calendars.Single();
+        var stored = work.Resources.Single();
+        await Server.SendAsync("PUT", stored.Href, Ics("a", "Changed elsewhere"), account.Settings.UserName);
+
+        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.PutAsync(work, stored.Href, Ics("a", "Mine"), stored.ETag, false, Ct))).IsConflict);
+        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.DeleteAsync(work, stored.Href, stored.ETag, Ct))).IsConflict);
+        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.PutAsync(work, stored.Href, Ics("a", "New"), null, true, Ct))).IsConflict);
+    }
+
+    [Fact]
+    public async Task CalendarsAreMadeChangedAndDeletedOnTheServer()
+    {
+        var (account, data) = await AddAsync();
+        var trips = await account.CreateCalendarAsync("Trips", "#107C10", Ct);
+        await account.SyncAsync(data, Ct);
+        Assert.Equal("#107C10", data.Calendars.Single(c => c.Id == trips.Id && c.Name == "Trips").Color);
+
+        await account.UpdateCalendarAsync(trips, "Travel", "#C19C00", Ct);
+        await account.SyncAsync(data, Ct);
+        Assert.Equal("#C19C00", data.Calendars.Single(c => c.Name == "Travel").Color);
+
+        await account.DeleteCalendarAsync(trips, Ct);
+        await account.SyncAsync(data, Ct);
+        Assert.Equal(["work"], data.Calendars.Select(c => c.Name));
+    }
+
+    /// <summary>The Google address, with its base pointed at a server here as a run does.</summary>
+    static string GoogleAt(string server, string email)
+    {
+        Environment.SetEnvironmentVariable("CALENDAR_GOOGLE_CALDAV", server.TrimEnd('/'));
+        return CalDavAccount.GoogleServerUrl(email);
+    }
+
+    /// <summary>Signs in as the editor does and prepares the stand-in's calendar at /caldav/v2/email/user/.</summary>
+    async Task<(CalendarAccountFactory Factory, ICalendarAccount Account, AccountData Data)> AddGoogleAsync(string? hint)
+    {
+        var factory = Factory();
+        var signIn = await factory.OAuth!.SignInAsync(SignInProviders.Google, factory.OAuth.BuiltInClient(SignInProviders.Google), hint, Ct);
+        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = signIn.Email!, Name = "Google", ServerUrl = GoogleAt(servers.Google.Url, signIn.Email!) };
+        var path = new Uri(settings.ServerUrl).AbsolutePath;
+        foreach (var folder in new[] { "/caldav/", "/caldav/v2/", path[..^4] }) await servers.Google.SendAsync("MKCOL", folder);
+        await MakeCalendarAsync(servers.Google, path + "/", signIn.Email!);
+        await servers.Google.SendAsync("PUT", path + "/a.ics", Ics("a", "Standup"));
+
+        Assert.Single(await factory.CreateGoogle(settings, signIn).VerifyAsync(Ct));
+        factory.Secrets.Set(SecretKeys.RefreshToken(settings.Id), signIn.RefreshToken);
+        var account = factory.Create(settings);
+        var data = new AccountData();
+        await account.SyncAsync(data, Ct);
+        return (factory, account, data);
+    }
+
+    [Fact]
+    public async Task GoogleAccountSignsInSyncsWritesAndKeepsItsCalendarsLookHere()
+    {
+        var (factory, account, data) = await AddGoogleAsync(null);
+        Assert.Equal($"{servers.Google.Url}caldav/v2/user%40example.com/user", account.Settings.ServerUrl);
+        Assert.NotNull(factory.Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));
+        var user = data.Calendars.Single();
+        Assert.Equal(["Standup"], Titles(user));
+
+        var stored = user.Resources.Single();
+        var saved = await account.PutAsync(user, stored.Href, Ics("a", "Retro"), stored.ETag, false, Ct);
+        var added = await account.PutAsync(user, account.NewHref(user, "b-123456789"), Ics("b-123456789", "Lunch"), null, true, Ct);
+        await account.DeleteAsync(user, saved.Href, saved.ETag, Ct);
+        await account.SyncAsync(data, Ct);
+        Assert.Equal([added.Href], data.Calendars.Single().Resources.Select(r => r.Href));
+
+        Assert.False(account.CanCreateCalendars);
+        Assert.Contains("calendar.google.com", (await Assert.ThrowsAsync<AppException>(() => account.DeleteCalendarAsync(user, Ct))).Message);
+        // Renamed as the window does: the account is told, then the name and colour are kept.
+        await account.UpdateCalendarAsync(user, "Mine", "#D13438", Ct);
+        (user.Name, user.Color) = ("Mine", "#D13438");
+        await account.SyncAsync(data, Ct);
+        Assert.Equal(("Mine", "#D13438"), (data.Calendars.Single().Name, data.Calendars.Single().Color));
+        Assert.Equal("user@example.com", (await ((CalDavAccount)Factory().Create(account.Settings)).VerifyAsync(Ct)).Single().Name);
+    }
+
+    [Fact]
+    public async Task RemovingAGoogleAccountForgetsItsSignIn()
+    {
+        var (factory, account, data) = await AddGoogleAsync("removed@example.com");
+        // As the window removes an account.
+        factory.Secrets.RemovePrefix(SecretKeys.Prefix(account.Settings.Id));
+        factory.OAuth!.Forget(account.Settings.Id);
+        Assert.Null(Factory().Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));
+        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.SyncAsync(data, Ct))).IsAuthentication);
+    }
+
+    [Fact]
+    public async Task RefusedGoogleTokenIsRenewedOnceThenReported()
+    {
+        using var google = new WebServer(c => c.Response.StatusCode = 401);
+        var factory = Factory();
+        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = "a@example.com", ServerUrl = GoogleAt(google.Url, "a@example.com") };
+        factory.Secrets.Set(SecretKeys.RefreshToken(settings.Id), "refresh-token");
+
+        var error = await Assert.ThrowsAsync<AppException>(() => factory.Create(settings).SyncAsync(new AccountData(), Ct));
+        Assert.True(error.IsAuthentication);
+        Assert.StartsWith("Google didn't accept the sign-in.", error.Message);
+        Assert.Equal(2, google.Requests.Select(h => h["Authorization"]).Distinct().Count());
+        Assert.Equal(2, google.Requests.Count);
+    }
+
+    [Fact]
+    public async Task GoogleWithoutAClientIdSaysTheBuildHasNone()
+    {
+        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = "a@example.com", ServerUrl = GoogleAt(servers.Google.Url, "a@example.com") };
+        var factory = Factory(googleClient: false);
+        Assert.False(factory.CanUseGoogle);
+        var error = await Assert.ThrowsAsync<AppException>(() => factory.Create(settings).SyncAsync(new AccountData(), Ct));
+        Assert.StartsWith("This copy of Calendar was built without a Google client ID", error.Message);
+    }
+}

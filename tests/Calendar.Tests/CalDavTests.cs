@@ -17,14 +17,19 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>As App.axaml.cs joins them; the secret store reads its file afresh each time.</summary>
-    CalendarAccountFactory Factory(bool googleClient = true)
+    CalendarAccountFactory Factory(bool googleClient = true) => Factory(_dir, googleClient);
+
+    /// <summary>Joined as App.axaml.cs joins them; the secret store reads its file afresh each time.</summary>
+    internal static CalendarAccountFactory Factory(string dir, bool googleClient = true)
     {
-        var http = CalDavClient.CreateHttpClient("Calendar/test");
+        // As CalDavClient.CreateHttpClient (no redirects, no cookies) but keeping no idle connection:
+        // Radicale answers in HTTP/1.0 and closes each connection, and a pooled connection reused
+        // before that close arrives fails a request with a body now and then.
+        var http = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false, PooledConnectionIdleTimeout = TimeSpan.Zero });
         var clients = new Dictionary<string, OAuthClient>();
         if (googleClient) clients[SignInProviders.Google.Id] = new OAuthClient("test", null);
-        return new CalendarAccountFactory(new PlatformSecretStore(_dir, CalendarApp.Identity), http,
-            new OAuthService(http, _ => Task.CompletedTask, clients, CalendarApp.Identity), new MicrosoftAuth(_dir, ""));
+        return new CalendarAccountFactory(new PlatformSecretStore(dir, CalendarApp.Identity), http,
+            new OAuthService(http, _ => Task.CompletedTask, clients, CalendarApp.Identity), new MicrosoftAuth(dir, ""));
     }
 
     static string Ics(string uid, string title) =>
@@ -41,13 +46,19 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     static IEnumerable<string> Titles(CalendarInfo calendar) => calendar.Resources
         .Select(r => EventResource.Parse(r.Href, r.ETag, r.Ics).Primary!.Summary).Order();
 
-    /// <summary>A user with a calendar "work" holding the given events, added and synced once.</summary>
-    async Task<(ICalendarAccount Account, AccountData Data)> AddAsync(params string[] titles)
+    /// <summary>A new user with a calendar "work" holding the given events.</summary>
+    async Task<string> UserAsync(params string[] titles)
     {
         var user = Server.NewUser();
         await MakeCalendarAsync(Server, $"/{user}/work/", "work", user);
         foreach (var title in titles) await Server.SendAsync("PUT", $"/{user}/work/{title}.ics", Ics(title, title), user);
-        var settings = Other(user, Server.Url);
+        return user;
+    }
+
+    /// <summary>An account of a new user (see UserAsync), synced once.</summary>
+    async Task<(ICalendarAccount Account, AccountData Data)> AddAsync(params string[] titles)
+    {
+        var settings = Other(await UserAsync(titles), Server.Url);
         var factory = Factory();
         factory.Secrets.Set(SecretKeys.Password(settings.Id), "secret");
         var account = factory.Create(settings);
@@ -59,14 +70,10 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     [Fact]
     public async Task OtherCalDavIsVerifiedListsCalendarsAndFirstSyncShowsEventsWithThePasswordKeptAsASecret()
     {
-        var user = Server.NewUser();
-        await MakeCalendarAsync(Server, $"/{user}/work/", "work", user);
-        await Server.SendAsync("PUT", $"/{user}/work/a.ics", Ics("a", "Standup"), user);
-
+        var user = await UserAsync("Standup");
         var settings = Other(user, Server.Url);
         var factory = Factory();
-        var found = await ((CalDavAccount)factory.CreateWithPassword(settings, "secret")).VerifyAsync(Ct);
-        Assert.Equal("work", Assert.Single(found).Name);
+        Assert.Equal("work", Assert.Single(await ((CalDavAccount)factory.CreateWithPassword(settings, "secret")).VerifyAsync(Ct)).Name);
         Assert.Equal($"{Server.Url}{user}/", settings.HomeUrl);
 
         // Saved as the window saves a new account: settings in state.json, the password in the store.
@@ -82,19 +89,17 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         Assert.Equal(["Standup"], Titles(Assert.Single(data.Calendars)));
     }
 
+    Task<IReadOnlyList<RemoteCalendar>> VerifyAsync(string user, string server, string password)
+        => ((CalDavAccount)Factory().CreateWithPassword(Other(user, server), password)).VerifyAsync(Ct);
+
     [Fact]
-    public async Task WrongPasswordNamesTheServerAndTheAppPasswordHint()
+    public async Task WrongPasswordOrAddressSaysSo()
     {
-        var account = (CalDavAccount)Factory().CreateWithPassword(Other(Server.NewUser(), Server.Url), "wrong");
-        var error = await Assert.ThrowsAsync<AppException>(() => account.VerifyAsync(Ct));
+        var error = await Assert.ThrowsAsync<AppException>(() => VerifyAsync(Server.NewUser(), Server.Url, "wrong"));
         Assert.True(error.IsAuthentication);
         Assert.StartsWith("127.0.0.1 didn't accept the user name or password", error.Message);
         Assert.Contains("app-specific password", error.Message);
-    }
 
-    [Fact]
-    public async Task WrongAddressFindsNoCalendars()
-    {
         // A WebDAV server that is no CalDAV server: a folder, no calendars, no principal.
         using var web = new WebServer(c =>
         {
@@ -102,11 +107,10 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
             WebServer.Write(c, "<multistatus xmlns='DAV:'><response><href>/</href><propstat><prop><resourcetype><collection/></resourcetype>" +
                 "</prop><status>HTTP/1.1 200 OK</status></propstat></response></multistatus>");
         });
-        var account = (CalDavAccount)Factory().CreateWithPassword(Other("someone", web.Url), "secret");
-        var error = await Assert.ThrowsAsync<AppException>(() => account.VerifyAsync(Ct));
+        error = await Assert.ThrowsAsync<AppException>(() => VerifyAsync("someone", web.Url, "secret"));
         Assert.Equal("Calendar couldn't find any calendars at 127.0.0.1. Check the server address.", error.Message);
-        // Radicale finds the home from its root whatever path was typed; a user without calendars has none to list.
-        Assert.Empty(await ((CalDavAccount)Factory().CreateWithPassword(Other(Server.NewUser(), Server.Url + "wrong/"), "secret")).VerifyAsync(Ct));
+        // Radicale finds the home from its root whatever the path; a user without calendars has none.
+        Assert.Empty(await VerifyAsync(Server.NewUser(), Server.Url + "wrong/", "secret"));
     }
 
     [Fact]
@@ -200,31 +204,24 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         return CalDavAccount.GoogleServerUrl(email);
     }
 
-    /// <summary>Signs in as the editor does and prepares the stand-in's calendar at /caldav/v2/email/user/.</summary>
-    async Task<(CalendarAccountFactory Factory, ICalendarAccount Account, AccountData Data)> AddGoogleAsync(string? hint)
+    [Fact]
+    public async Task GoogleAccountSignsInSyncsWritesKeepsItsCalendarsLookAndIsForgottenWhenRemoved()
     {
+        // Signed in as the editor signs in, with the stand-in's calendar prepared at /caldav/v2/email/user/.
         var factory = Factory();
-        var signIn = await factory.OAuth!.SignInAsync(SignInProviders.Google, factory.OAuth.BuiltInClient(SignInProviders.Google), hint, Ct);
-        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = signIn.Email!, Name = "Google", ServerUrl = GoogleAt(servers.Google.Url, signIn.Email!) };
+        var signIn = await factory.OAuth!.SignInAsync(SignInProviders.Google, factory.OAuth.BuiltInClient(SignInProviders.Google), null, Ct);
+        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = signIn.Email!, ServerUrl = GoogleAt(servers.Google.Url, signIn.Email!) };
+        Assert.Equal($"{servers.Google.Url}caldav/v2/user%40example.com/user", settings.ServerUrl);
         var path = new Uri(settings.ServerUrl).AbsolutePath;
         foreach (var folder in new[] { "/caldav/", "/caldav/v2/", path[..^4] }) await servers.Google.SendAsync("MKCOL", folder);
         await MakeCalendarAsync(servers.Google, path + "/", signIn.Email!);
         await servers.Google.SendAsync("PUT", path + "/a.ics", Ics("a", "Standup"));
-
         Assert.Single(await factory.CreateGoogle(settings, signIn).VerifyAsync(Ct));
         factory.Secrets.Set(SecretKeys.RefreshToken(settings.Id), signIn.RefreshToken);
         var account = factory.Create(settings);
         var data = new AccountData();
         await account.SyncAsync(data, Ct);
-        return (factory, account, data);
-    }
-
-    [Fact]
-    public async Task GoogleAccountSignsInSyncsWritesAndKeepsItsCalendarsLookHere()
-    {
-        var (factory, account, data) = await AddGoogleAsync(null);
-        Assert.Equal($"{servers.Google.Url}caldav/v2/user%40example.com/user", account.Settings.ServerUrl);
-        Assert.NotNull(factory.Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));
+        Assert.NotNull(Factory().Secrets.Get(SecretKeys.RefreshToken(settings.Id)));
         var user = data.Calendars.Single();
         Assert.Equal(["Standup"], Titles(user));
 
@@ -243,13 +240,8 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         await account.SyncAsync(data, Ct);
         Assert.Equal(("Mine", "#D13438"), (data.Calendars.Single().Name, data.Calendars.Single().Color));
         Assert.Equal("user@example.com", (await ((CalDavAccount)Factory().Create(account.Settings)).VerifyAsync(Ct)).Single().Name);
-    }
 
-    [Fact]
-    public async Task RemovingAGoogleAccountForgetsItsSignIn()
-    {
-        var (factory, account, data) = await AddGoogleAsync("removed@example.com");
-        // As the window removes an account.
+        // Removed as the window removes an account.
         factory.Secrets.RemovePrefix(SecretKeys.Prefix(account.Settings.Id));
         factory.OAuth!.Forget(account.Settings.Id);
         Assert.Null(Factory().Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));

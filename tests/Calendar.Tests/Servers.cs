@@ -11,7 +11,7 @@ namespace Calendar.Tests;
 /// </summary>
 public sealed class Radicale : IDisposable
 {
-    static readonly HttpClient Http = new();
+    static readonly HttpClient Http = new(new SocketsHttpHandler { PooledConnectionIdleTimeout = TimeSpan.Zero }); // see CalDavTests.Factory
     readonly Process _process;
     readonly string _folder = Directory.CreateTempSubdirectory("radicale-").FullName;
     int _users;

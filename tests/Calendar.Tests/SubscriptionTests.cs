@@ -1,0 +1,69 @@
+using System.Net;
+using Calendar.Core;
+using Calendar.Core.Accounts;
+using RedCedar;
+
+namespace Calendar.Tests;
+
+/// <summary>Subscriptions to a feed served by a web server the test starts.</summary>
+public sealed class SubscriptionTests : IDisposable
+{
+    const string Feed = "BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nX-WR-CALNAME:Holidays\r\nX-APPLE-CALENDAR-COLOR:#C239B3\r\n" +
+        "BEGIN:VEVENT\r\nUID:h1\r\nDTSTAMP:20240101T000000Z\r\nDTSTART;VALUE=DATE:20240101\r\nSUMMARY:New Year\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
+    readonly string _dir = Directory.CreateTempSubdirectory("feed-test-").FullName;
+    string _body = Feed;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    /// <summary>Serves the body with validators, and answers 304 when the client's ETag is current.</summary>
+    WebServer Serve() => new(c =>
+    {
+        if (c.Request.Headers["If-None-Match"] == "\"v1\"") { c.Response.StatusCode = 304; return; }
+        c.Response.Headers["ETag"] = "\"v1\"";
+        c.Response.Headers["Last-Modified"] = "Mon, 01 Jan 2024 00:00:00 GMT";
+        WebServer.Write(c, _body);
+    });
+
+    ICalendarAccount Subscribe(string url)
+        => CalDavTests.Factory(_dir).Create(new AccountSettings { Kind = AccountKind.Subscription, SubscriptionUrl = url });
+
+    [Fact]
+    public async Task FeedBecomesAReadOnlyCalendarNamedAndColouredByIt()
+    {
+        using var web = Serve();
+        var account = Subscribe(web.Url + "h.ics");
+        var data = new AccountData();
+        await account.SyncAsync(data, CancellationToken.None);
+
+        var calendar = Assert.Single(data.Calendars);
+        Assert.Equal(("Holidays", "#C239B3", true), (calendar.Name, calendar.Color, calendar.ReadOnly));
+        Assert.Contains("SUMMARY:New Year", Assert.Single(calendar.Resources).Ics);
+        await Assert.ThrowsAsync<AppException>(() => account.PutAsync(calendar, "h1", Feed, null, false, CancellationToken.None));
+        Assert.Equal("https://example.com/h.ics", SubscriptionAccount.NormalizeUrl("webcal://example.com/h.ics").AbsoluteUri);
+    }
+
+    [Fact]
+    public async Task RefreshSendsTheValidatorsBackAndKeepsTheEventsOnNotModified()
+    {
+        using var web = Serve();
+        var store = new AppDataStore(_dir);
+        var account = Subscribe(web.Url + "h.ics");
+        var data = new AccountData();
+        await account.SyncAsync(data, CancellationToken.None);
+        store.SaveAccount(account.Settings.Id, data);
+
+        data = store.LoadAccount(account.Settings.Id);
+        await account.SyncAsync(data, CancellationToken.None);
+        Assert.Equal(("\"v1\"", "Mon, 01 Jan 2024 00:00:00 GMT"), (web.Requests[1]["If-None-Match"], web.Requests[1]["If-Modified-Since"]));
+        Assert.Contains("SUMMARY:New Year", Assert.Single(Assert.Single(data.Calendars).Resources).Ics);
+    }
+
+    [Fact]
+    public async Task AddressAnsweringWithSomethingElseSaysItIsNoCalendar()
+    {
+        _body = "<html><body>Not here</body></html>";
+        using var web = Serve();
+        var error = await Assert.ThrowsAsync<AppException>(() => Subscribe(web.Url + "h.ics").SyncAsync(new AccountData(), CancellationToken.None));
+        Assert.Equal("127.0.0.1 didn't send a calendar. Check the address.", error.Message);
+    }
+}

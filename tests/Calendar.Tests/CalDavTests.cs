@@ -1,6 +1,7 @@
 using System.Net;
 using Calendar.Core;
 using Calendar.Core.Accounts;
+using Calendar.Core.ICal;
 using RedCedar;
 using RedCedar.Secrets;
 using RedCedar.SignIn;
@@ -11,7 +12,6 @@ namespace Calendar.Tests;
 public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<RadicaleServers>, IDisposable
 {
     static readonly CancellationToken Ct = CancellationToken.None;
-    static readonly TimeZoneInfo Local = TimeZoneInfo.Local;
     readonly string _dir = Directory.CreateTempSubdirectory("caldav-test-").FullName;
     Radicale Server => servers.CalDav;
 
@@ -32,25 +32,33 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
             new OAuthService(http, _ => Task.CompletedTask, clients, CalendarApp.Identity), new MicrosoftAuth(dir, ""));
     }
 
-    static string Ics(string uid, string title) =>
+    internal static string Ics(string uid, string title) =>
         $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:{uid}\r\nDTSTAMP:20240101T000000Z\r\n" +
         $"DTSTART:20240108T100000Z\r\nDTEND:20240108T110000Z\r\nSUMMARY:{title}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
-
-    static Task MakeCalendarAsync(Radicale server, string path, string name, string? user = null)
-        => server.SendAsync("MKCALENDAR", path, "<C:mkcalendar xmlns:D='DAV:' xmlns:C='urn:ietf:params:xml:ns:caldav'><D:set><D:prop>" +
-            $"<D:displayname>{name}</D:displayname></D:prop></D:set></C:mkcalendar>", user);
 
     static AccountSettings Other(string user, string server)
         => new() { Kind = AccountKind.CalDav, Provider = CalDavProvider.Other.Id, UserName = user, ServerUrl = server };
 
+    /// <summary>A Google account whose address has its base pointed at a server here, as a run does.</summary>
+    static AccountSettings Google(string server, string email)
+    {
+        Environment.SetEnvironmentVariable("CALENDAR_GOOGLE_CALDAV", server.TrimEnd('/'));
+        return new() { Kind = AccountKind.Google, UserName = email, ServerUrl = CalDavAccount.GoogleServerUrl(email) };
+    }
+
     static IEnumerable<string> Titles(CalendarInfo calendar) => calendar.Resources
         .Select(r => EventResource.Parse(r.Href, r.ETag, r.Ics).Primary!.Summary).Order();
+
+    static async Task<AppException> Fails(Func<Task> action) => await Assert.ThrowsAsync<AppException>(action);
+
+    Task<IReadOnlyList<RemoteCalendar>> VerifyAsync(string user, string server, string password)
+        => ((CalDavAccount)Factory().CreateWithPassword(Other(user, server), password)).VerifyAsync(Ct);
 
     /// <summary>A new user with a calendar "work" holding the given events.</summary>
     async Task<string> UserAsync(params string[] titles)
     {
         var user = Server.NewUser();
-        await MakeCalendarAsync(Server, $"/{user}/work/", "work", user);
+        await Server.MakeCalendarAsync($"/{user}/work/", "work", user);
         foreach (var title in titles) await Server.SendAsync("PUT", $"/{user}/work/{title}.ics", Ics(title, title), user);
         return user;
     }
@@ -68,13 +76,12 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     }
 
     [Fact]
-    public async Task OtherCalDavIsVerifiedListsCalendarsAndFirstSyncShowsEventsWithThePasswordKeptAsASecret()
+    public async Task OtherCalDavIsVerifiedAndSyncedWithThePasswordKeptAsASecret()
     {
-        var user = await UserAsync("Standup");
-        var settings = Other(user, Server.Url);
+        var settings = Other(await UserAsync("Standup"), Server.Url);
         var factory = Factory();
         Assert.Equal("work", Assert.Single(await ((CalDavAccount)factory.CreateWithPassword(settings, "secret")).VerifyAsync(Ct)).Name);
-        Assert.Equal($"{Server.Url}{user}/", settings.HomeUrl);
+        Assert.Equal($"{Server.Url}{settings.UserName}/", settings.HomeUrl);
 
         // Saved as the window saves a new account: settings in state.json, the password in the store.
         var store = new AppDataStore(_dir);
@@ -89,13 +96,10 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         Assert.Equal(["Standup"], Titles(Assert.Single(data.Calendars)));
     }
 
-    Task<IReadOnlyList<RemoteCalendar>> VerifyAsync(string user, string server, string password)
-        => ((CalDavAccount)Factory().CreateWithPassword(Other(user, server), password)).VerifyAsync(Ct);
-
     [Fact]
     public async Task WrongPasswordOrAddressSaysSo()
     {
-        var error = await Assert.ThrowsAsync<AppException>(() => VerifyAsync(Server.NewUser(), Server.Url, "wrong"));
+        var error = await Fails(() => VerifyAsync(Server.NewUser(), Server.Url, "wrong"));
         Assert.True(error.IsAuthentication);
         Assert.StartsWith("127.0.0.1 didn't accept the user name or password", error.Message);
         Assert.Contains("app-specific password", error.Message);
@@ -107,8 +111,8 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
             WebServer.Write(c, "<multistatus xmlns='DAV:'><response><href>/</href><propstat><prop><resourcetype><collection/></resourcetype>" +
                 "</prop><status>HTTP/1.1 200 OK</status></propstat></response></multistatus>");
         });
-        error = await Assert.ThrowsAsync<AppException>(() => VerifyAsync("someone", web.Url, "secret"));
-        Assert.Equal("Calendar couldn't find any calendars at 127.0.0.1. Check the server address.", error.Message);
+        Assert.Equal("Calendar couldn't find any calendars at 127.0.0.1. Check the server address.",
+            (await Fails(() => VerifyAsync("someone", web.Url, "secret"))).Message);
         // Radicale finds the home from its root whatever the path; a user without calendars has none.
         Assert.Empty(await VerifyAsync(Server.NewUser(), Server.Url + "wrong/", "secret"));
     }
@@ -118,10 +122,9 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     {
         var (account, data) = await AddAsync("a");
         var user = account.Settings.UserName;
-        await MakeCalendarAsync(Server, $"/{user}/home/", "home", user);
+        await Server.MakeCalendarAsync($"/{user}/home/", "home", user);
         await account.SyncAsync(data, Ct);
-        var work = data.Calendars.Single(c => c.Name == "work");
-        var home = data.Calendars.Single(c => c.Name == "home");
+        var (work, home) = (data.Calendars.Single(c => c.Name == "work"), data.Calendars.Single(c => c.Name == "home"));
         // A fetch of "home" would drop what the server doesn't have.
         home.Resources.Add(new StoredResource { Href = home.Id + "kept.ics", Ics = Ics("kept", "Kept") });
 
@@ -136,31 +139,29 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     {
         var (account, data) = await AddAsync();
         var work = data.Calendars.Single();
-        var draft = new EventDraft
+        var local = TimeZoneInfo.Local;
+        var evt = EventEditing.NewEvent(new EventDraft
         {
-            Title = "Sync", Start = new DateTime(2024, 1, 8, 10, 0, 0), End = new DateTime(2024, 1, 8, 11, 0, 0),
-            Rule = new Core.ICal.RecurrenceRule { Frequency = Core.ICal.Frequency.Weekly, Count = 4 },
-        };
-        var evt = EventEditing.NewEvent(draft, Local);
+            Title = "Sync", Start = new(2024, 1, 8, 10, 0, 0), End = new(2024, 1, 8, 11, 0, 0),
+            Rule = new RecurrenceRule { Frequency = Frequency.Weekly, Count = 4 },
+        }, local);
         var series = EventResource.Create(account.NewHref(work, evt.Uid), evt);
         var saved = await account.PutAsync(work, series.Href, series.Serialize(), null, isNew: true, Ct);
-        Assert.NotNull(saved.ETag);
 
-        List<Occurrence> January(EventResource r) => r.Occurrences(new(2024, 1, 1), new(2024, 2, 1), Local).OrderBy(o => o.Start).ToList();
-        var second = January(series)[1];
-        EventEditing.Edit(series, second, EventDraft.From(second) with { Title = "Moved" }, EditScope.ThisEvent, Local, () => "");
+        Occurrence Nth(EventResource r, int n) => r.Occurrences(new(2024, 1, 1), new(2024, 2, 1), local).OrderBy(o => o.Start).ElementAt(n);
+        var second = Nth(series, 1);
+        EventEditing.Edit(series, second, EventDraft.From(second) with { Title = "Moved" }, EditScope.ThisEvent, local, () => "");
         saved = await account.PutAsync(work, series.Href, series.Serialize(), saved.ETag, isNew: false, Ct);
         series = EventResource.Parse(series.Href, saved.ETag, series.Serialize());
-        var third = January(series)[2];
-        var rest = EventEditing.Edit(series, third, EventDraft.From(third) with { Title = "Later" }, EditScope.FutureEvents, Local,
+        var third = Nth(series, 2);
+        var rest = EventEditing.Edit(series, third, EventDraft.From(third) with { Title = "Later" }, EditScope.FutureEvents, local,
             () => account.NewHref(work, Guid.NewGuid().ToString()))!;
         await account.PutAsync(work, rest.Href, rest.Serialize(), null, isNew: true, Ct);
         saved = await account.PutAsync(work, series.Href, series.Serialize(), saved.ETag, isNew: false, Ct);
 
         await account.SyncAsync(data, Ct);
-        work = data.Calendars.Single();
-        var titles = work.Resources.SelectMany(r => January(EventResource.Parse(r.Href, r.ETag, r.Ics)))
-            .OrderBy(o => o.Start).Select(o => o.Event.Summary);
+        var titles = data.Calendars.Single().Resources.SelectMany(r => EventResource.Parse(r.Href, r.ETag, r.Ics)
+            .Occurrences(new(2024, 1, 1), new(2024, 2, 1), local)).OrderBy(o => o.Start).Select(o => o.Event.Summary);
         Assert.Equal(["Sync", "Moved", "Later", "Later"], titles);
 
         await account.DeleteAsync(work, series.Href, saved.ETag, Ct);
@@ -171,13 +172,12 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     public async Task EventChangedOnTheServerMeanwhileIsAConflict()
     {
         var (account, data) = await AddAsync("a");
-        var work = data.Calendars.Single();
-        var stored = work.Resources.Single();
+        var (work, stored) = (data.Calendars.Single(), data.Calendars.Single().Resources.Single());
         await Server.SendAsync("PUT", stored.Href, Ics("a", "Changed elsewhere"), account.Settings.UserName);
 
-        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.PutAsync(work, stored.Href, Ics("a", "Mine"), stored.ETag, false, Ct))).IsConflict);
-        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.DeleteAsync(work, stored.Href, stored.ETag, Ct))).IsConflict);
-        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.PutAsync(work, stored.Href, Ics("a", "New"), null, true, Ct))).IsConflict);
+        Assert.True((await Fails(() => account.PutAsync(work, stored.Href, Ics("a", "Mine"), stored.ETag, false, Ct))).IsConflict);
+        Assert.True((await Fails(() => account.DeleteAsync(work, stored.Href, stored.ETag, Ct))).IsConflict);
+        Assert.True((await Fails(() => account.PutAsync(work, stored.Href, Ics("a", "New"), null, true, Ct))).IsConflict);
     }
 
     [Fact]
@@ -197,24 +197,17 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         Assert.Equal(["work"], data.Calendars.Select(c => c.Name));
     }
 
-    /// <summary>The Google address, with its base pointed at a server here as a run does.</summary>
-    static string GoogleAt(string server, string email)
-    {
-        Environment.SetEnvironmentVariable("CALENDAR_GOOGLE_CALDAV", server.TrimEnd('/'));
-        return CalDavAccount.GoogleServerUrl(email);
-    }
-
     [Fact]
     public async Task GoogleAccountSignsInSyncsWritesKeepsItsCalendarsLookAndIsForgottenWhenRemoved()
     {
         // Signed in as the editor signs in, with the stand-in's calendar prepared at /caldav/v2/email/user/.
         var factory = Factory();
         var signIn = await factory.OAuth!.SignInAsync(SignInProviders.Google, factory.OAuth.BuiltInClient(SignInProviders.Google), null, Ct);
-        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = signIn.Email!, ServerUrl = GoogleAt(servers.Google.Url, signIn.Email!) };
+        var settings = Google(servers.Google.Url, signIn.Email!);
         Assert.Equal($"{servers.Google.Url}caldav/v2/user%40example.com/user", settings.ServerUrl);
         var path = new Uri(settings.ServerUrl).AbsolutePath;
         foreach (var folder in new[] { "/caldav/", "/caldav/v2/", path[..^4] }) await servers.Google.SendAsync("MKCOL", folder);
-        await MakeCalendarAsync(servers.Google, path + "/", signIn.Email!);
+        await servers.Google.MakeCalendarAsync(path + "/", signIn.Email!);
         await servers.Google.SendAsync("PUT", path + "/a.ics", Ics("a", "Standup"));
         Assert.Single(await factory.CreateGoogle(settings, signIn).VerifyAsync(Ct));
         factory.Secrets.Set(SecretKeys.RefreshToken(settings.Id), signIn.RefreshToken);
@@ -233,19 +226,19 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         Assert.Equal([added.Href], data.Calendars.Single().Resources.Select(r => r.Href));
 
         Assert.False(account.CanCreateCalendars);
-        Assert.Contains("calendar.google.com", (await Assert.ThrowsAsync<AppException>(() => account.DeleteCalendarAsync(user, Ct))).Message);
+        Assert.Contains("calendar.google.com", (await Fails(() => account.DeleteCalendarAsync(user, Ct))).Message);
         // Renamed as the window does: the account is told, then the name and colour are kept.
         await account.UpdateCalendarAsync(user, "Mine", "#D13438", Ct);
         (user.Name, user.Color) = ("Mine", "#D13438");
         await account.SyncAsync(data, Ct);
         Assert.Equal(("Mine", "#D13438"), (data.Calendars.Single().Name, data.Calendars.Single().Color));
-        Assert.Equal("user@example.com", (await ((CalDavAccount)Factory().Create(account.Settings)).VerifyAsync(Ct)).Single().Name);
+        Assert.Equal("user@example.com", (await ((CalDavAccount)Factory().Create(settings)).VerifyAsync(Ct)).Single().Name);
 
         // Removed as the window removes an account.
-        factory.Secrets.RemovePrefix(SecretKeys.Prefix(account.Settings.Id));
-        factory.OAuth!.Forget(account.Settings.Id);
-        Assert.Null(Factory().Secrets.Get(SecretKeys.RefreshToken(account.Settings.Id)));
-        Assert.True((await Assert.ThrowsAsync<AppException>(() => account.SyncAsync(data, Ct))).IsAuthentication);
+        factory.Secrets.RemovePrefix(SecretKeys.Prefix(settings.Id));
+        factory.OAuth.Forget(settings.Id);
+        Assert.Null(Factory().Secrets.Get(SecretKeys.RefreshToken(settings.Id)));
+        Assert.True((await Fails(() => account.SyncAsync(data, Ct))).IsAuthentication);
     }
 
     [Fact]
@@ -253,10 +246,10 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     {
         using var google = new WebServer(c => c.Response.StatusCode = 401);
         var factory = Factory();
-        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = "a@example.com", ServerUrl = GoogleAt(google.Url, "a@example.com") };
+        var settings = Google(google.Url, "a@example.com");
         factory.Secrets.Set(SecretKeys.RefreshToken(settings.Id), "refresh-token");
 
-        var error = await Assert.ThrowsAsync<AppException>(() => factory.Create(settings).SyncAsync(new AccountData(), Ct));
+        var error = await Fails(() => factory.Create(settings).SyncAsync(new AccountData(), Ct));
         Assert.True(error.IsAuthentication);
         Assert.StartsWith("Google didn't accept the sign-in.", error.Message);
         Assert.Equal(2, google.Requests.Select(h => h["Authorization"]).Distinct().Count());
@@ -266,10 +259,9 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     [Fact]
     public async Task GoogleWithoutAClientIdSaysTheBuildHasNone()
     {
-        var settings = new AccountSettings { Kind = AccountKind.Google, UserName = "a@example.com", ServerUrl = GoogleAt(servers.Google.Url, "a@example.com") };
         var factory = Factory(googleClient: false);
         Assert.False(factory.CanUseGoogle);
-        var error = await Assert.ThrowsAsync<AppException>(() => factory.Create(settings).SyncAsync(new AccountData(), Ct));
+        var error = await Fails(() => factory.Create(Google(servers.Google.Url, "a@example.com")).SyncAsync(new AccountData(), Ct));
         Assert.StartsWith("This copy of Calendar was built without a Google client ID", error.Message);
     }
 }

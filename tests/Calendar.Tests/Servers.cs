@@ -5,10 +5,7 @@ using System.Text;
 
 namespace Calendar.Tests;
 
-/// <summary>
-/// Debian's radicale as a child process on a free loopback port, keeping its collections in a temp
-/// folder; killed and the folder removed on Dispose.
-/// </summary>
+/// <summary>Debian's radicale as a child process on a free loopback port, with its data in a temp folder.</summary>
 public sealed class Radicale : IDisposable
 {
     static readonly HttpClient Http = new(new SocketsHttpHandler { PooledConnectionIdleTimeout = TimeSpan.Zero }); // see CalDavTests.Factory
@@ -19,14 +16,15 @@ public sealed class Radicale : IDisposable
     public string Url { get; }
 
     /// <summary>
-    /// With <paramref name="google"/>, the stand-in for Google's server: bearer tokens let in
-    /// (stubs/Radicale) and every right granted; otherwise htpasswd (plain) users and Radicale's
-    /// own rules (each user owns their own collections).
+    /// Htpasswd users owning their collections; or, as the stand-in for Google's server, bearer
+    /// tokens let in (stubs/Radicale) and every right granted.
     /// </summary>
     public Radicale(bool google = false)
     {
         var port = FreePort();
         Url = $"http://127.0.0.1:{port}/";
+        File.WriteAllText(Path.Combine(_folder, "rights"), "[all]\nuser: .*\ncollection: .*\npermissions: RrWw\n");
+        File.WriteAllText(Path.Combine(_folder, "users"), "");
         var start = new ProcessStartInfo("radicale") { ArgumentList =
         {
             "--server-hosts", $"127.0.0.1:{port}", "--storage-filesystem-folder", Path.Combine(_folder, "collections"),
@@ -34,9 +32,9 @@ public sealed class Radicale : IDisposable
             "--rights-file", Path.Combine(_folder, "rights"), "--auth-type", google ? "bearer_auth" : "htpasswd",
             "--auth-htpasswd-filename", Path.Combine(_folder, "users"), "--auth-htpasswd-encryption", "plain", "--auth-delay", "0",
         } };
-        start.Environment["PYTHONPATH"] = Path.Combine(Root, "stubs", "Radicale");
-        File.WriteAllText(Path.Combine(_folder, "rights"), "[all]\nuser: .*\ncollection: .*\npermissions: RrWw\n");
-        File.WriteAllText(Path.Combine(_folder, "users"), "");
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Calendar.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        start.Environment["PYTHONPATH"] = Path.Combine(root, "stubs", "Radicale");
         _process = Process.Start(start)!;
         for (var i = 0; ; i++)
         {
@@ -53,7 +51,7 @@ public sealed class Radicale : IDisposable
         return name;
     }
 
-    /// <summary>A request made on the server's side of things, as another device would.</summary>
+    /// <summary>A request from elsewhere, as another device would make it.</summary>
     public async Task<(HttpStatusCode Status, string Body)> SendAsync(string method, string path, string? body = null, string? user = null)
     {
         using var request = new HttpRequestMessage(new HttpMethod(method), new Uri(new Uri(Url), path));
@@ -63,6 +61,10 @@ public sealed class Radicale : IDisposable
         using var response = await Http.SendAsync(request);
         return (response.StatusCode, await response.Content.ReadAsStringAsync());
     }
+
+    public Task MakeCalendarAsync(string path, string name, string? user = null)
+        => SendAsync("MKCALENDAR", path, "<C:mkcalendar xmlns:D='DAV:' xmlns:C='urn:ietf:params:xml:ns:caldav'><D:set><D:prop>" +
+            $"<D:displayname>{name}</D:displayname></D:prop></D:set></C:mkcalendar>", user);
 
     public void Dispose()
     {
@@ -79,17 +81,6 @@ public sealed class Radicale : IDisposable
         listener.Stop();
         return port;
     }
-
-    /// <summary>The checkout's root, found from the test's output folder.</summary>
-    static string Root
-    {
-        get
-        {
-            var dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "Calendar.sln"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'))!;
-            return dir;
-        }
-    }
 }
 
 /// <summary>Both Radicale servers, shared by the tests of one class.</summary>
@@ -105,7 +96,7 @@ public sealed class RadicaleServers : IDisposable
     }
 }
 
-/// <summary>A loopback web server answering with what the test's handler writes; it keeps each request's headers.</summary>
+/// <summary>A loopback web server answering as the test's handler says; it keeps each request's headers.</summary>
 public sealed class WebServer : IDisposable
 {
     readonly HttpListener _listener = new();
@@ -133,11 +124,7 @@ public sealed class WebServer : IDisposable
         });
     }
 
-    public static void Write(HttpListenerContext context, string body)
-    {
-        var bytes = Encoding.UTF8.GetBytes(body);
-        context.Response.OutputStream.Write(bytes);
-    }
+    public static void Write(HttpListenerContext context, string body) => context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
 
     public void Dispose() => _listener.Close();
 }

@@ -2,6 +2,7 @@ using System.Net;
 using Calendar.Core;
 using Calendar.Core.Accounts;
 using Calendar.Core.ICal;
+using Calendar.ViewModels;
 using RedCedar;
 using RedCedar.Secrets;
 using RedCedar.SignIn;
@@ -46,13 +47,25 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         return new() { Kind = AccountKind.Google, UserName = email, ServerUrl = CalDavAccount.GoogleServerUrl(email) };
     }
 
+    /// <summary>The account dialog for a new account, filled in and saved as a person would.</summary>
+    async Task<AccountEditorViewModel> SaveAsync(Action<AccountEditorViewModel> fill, bool googleClient = true)
+    {
+        var editor = new AccountEditorViewModel(Factory(googleClient), null, AccountKind.CalDav);
+        fill(editor);
+        bool? closed = null;
+        editor.Close = saved => closed = saved;
+        await editor.SaveCommand.ExecuteAsync(null);
+        Assert.Equal(editor.Error is null, closed == true);
+        return editor;
+    }
+
+    Task<AccountEditorViewModel> SaveOtherAsync(string user, string server, string password)
+        => SaveAsync(e => (e.IsOther, e.ServerUrl, e.UserName, e.Password) = (true, server, user, password));
+
     static IEnumerable<string> Titles(CalendarInfo calendar) => calendar.Resources
         .Select(r => EventResource.Parse(r.Href, r.ETag, r.Ics).Primary!.Summary).Order();
 
     static async Task<AppException> Fails(Func<Task> action) => await Assert.ThrowsAsync<AppException>(action);
-
-    Task<IReadOnlyList<RemoteCalendar>> VerifyAsync(string user, string server, string password)
-        => ((CalDavAccount)Factory().CreateWithPassword(Other(user, server), password)).VerifyAsync(Ct);
 
     /// <summary>A new user with a calendar "work" holding the given events.</summary>
     async Task<string> UserAsync(params string[] titles)
@@ -78,9 +91,7 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     [Fact]
     public async Task OtherCalDavIsVerifiedAndSyncedWithThePasswordKeptAsASecret()
     {
-        var settings = Other(await UserAsync("Standup"), Server.Url);
-        var factory = Factory();
-        Assert.Equal("work", Assert.Single(await ((CalDavAccount)factory.CreateWithPassword(settings, "secret")).VerifyAsync(Ct)).Name);
+        var settings = (await SaveOtherAsync(await UserAsync("Standup"), Server.Url, "secret")).Settings;
         Assert.Equal($"{Server.Url}{settings.UserName}/", settings.HomeUrl);
 
         // Saved as the window saves a new account: settings in state.json, the password in the store.
@@ -88,21 +99,31 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         var state = store.Load();
         state.Accounts.Add(settings);
         store.Save(state);
-        factory.Secrets.Set(SecretKeys.Password(settings.Id), "secret");
+        Factory().Secrets.Set(SecretKeys.Password(settings.Id), "secret");
         Assert.DoesNotContain("secret", File.ReadAllText(store.FilePath));
 
         var data = new AccountData();
         await Factory().Create(store.Load().Accounts.Single(a => a.Id == settings.Id)).SyncAsync(data, Ct);
         Assert.Equal(["Standup"], Titles(Assert.Single(data.Calendars)));
+
+        // The other cards fill in their own addresses.
+        foreach (var (pick, provider) in new (Action<AccountEditorViewModel>, CalDavProvider)[]
+            { (e => e.IsICloud = true, CalDavProvider.ICloud), (e => e.IsFastmail = true, CalDavProvider.Fastmail), (e => e.IsYahoo = true, CalDavProvider.Yahoo) })
+        {
+            var card = new AccountEditorViewModel(Factory(), null, AccountKind.CalDav) { UserName = "me", Password = "pw" };
+            pick(card);
+            card.SaveAnywayCommand.Execute(null);
+            Assert.Equal(provider.ServerUrl, card.Settings.ServerUrl);
+        }
     }
 
     [Fact]
     public async Task WrongPasswordOrAddressSaysSo()
     {
-        var error = await Fails(() => VerifyAsync(Server.NewUser(), Server.Url, "wrong"));
-        Assert.True(error.IsAuthentication);
-        Assert.StartsWith("127.0.0.1 didn't accept the user name or password", error.Message);
-        Assert.Contains("app-specific password", error.Message);
+        var editor = await SaveOtherAsync(Server.NewUser(), Server.Url, "wrong");
+        Assert.StartsWith("127.0.0.1 didn't accept the user name or password", editor.Error);
+        Assert.Contains("app-specific password", editor.Error);
+        Assert.False(editor.CanSaveAnyway);
 
         // A WebDAV server that is no CalDAV server: a folder, no calendars, no principal.
         using var web = new WebServer(c =>
@@ -112,9 +133,10 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
                 "</prop><status>HTTP/1.1 200 OK</status></propstat></response></multistatus>");
         });
         Assert.Equal("Calendar couldn't find any calendars at 127.0.0.1. Check the server address.",
-            (await Fails(() => VerifyAsync("someone", web.Url, "secret"))).Message);
+            (await SaveOtherAsync("someone", web.Url, "secret")).Error);
         // Radicale finds the home from its root whatever the path; a user without calendars has none.
-        Assert.Empty(await VerifyAsync(Server.NewUser(), Server.Url + "wrong/", "secret"));
+        Assert.Equal("Signed in, but this account has no calendars Calendar can show.",
+            (await SaveOtherAsync(Server.NewUser(), Server.Url + "wrong/", "secret")).Error);
     }
 
     [Fact]
@@ -200,17 +222,17 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     [Fact]
     public async Task GoogleAccountSignsInSyncsWritesKeepsItsCalendarsLookAndIsForgottenWhenRemoved()
     {
-        // Signed in as the editor signs in, with the stand-in's calendar prepared at /caldav/v2/email/user/.
-        var factory = Factory();
-        var signIn = await factory.OAuth!.SignInAsync(SignInProviders.Google, factory.OAuth.BuiltInClient(SignInProviders.Google), null, Ct);
-        var settings = Google(servers.Google.Url, signIn.Email!);
-        Assert.Equal($"{servers.Google.Url}caldav/v2/user%40example.com/user", settings.ServerUrl);
-        var path = new Uri(settings.ServerUrl).AbsolutePath;
+        // The stand-in's calendar prepared at /caldav/v2/email/user/, for the address the sign-in gives.
+        var path = new Uri(Google(servers.Google.Url, OAuthService.DefaultEmail).ServerUrl).AbsolutePath;
         foreach (var folder in new[] { "/caldav/", "/caldav/v2/", path[..^4] }) await servers.Google.SendAsync("MKCOL", folder);
-        await servers.Google.MakeCalendarAsync(path + "/", signIn.Email!);
+        await servers.Google.MakeCalendarAsync(path + "/", OAuthService.DefaultEmail);
         await servers.Google.SendAsync("PUT", path + "/a.ics", Ics("a", "Standup"));
-        Assert.Single(await factory.CreateGoogle(settings, signIn).VerifyAsync(Ct));
-        factory.Secrets.Set(SecretKeys.RefreshToken(settings.Id), signIn.RefreshToken);
+        var editor = await SaveAsync(e => e.IsGoogleChoice = true);
+        var settings = editor.Settings;
+        Assert.Equal(($"{servers.Google.Url}caldav/v2/user%40example.com/user", "Google"), (settings.ServerUrl, settings.Name));
+        // Kept as the window keeps a new account's sign-in.
+        var factory = Factory();
+        factory.Secrets.Set(SecretKeys.RefreshToken(settings.Id), editor.RefreshToken);
         var account = factory.Create(settings);
         var data = new AccountData();
         await account.SyncAsync(data, Ct);
@@ -236,7 +258,7 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
 
         // Removed as the window removes an account.
         factory.Secrets.RemovePrefix(SecretKeys.Prefix(settings.Id));
-        factory.OAuth.Forget(settings.Id);
+        factory.OAuth!.Forget(settings.Id);
         Assert.Null(Factory().Secrets.Get(SecretKeys.RefreshToken(settings.Id)));
         Assert.True((await Fails(() => account.SyncAsync(data, Ct))).IsAuthentication);
     }
@@ -259,9 +281,8 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     [Fact]
     public async Task GoogleWithoutAClientIdSaysTheBuildHasNone()
     {
-        var factory = Factory(googleClient: false);
-        Assert.False(factory.CanUseGoogle);
-        var error = await Fails(() => factory.Create(Google(servers.Google.Url, "a@example.com")).SyncAsync(new AccountData(), Ct));
+        Assert.StartsWith("This copy of Calendar was built without a Google client ID", (await SaveAsync(e => e.IsGoogleChoice = true, googleClient: false)).Error);
+        var error = await Fails(() => Factory(googleClient: false).Create(Google(servers.Google.Url, "a@example.com")).SyncAsync(new AccountData(), Ct));
         Assert.StartsWith("This copy of Calendar was built without a Google client ID", error.Message);
     }
 }

@@ -1,6 +1,7 @@
 using System.Net;
 using Calendar.Core;
 using Calendar.Core.Accounts;
+using Calendar.ViewModels;
 using RedCedar;
 
 namespace Calendar.Tests;
@@ -31,7 +32,11 @@ public sealed class SubscriptionTests : IDisposable
     public async Task FeedBecomesAReadOnlyCalendarNamedAndColouredByIt()
     {
         using var web = Serve();
-        var account = Subscribe(web.Url + "h.ics");
+        // Subscribed through the dialog, as a person does; the window then syncs the new account.
+        var editor = new AccountEditorViewModel(CalDavTests.Factory(_dir), null, AccountKind.Subscription) { SubscriptionUrl = web.Url + "h.ics" };
+        await editor.SaveCommand.ExecuteAsync(null);
+        Assert.Equal("Holidays", editor.Settings.Name);
+        var account = CalDavTests.Factory(_dir).Create(editor.Settings);
         var data = new AccountData();
         await account.SyncAsync(data, CancellationToken.None);
 

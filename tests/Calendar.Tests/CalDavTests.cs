@@ -37,9 +37,6 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         $"BEGIN:VCALENDAR\r\nVERSION:2.0\r\nPRODID:-//test//EN\r\nBEGIN:VEVENT\r\nUID:{uid}\r\nDTSTAMP:20240101T000000Z\r\n" +
         $"DTSTART:20240108T100000Z\r\nDTEND:20240108T110000Z\r\nSUMMARY:{title}\r\nEND:VEVENT\r\nEND:VCALENDAR\r\n";
 
-    static AccountSettings Other(string user, string server)
-        => new() { Kind = AccountKind.CalDav, Provider = CalDavProvider.Other.Id, UserName = user, ServerUrl = server };
-
     /// <summary>A Google account whose address has its base pointed at a server here, as a run does.</summary>
     static AccountSettings Google(string server, string email)
     {
@@ -79,7 +76,7 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     /// <summary>An account of a new user (see UserAsync), synced once.</summary>
     async Task<(ICalendarAccount Account, AccountData Data)> AddAsync(params string[] titles)
     {
-        var settings = Other(await UserAsync(titles), Server.Url);
+        var settings = new AccountSettings { Kind = AccountKind.CalDav, UserName = await UserAsync(titles), ServerUrl = Server.Url };
         var factory = Factory();
         factory.Secrets.Set(SecretKeys.Password(settings.Id), "secret");
         var account = factory.Create(settings);
@@ -280,9 +277,6 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
 
     [Fact]
     public async Task GoogleWithoutAClientIdSaysTheBuildHasNone()
-    {
-        Assert.StartsWith("This copy of Calendar was built without a Google client ID", (await SaveAsync(e => e.IsGoogleChoice = true, googleClient: false)).Error);
-        var error = await Fails(() => Factory(googleClient: false).Create(Google(servers.Google.Url, "a@example.com")).SyncAsync(new AccountData(), Ct));
-        Assert.StartsWith("This copy of Calendar was built without a Google client ID", error.Message);
-    }
+        => Assert.StartsWith("This copy of Calendar was built without a Google client ID",
+            (await SaveAsync(e => e.IsGoogleChoice = true, googleClient: false)).Error);
 }

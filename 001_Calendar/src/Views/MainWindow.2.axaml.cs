@@ -814,7 +814,7 @@ public partial class MainWindow : Window
         actionButton.Bind(ContentControl.ContentProperty, new Binding("StatusAction.Label"));
         BindResource(actionButton, TemplatedControl.ForegroundProperty, "BrandBrush");
         actionButton.Bind(Button.CommandProperty, new Binding("StatusAction.Command"));
-        actionButton.Bind(IsVisibleProperty, new Binding("StatusAction.IsVisible"));
+        actionButton.Bind(IsVisibleProperty, new Binding("StatusAction.IsVisible") { FallbackValue = false });
         actionButton.Bind(ToolTip.TipProperty, new Binding("StatusAction.ToolTip"));
         statusBar.Children.Add(actionButton);
 

@@ -154,6 +154,34 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     }
 
     [Fact]
+    public async Task WindowShowsSyncProgressAndErrors()
+    {
+        var user = await UserAsync("a");
+        var ui = new TestUi();
+        var vm = new MainWindowViewModel(new AppDataStore(_dir), Factory(), ui);
+        ui.EditAccount = async e =>
+        {
+            (e.IsOther, e.ServerUrl, e.UserName, e.Password) = (true, Server.Url, user, "secret");
+            var saved = false;
+            e.Close = s => saved = s;
+            await e.SaveCommand.ExecuteAsync(null);
+            return saved;
+        };
+        var shown = new List<string>();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.StatusText)) shown.Add(vm.StatusText); };
+        await vm.AddAccountCommand.ExecuteAsync(null);
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal([$"Adding {user}…", $"Added {user}.", "Checking for changes…"], shown.Take(3));
+        Assert.StartsWith("Updated at ", shown.Last());
+
+        // The server stops answering as one.
+        using var web = new WebServer(c => c.Response.StatusCode = 500);
+        vm.Accounts.Last().Settings.ServerUrl = vm.Accounts.Last().Settings.HomeUrl = web.Url;
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(($"{user}: 127.0.0.1 couldn't list calendars (500 InternalServerError).", true), (vm.StatusText, vm.StatusIsError));
+    }
+
+    [Fact]
     public async Task EventsWrittenBackAreOnTheServer()
     {
         var (account, data) = await AddAsync();

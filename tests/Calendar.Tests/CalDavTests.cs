@@ -44,20 +44,26 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         return new() { Kind = AccountKind.Google, UserName = email, ServerUrl = CalDavAccount.GoogleServerUrl(email) };
     }
 
-    /// <summary>The account dialog for a new account, filled in and saved as a person would.</summary>
+    /// <summary>The account dialog filled in and saved as a person would; true when it closed saved.</summary>
+    static async Task<bool> FillAsync(AccountEditorViewModel editor, Action<AccountEditorViewModel> fill)
+    {
+        fill(editor);
+        var saved = false;
+        editor.Close = s => saved = s;
+        await editor.SaveCommand.ExecuteAsync(null);
+        return saved;
+    }
+
     async Task<AccountEditorViewModel> SaveAsync(Action<AccountEditorViewModel> fill, bool googleClient = true)
     {
         var editor = new AccountEditorViewModel(Factory(googleClient), null, AccountKind.CalDav);
-        fill(editor);
-        bool? closed = null;
-        editor.Close = saved => closed = saved;
-        await editor.SaveCommand.ExecuteAsync(null);
-        Assert.Equal(editor.Error is null, closed == true);
+        var saved = await FillAsync(editor, fill);
+        Assert.Equal(editor.Error is null, saved);
         return editor;
     }
 
-    Task<AccountEditorViewModel> SaveOtherAsync(string user, string server, string password)
-        => SaveAsync(e => (e.IsOther, e.ServerUrl, e.UserName, e.Password) = (true, server, user, password));
+    static Action<AccountEditorViewModel> Other(string user, string server, string password)
+        => e => (e.IsOther, e.ServerUrl, e.UserName, e.Password) = (true, server, user, password);
 
     static IEnumerable<string> Titles(CalendarInfo calendar) => calendar.Resources
         .Select(r => EventResource.Parse(r.Href, r.ETag, r.Ics).Primary!.Summary).Order();
@@ -86,22 +92,27 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     }
 
     [Fact]
-    public async Task OtherCalDavIsVerifiedAndSyncedWithThePasswordKeptAsASecret()
+    public async Task OtherCalDavIsAddedAndSyncedWithStatusAndThePasswordKeptAsASecret()
     {
-        var settings = (await SaveOtherAsync(await UserAsync("Standup"), Server.Url, "secret")).Settings;
-        Assert.Equal($"{Server.Url}{settings.UserName}/", settings.HomeUrl);
+        var user = await UserAsync("Standup");
+        var vm = new MainWindowViewModel(new AppDataStore(_dir), Factory(), new TestUi { EditAccount = e => FillAsync(e, Other(user, Server.Url, "secret")) });
+        var shown = new List<string>();
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.StatusText)) shown.Add(vm.StatusText); };
+        await vm.AddAccountCommand.ExecuteAsync(null);
+        var account = vm.Accounts.Last();
+        Assert.Equal(["Standup"], Titles(account.Data.Calendars.Single(c => c.Name == "work")));
+        Assert.Equal($"{Server.Url}{user}/", account.Settings.HomeUrl);
+        Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(_dir, "state.json")));
+        Assert.Equal("secret", Factory().Secrets.Get(SecretKeys.Password(account.Settings.Id)));
 
-        // Saved as the window saves a new account: settings in state.json, the password in the store.
-        var store = new AppDataStore(_dir);
-        var state = store.Load();
-        state.Accounts.Add(settings);
-        store.Save(state);
-        Factory().Secrets.Set(SecretKeys.Password(settings.Id), "secret");
-        Assert.DoesNotContain("secret", File.ReadAllText(store.FilePath));
-
-        var data = new AccountData();
-        await Factory().Create(store.Load().Accounts.Single(a => a.Id == settings.Id)).SyncAsync(data, Ct);
-        Assert.Equal(["Standup"], Titles(Assert.Single(data.Calendars)));
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal([$"Adding {user}…", $"Added {user}.", "Checking for changes…"], shown.Take(3));
+        Assert.StartsWith("Updated at ", shown.Last());
+        // The server stops answering as one.
+        using var web = new WebServer(c => c.Response.StatusCode = 500);
+        account.Settings.ServerUrl = account.Settings.HomeUrl = web.Url;
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(($"{user}: 127.0.0.1 couldn't list calendars (500 InternalServerError).", true), (vm.StatusText, vm.StatusIsError));
 
         // The other cards fill in their own addresses.
         foreach (var (pick, provider) in new (Action<AccountEditorViewModel>, CalDavProvider)[]
@@ -117,7 +128,7 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
     [Fact]
     public async Task WrongPasswordOrAddressSaysSo()
     {
-        var editor = await SaveOtherAsync(Server.NewUser(), Server.Url, "wrong");
+        var editor = await SaveAsync(Other(Server.NewUser(), Server.Url, "wrong"));
         Assert.StartsWith("127.0.0.1 didn't accept the user name or password", editor.Error);
         Assert.Contains("app-specific password", editor.Error);
         Assert.False(editor.CanSaveAnyway);
@@ -130,10 +141,10 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
                 "</prop><status>HTTP/1.1 200 OK</status></propstat></response></multistatus>");
         });
         Assert.Equal("Calendar couldn't find any calendars at 127.0.0.1. Check the server address.",
-            (await SaveOtherAsync("someone", web.Url, "secret")).Error);
+            (await SaveAsync(Other("someone", web.Url, "secret"))).Error);
         // Radicale finds the home from its root whatever the path; a user without calendars has none.
         Assert.Equal("Signed in, but this account has no calendars Calendar can show.",
-            (await SaveOtherAsync(Server.NewUser(), Server.Url + "wrong/", "secret")).Error);
+            (await SaveAsync(Other(Server.NewUser(), Server.Url + "wrong/", "secret"))).Error);
     }
 
     [Fact]
@@ -151,34 +162,6 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         await account.SyncAsync(data, Ct);
         Assert.Equal(["a", "b"], Titles(work));
         Assert.Equal(["Kept"], Titles(home));
-    }
-
-    [Fact]
-    public async Task WindowShowsSyncProgressAndErrors()
-    {
-        var user = await UserAsync("a");
-        var ui = new TestUi();
-        var vm = new MainWindowViewModel(new AppDataStore(_dir), Factory(), ui);
-        ui.EditAccount = async e =>
-        {
-            (e.IsOther, e.ServerUrl, e.UserName, e.Password) = (true, Server.Url, user, "secret");
-            var saved = false;
-            e.Close = s => saved = s;
-            await e.SaveCommand.ExecuteAsync(null);
-            return saved;
-        };
-        var shown = new List<string>();
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.StatusText)) shown.Add(vm.StatusText); };
-        await vm.AddAccountCommand.ExecuteAsync(null);
-        await vm.RefreshCommand.ExecuteAsync(null);
-        Assert.Equal([$"Adding {user}…", $"Added {user}.", "Checking for changes…"], shown.Take(3));
-        Assert.StartsWith("Updated at ", shown.Last());
-
-        // The server stops answering as one.
-        using var web = new WebServer(c => c.Response.StatusCode = 500);
-        vm.Accounts.Last().Settings.ServerUrl = vm.Accounts.Last().Settings.HomeUrl = web.Url;
-        await vm.RefreshCommand.ExecuteAsync(null);
-        Assert.Equal(($"{user}: 127.0.0.1 couldn't list calendars (500 InternalServerError).", true), (vm.StatusText, vm.StatusIsError));
     }
 
     [Fact]

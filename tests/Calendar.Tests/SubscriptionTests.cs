@@ -25,42 +25,34 @@ public sealed class SubscriptionTests : IDisposable
         WebServer.Write(c, _body);
     });
 
-    ICalendarAccount Subscribe(string url)
-        => CalDavTests.Factory(_dir).Create(new AccountSettings { Kind = AccountKind.Subscription, SubscriptionUrl = url });
-
-    [Fact]
-    public async Task FeedBecomesAReadOnlyCalendarNamedAndColouredByIt()
+    /// <summary>Subscribed through the dialog, as a person does.</summary>
+    async Task<AccountEditorViewModel> SubscribeAsync(string url)
     {
-        using var web = Serve();
-        // Subscribed through the dialog, as a person does; the window then syncs the new account.
-        var editor = new AccountEditorViewModel(CalDavTests.Factory(_dir), null, AccountKind.Subscription) { SubscriptionUrl = web.Url + "h.ics" };
+        var editor = new AccountEditorViewModel(CalDavTests.Factory(_dir), null, AccountKind.Subscription) { SubscriptionUrl = url };
         await editor.SaveCommand.ExecuteAsync(null);
-        Assert.Equal("Holidays", editor.Settings.Name);
-        var account = CalDavTests.Factory(_dir).Create(editor.Settings);
-        var data = new AccountData();
-        await account.SyncAsync(data, CancellationToken.None);
-
-        var calendar = Assert.Single(data.Calendars);
-        Assert.Equal(("Holidays", "#C239B3", true), (calendar.Name, calendar.Color, calendar.ReadOnly));
-        Assert.Contains("SUMMARY:New Year", Assert.Single(calendar.Resources).Ics);
-        await Assert.ThrowsAsync<AppException>(() => account.PutAsync(calendar, "h1", Feed, null, false, CancellationToken.None));
-        Assert.Equal("https://example.com/h.ics", SubscriptionAccount.NormalizeUrl("webcal://example.com/h.ics").AbsoluteUri);
+        return editor;
     }
 
     [Fact]
-    public async Task RefreshSendsTheValidatorsBackAndKeepsTheEventsOnNotModified()
+    public async Task FeedBecomesAReadOnlyCalendarNamedAndColouredByItAndRefreshesWithItsValidators()
     {
         using var web = Serve();
-        var store = new AppDataStore(_dir);
-        var account = Subscribe(web.Url + "h.ics");
-        var data = new AccountData();
+        var settings = (await SubscribeAsync(web.Url + "h.ics")).Settings;
+        Assert.Equal("Holidays", settings.Name);
+        // The window then syncs the new account, keeps its data, and refreshes it later.
+        var account = CalDavTests.Factory(_dir).Create(settings);
+        var (store, data) = (new AppDataStore(_dir), new AccountData());
         await account.SyncAsync(data, CancellationToken.None);
-        store.SaveAccount(account.Settings.Id, data);
+        store.SaveAccount(settings.Id, data);
+        var calendar = Assert.Single(data.Calendars);
+        Assert.Equal(("Holidays", "#C239B3", true), (calendar.Name, calendar.Color, calendar.ReadOnly));
+        await Assert.ThrowsAsync<AppException>(() => account.PutAsync(calendar, "h1", Feed, null, false, CancellationToken.None));
 
-        data = store.LoadAccount(account.Settings.Id);
+        data = store.LoadAccount(settings.Id);
         await account.SyncAsync(data, CancellationToken.None);
-        Assert.Equal(("\"v1\"", "Mon, 01 Jan 2024 00:00:00 GMT"), (web.Requests[1]["If-None-Match"], web.Requests[1]["If-Modified-Since"]));
+        Assert.Equal(("\"v1\"", "Mon, 01 Jan 2024 00:00:00 GMT"), (web.Requests[2]["If-None-Match"], web.Requests[2]["If-Modified-Since"]));
         Assert.Contains("SUMMARY:New Year", Assert.Single(Assert.Single(data.Calendars).Resources).Ics);
+        Assert.Equal("https://example.com/h.ics", SubscriptionAccount.NormalizeUrl("webcal://example.com/h.ics").AbsoluteUri);
     }
 
     [Fact]
@@ -68,7 +60,6 @@ public sealed class SubscriptionTests : IDisposable
     {
         _body = "<html><body>Not here</body></html>";
         using var web = Serve();
-        var error = await Assert.ThrowsAsync<AppException>(() => Subscribe(web.Url + "h.ics").SyncAsync(new AccountData(), CancellationToken.None));
-        Assert.Equal("127.0.0.1 didn't send a calendar. Check the address.", error.Message);
+        Assert.Equal("127.0.0.1 didn't send a calendar. Check the address.", (await SubscribeAsync(web.Url + "h.ics")).Error);
     }
 }

@@ -1432,7 +1432,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             foreach (var item in items)
             {
-                if (IsCalendarLink(item)) await SubscribeToAsync(item);
+                if (IsCalendarLink(item) || SingleInstance.Link(item) is not null && IsCalendarFile(item)) await SubscribeToAsync(item);
                 else if (IsCalendarFile(item)) await ImportFileAsync(item);
                 else await _ui.AskAsync($"Calendar can't open “{(SingleInstance.Link(item) is null ? Path.GetFileName(item) : item)}”",
                     "Calendar opens calendar files (.ics), which other calendars and apps export and invitations carry, and webcal: links.", "OK");

@@ -46,16 +46,16 @@ sealed class TestUi : IUiServices
 /// <summary>The main view model joined to the real store, secret store and account factory, as App joins them.</summary>
 sealed class AppHarness
 {
-    public string Dir { get; } = Directory.CreateTempSubdirectory("cal-").FullName;
+    public string Dir { get; }
     public TestUi Ui { get; } = new();
     public AppDataStore Store { get; }
     public ISecretStore Secrets { get; }
     public CalendarAccountFactory Factory { get; }
     public MainWindowViewModel Vm { get; }
 
-    public AppHarness(string? googleClientId = null, string microsoftClientId = "")
+    public AppHarness(string? googleClientId = null, string microsoftClientId = "", string? dir = null)
     {
-        Store = new AppDataStore(Dir);
+        Store = new AppDataStore(Dir = dir ?? Directory.CreateTempSubdirectory("cal-").FullName);
         Secrets = new PlatformSecretStore(Store.Directory, CalendarApp.Identity);
         var http = CalDavClient.CreateHttpClient("Calendar/test");
         var builtIn = new Dictionary<string, OAuthClient>();

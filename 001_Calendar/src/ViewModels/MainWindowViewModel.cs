@@ -221,6 +221,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(FirstDayOfWeek));
         OnPropertyChanged(nameof(DayStartHour));
+        OnPropertyChanged(nameof(State)); // the time grid reads State.DefaultDurationMinutes
     }
 
     /// <summary>Where the time grids start.</summary>

@@ -1,8 +1,11 @@
 using System.Reflection;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Calendar.Core;
 using Calendar.Services;
 using Calendar.ViewModels;
+using Calendar.Views;
 
 namespace Calendar.Tests;
 
@@ -27,8 +30,6 @@ public class SettingsTests
     {
         var h = await AppHarness.StartAsync();
         var s = new SettingsViewModel(h.Vm);
-        var changed = new List<string?>();
-        h.Vm.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
         s.WeekStart = s.WeekStarts.Single(w => w.Value == WeekStartSetting.Monday);
         s.DayStart = s.Hours[10];
@@ -44,10 +45,7 @@ public class SettingsTests
         Assert.Equal(DayOfWeek.Monday, h.Vm.Days[0].DayOfWeek);
         Assert.Equal(10, h.Vm.DayStartHour);
         Assert.Equal("Work", h.Vm.DefaultCalendar()!.Name);
-        // The views re-read the week start, the first hour and (through State) the duration.
-        Assert.Contains(nameof(h.Vm.FirstDayOfWeek), changed);
-        Assert.Contains(nameof(h.Vm.DayStartHour), changed);
-        Assert.Contains(nameof(h.Vm.State), changed);
+        Assert.Equal(30, h.Vm.DefaultDurationMinutes);
 
         var again = new AppHarness(dir: h.Dir);
         var s2 = new SettingsViewModel(again.Vm);
@@ -55,6 +53,20 @@ public class SettingsTests
             (s2.WeekStart.Value, s2.DayStart.Hour, s2.DefaultCalendar!.Name, s2.DefaultDuration.Minutes,
              s2.DefaultAlert.Minutes, s2.ShowAlerts, s2.SyncInterval.Minutes));
         Assert.Equal(DayOfWeek.Monday, again.Vm.Days[0].DayOfWeek);
+    }
+
+    [AvaloniaFact]
+    public void The_window_views_follow_a_change_at_once()
+    {
+        var window = WindowStartTests.Start(Path.Combine(Path.GetTempPath(), "cal-settings-" + Guid.NewGuid().ToString("N")));
+        var s = new SettingsViewModel((MainWindowViewModel)window.DataContext!);
+        s.WeekStart = s.WeekStarts.Single(w => w.Value == WeekStartSetting.Saturday);
+        s.DayStart = s.Hours[6];
+        s.DefaultDuration = s.Durations.Single(d => d.Minutes == 45);
+        Dispatcher.UIThread.RunJobs();
+        var grid = window.GetLogicalDescendants().OfType<TimeGridView>().Single();
+        Assert.Equal((6, 45, DayOfWeek.Saturday), (grid.DayStartHour, grid.DefaultDuration, grid.Days[0].DayOfWeek));
+        window.Close();
     }
 
     [Fact]

@@ -221,11 +221,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(FirstDayOfWeek));
         OnPropertyChanged(nameof(DayStartHour));
-        OnPropertyChanged(nameof(State)); // the time grid reads State.DefaultDurationMinutes
+        OnPropertyChanged(nameof(DefaultDurationMinutes));
     }
 
     /// <summary>Where the time grids start.</summary>
     public int DayStartHour => _state.DayStartHour;
+    public int DefaultDurationMinutes => _state.DefaultDurationMinutes;
 
     public (DateTime Start, DateTime End) Range
     {

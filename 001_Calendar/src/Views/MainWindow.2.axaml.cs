@@ -724,8 +724,8 @@ public partial class MainWindow : Window
         timeGrid.Bind(TimeGridView.DaysProperty, new Binding("Days"));
         timeGrid.Bind(TimeGridView.OccurrencesProperty, new Binding("Occurrences"));
         timeGrid.Bind(TimeGridView.DayStartHourProperty, new Binding("DayStartHour"));
-        // A nested path, so the binding yields no value while Settings is null.
-        timeGrid.Bind(TimeGridView.DefaultDurationProperty, new Binding("State.DefaultDurationMinutes"));
+        // Read from the view model, which says when a setting changes it (the state itself doesn't).
+        timeGrid.Bind(TimeGridView.DefaultDurationProperty, new Binding("DefaultDurationMinutes"));
         views.Children.Add(timeGrid);
 
         var month = Register(names, new MonthView { Margin = new Thickness(0) }, "Month");

@@ -44,8 +44,9 @@ public class SettingsTests
         Assert.Equal((TimeSpan.FromMinutes(30), true), (Timer(h.Vm).Interval, Timer(h.Vm).IsEnabled));
         Assert.Equal(DayOfWeek.Monday, h.Vm.Days[0].DayOfWeek);
         Assert.Equal(10, h.Vm.DayStartHour);
-        Assert.Equal("Work", h.Vm.DefaultCalendar()!.Name);
-        Assert.Equal(30, h.Vm.DefaultDurationMinutes);
+        await h.Vm.NewEventCommand.ExecuteAsync(null);
+        Assert.True(h.Vm.Editor!.TryDraft(out var draft, out _));
+        Assert.Equal(("Work", 30.0, -15.0), (h.Vm.Editor.Calendar.Name, (draft.End - draft.Start).TotalMinutes, draft.Alarms.Single().TotalMinutes));
 
         var again = new AppHarness(dir: h.Dir);
         var s2 = new SettingsViewModel(again.Vm);

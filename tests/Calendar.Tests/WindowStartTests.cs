@@ -8,6 +8,9 @@ using Calendar.ViewModels;
 using Calendar.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Calendar.Tests.TestAppBuilder))]
+// Every test runs on the one headless UI thread: the view models start dispatcher timers, which
+// bind the dispatcher to whichever thread touches it first.
+[assembly: AvaloniaTestFramework]
 
 namespace Calendar.Tests;
 

@@ -14,7 +14,7 @@ namespace Calendar.Tests;
 public sealed class AccountServerTests
 {
     /// <summary>One server for the whole run, as the Graph account reads its root once.</summary>
-    static readonly Lazy<Task<string>> Server = new(async () =>
+    internal static readonly Lazy<Task<string>> Server = new(async () =>
     {
         var app = Servers.StandIns.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync();
@@ -24,9 +24,9 @@ public sealed class AccountServerTests
     });
 
     /// <summary>A week ahead, well inside the window the Graph account syncs.</summary>
-    static readonly DateTime Day = DateTime.Today.AddDays(7);
+    internal static readonly DateTime Day = DateTime.Today.AddDays(7);
 
-    static async Task<ICalendarAccount> Open(AccountKind kind, string password = "password")
+    internal static async Task<ICalendarAccount> Open(AccountKind kind, string password = "password")
     {
         var url = await Server.Value;
         var dir = Directory.CreateTempSubdirectory().FullName;
@@ -69,7 +69,7 @@ public sealed class AccountServerTests
         calendar.Resources.Add(new StoredResource { Href = saved.Href, ETag = saved.ETag, Ics = saved.Ics ?? resource.Serialize() });
     }
 
-    static Task Create(ICalendarAccount account, CalendarInfo calendar, string title, int hour, RecurrenceRule? rule = null)
+    internal static Task Create(ICalendarAccount account, CalendarInfo calendar, string title, int hour, RecurrenceRule? rule = null)
     {
         var draft = new EventDraft { Title = title, Start = Day.AddHours(hour), End = Day.AddHours(hour + 1), Rule = rule };
         return Put(account, calendar, EventResource.Create(account.NewHref(calendar, Guid.NewGuid().ToString()), EventEditing.NewEvent(draft, TimeZoneInfo.Local)), true);

@@ -8,6 +8,9 @@ using Calendar.ViewModels;
 using Calendar.Views;
 
 [assembly: AvaloniaTestApplication(typeof(Calendar.Tests.TestAppBuilder))]
+// The headless tests set up Avalonia's UI thread while view-model tests start DispatcherTimers on theirs;
+// run side by side, one of them now and then takes the UI thread from the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Calendar.Tests;
 

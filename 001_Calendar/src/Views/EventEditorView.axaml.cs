@@ -14,6 +14,10 @@ public partial class EventEditorView : UserControl
     public EventEditorView()
     {
         InitializeComponent();
+        // The box's own key handling would take the first ↑/↓ (to clear the selection the focus
+        // made), so the time boxes see keys on their way down, before the box does.
+        StartTimeBox.AddHandler(KeyDownEvent, OnTimeKeyDown, RoutingStrategies.Tunnel);
+        EndTimeBox.AddHandler(KeyDownEvent, OnTimeKeyDown, RoutingStrategies.Tunnel);
     }
 
     private EventEditorViewModel? Editor => DataContext as EventEditorViewModel;

@@ -22,12 +22,15 @@ public class WindowInputTests
         return (window, vm);
     }
 
+    /// <summary>The week grid's scrolled hours.</summary>
+    static Control Body(TimeGridView grid) => (Control)grid.GetVisualDescendants().OfType<ScrollViewer>().Single().Content!;
+
     /// <summary>Where the week grid shows a time, in the window.</summary>
     static Point At(MainWindow window, DateTime time)
     {
         Dispatcher.UIThread.RunJobs();
         var grid = window.GetVisualDescendants().OfType<TimeGridView>().Single();
-        var body = (Control)grid.GetVisualDescendants().OfType<ScrollViewer>().Single().Content!;
+        var body = Body(grid);
         var column = (body.Bounds.Width - 56) / grid.Days.Count;
         var p = new Point(56 + (time.Date - grid.Days[0]).Days * column + column / 2, time.TimeOfDay.TotalHours * 48 + 6);
         return body.TranslatePoint(p, window)!.Value;
@@ -72,8 +75,7 @@ public class WindowInputTests
         vm.Editor!.Title = "Dentist visit";
         await vm.Editor.SaveCommand.ExecuteAsync(null);
         vm.CloseEditor();
-        var grid = window.GetVisualDescendants().OfType<TimeGridView>().Single();
-        var body = (Control)grid.GetVisualDescendants().OfType<ScrollViewer>().Single().Content!;
+        var body = Body(window.GetVisualDescendants().OfType<TimeGridView>().Single());
         window.MouseMove(At(window, start));
         Assert.Equal(vm.Occurrences.Single().Tooltip, ToolTip.GetTip(body));
         await vm.MoveOccurrenceAsync(vm.Occurrences.Single(), start.AddHours(3), start.AddHours(4));

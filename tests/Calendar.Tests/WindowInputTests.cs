@@ -44,7 +44,7 @@ public class WindowInputTests
     }
 
     [AvaloniaFact]
-    public async Task A_double_click_with_an_event_open_makes_the_draft_where_it_landed_and_up_nudges_its_start()
+    public async Task A_double_click_with_an_event_open_makes_the_draft_where_it_landed_and_up_nudges_its_start_once()
     {
         var (window, vm) = await StartAsync();
         await vm.BeginNewEventAsync(vm.Days[1].AddHours(10), vm.Days[1].AddHours(11), false);
@@ -63,6 +63,11 @@ public class WindowInputTests
         Assert.Equal(box.Text, box.SelectedText);
         window.KeyPress(Key.Up, RawInputModifiers.None, PhysicalKey.ArrowUp, null);
         Assert.Equal(Fmt.Time(vm.Days[3].AddHours(15.25)), vm.Editor!.StartTime);
+        // Enter commits and saves; the nudge already moved the end, so it must not move again.
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await WindowStartTests.Until(() => vm.Editor is null || !vm.Editor.IsNew);
+        var saved = vm.Occurrences.Single(o => o.Start == vm.Days[3].AddHours(15.25));
+        Assert.Equal(vm.Days[3].AddHours(16.25), saved.End);
         window.Close();
     }
 

@@ -81,6 +81,7 @@ public partial class EventEditorView : UserControl
             box.Text = Fmt.Time(DateTime.Today.AddMinutes(mins));
             if (start) ed.CommitStartTime(was);
             else ed.CommitEndTime(was);
+            _timeBefore = box.Text;
             box.CaretIndex = box.Text?.Length ?? 0;
             e.Handled = true;
         }

@@ -84,8 +84,9 @@ public sealed class AppDataStore
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
             // The caller falls back to defaults, and the next save replaces this file. The .bak
-            // copy keeps the unreadable content and overwrites any earlier backup.
-            try { File.Copy(path, path + ".bak", overwrite: true); } catch (IOException) { }
+            // copy keeps the unreadable content and overwrites any earlier backup; a file that
+            // can't be read can't be copied either, and then there is no backup.
+            try { File.Copy(path, path + ".bak", overwrite: true); } catch (Exception copy) when (copy is IOException or UnauthorizedAccessException) { }
             return null;
         }
     }

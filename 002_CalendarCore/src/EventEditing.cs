@@ -287,7 +287,7 @@ public static class EventEditing
             {
                 // Instances are counted in UTC up to the split point; DateTime.MaxValue stands for
                 // no upper limit on the expansion.
-                var earlier = resource.InstanceStarts(DateTime.MaxValue).TakeWhile(s => s.ToUtc(resource.Zones, local) < instanceUtc).Count();
+                var earlier = resource.InstanceStarts(DateTime.MaxValue, local).TakeWhile(s => s.ToUtc(resource.Zones, local) < instanceUtc).Count();
                 // A rule with COUNT=0 would be empty, so at least one instance is kept even when
                 // the split comes first.
                 rule.Count = Math.Max(1, earlier);
@@ -312,8 +312,11 @@ public static class EventEditing
                 resource.RemoveOverride(exception);
             }
         }
-        // An RDATE property is removed only when every date in it falls on or after the split; a
-        // list with earlier dates stays whole.
+        // Dates on or after the split are dropped from each RDATE property, and a property left
+        // with none is removed.
+        foreach (var rdate in master.Component.All("RDATE"))
+            rdate.Value = string.Join(',', rdate.Value.Split(',').Where(item => CalDateTime.ListFromProperty(new CalProperty("RDATE", item, rdate.Parameters))
+                .All(d => d.ToUtc(resource.Zones, local) < instanceUtc)));
         master.Component.Properties.RemoveAll(p => p.Name == "RDATE"
             && CalDateTime.ListFromProperty(p).All(d => d.ToUtc(resource.Zones, local) >= instanceUtc));
         master.Touch();

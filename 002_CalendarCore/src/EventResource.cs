@@ -174,7 +174,7 @@ public sealed class EventResource
     }
 
     /// <summary>Instance starts from the master's start up to <paramref name="limitFrame"/>, master's frame.</summary>
-    internal IEnumerable<ICal.CalDateTime> InstanceStarts(DateTime limitFrame)
+    internal IEnumerable<ICal.CalDateTime> InstanceStarts(DateTime limitFrame, TimeZoneInfo local)
     {
         var master = Master;
         if (master is null)
@@ -189,8 +189,7 @@ public sealed class EventResource
             yield break;
         }
 
-        // This always expands against the machine's zone, whatever zone callers use elsewhere.
-        var local = TimeZoneInfo.Local;
+        // This expands against the caller's zone, as Occurrences does.
         foreach (var candidate in rule.Expand(master.Start.Value, UntilInFrame(rule, master.Start, local)))
         {
             if (candidate > limitFrame)

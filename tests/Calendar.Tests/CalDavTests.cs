@@ -145,6 +145,40 @@ public sealed class CalDavTests(RadicaleServers servers) : IClassFixture<Radical
         // Radicale finds the home from its root whatever the path; a user without calendars has none.
         Assert.Equal("Signed in, but this account has no calendars Calendar can show.",
             (await SaveAsync(Other(Server.NewUser(), Server.Url + "wrong/", "secret"))).Error);
+        // A web page at every address, the well-known one too: discovery goes on, then says so.
+        using var page = new WebServer(c => WebServer.Write(c, "<!DOCTYPE html><html><head><meta charset=utf-8></head><body>Welcome</body></html>"));
+        Assert.Equal("127.0.0.1 didn't answer as a CalDAV server. Check the server address.",
+            (await SaveAsync(Other("someone", page.Url, "secret"))).Error);
+
+        // A redirect to another tenant of a shared domain is refused before the password goes there.
+        var hosts = new List<string>();
+        var shared = new CalendarAccountFactory(new PlatformSecretStore(_dir, CalendarApp.Identity), new HttpClient(new Answer(r =>
+        {
+            hosts.Add(r.RequestUri!.Host);
+            return new HttpResponseMessage(HttpStatusCode.Redirect) { Headers = { Location = new Uri("https://two.example.co.uk/dav/") } };
+        })));
+        var redirected = new AccountEditorViewModel(shared, null, AccountKind.CalDav);
+        Assert.False(await FillAsync(redirected, Other("me", "one.example.co.uk", "pw")));
+        Assert.Equal("one.example.co.uk sent Calendar to another server (two.example.co.uk). Enter that address instead.", redirected.Error);
+        Assert.DoesNotContain("two.example.co.uk", hosts);
+
+        // While a check runs, the Sign In Again button is disabled with Save.
+        using var gate = new ManualResetEventSlim();
+        using var slow = new WebServer(c => { gate.Wait(); c.Response.StatusCode = 500; });
+        var waiting = new AccountEditorViewModel(Factory(), null, AccountKind.CalDav);
+        Other("me", slow.Url, "pw")(waiting);
+        var disabled = false;
+        waiting.SignInAgainCommand.CanExecuteChanged += (_, _) => disabled |= !waiting.SignInAgainCommand.CanExecute(null);
+        var saving = waiting.SaveCommand.ExecuteAsync(null);
+        Assert.True(disabled);
+        gate.Set();
+        await saving;
+    }
+
+    /// <summary>Answers every request in-process, for host names that no server here has.</summary>
+    sealed class Answer(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) => Task.FromResult(answer(request));
     }
 
     [Fact]

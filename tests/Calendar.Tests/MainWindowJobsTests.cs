@@ -173,6 +173,9 @@ public class MainWindowJobsTests
         var review = await AddAsync(vm, Day.AddHours(9), "Review");
         await vm.MoveOccurrenceAsync(review, Day.AddHours(13), Day.AddHours(15));
         Assert.Equal((Day.AddHours(13), Day.AddHours(15)), (Shown(vm, "Review").Single().Start, Shown(vm, "Review").Single().End));
+        vm.Editor!.Title = "Design review";          // typed into its open editor, then dragged
+        await vm.MoveOccurrenceAsync(Shown(vm, "Review").Single(), Day.AddHours(10), Day.AddHours(11));
+        Assert.Equal(Day.AddHours(10), Shown(vm, "Design review").Single().Start);
 
         await vm.BeginNewEventAsync(Day.AddHours(8), Day.AddHours(9), false);
         await vm.MoveOccurrenceAsync(vm.Occurrences.Single(o => o.IsDraft), Day.AddHours(16), Day.AddHours(17));

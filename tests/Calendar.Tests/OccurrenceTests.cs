@@ -46,6 +46,9 @@ public class OccurrenceTests
         Assert.Equal("Moved", list[2].Event.Summary);
         Assert.Equal(new DateTime(2024, 1, 8, 9, 0, 0), list[2].OriginalStart.Value);
         Assert.Equal(TimeSpan.FromMinutes(30), list[1].End - list[1].Start);
+        // An hourly rule with no end stops at its cap instead of running to the end of time.
+        Assert.True(RecurrenceRule.TryParse("FREQ=HOURLY", out var hourly));
+        Assert.Equal(100001, hourly.Expand(new DateTime(2024, 1, 1), null).Count());
     }
 
     [Fact]

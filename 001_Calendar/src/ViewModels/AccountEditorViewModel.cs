@@ -253,6 +253,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
+    [NotifyCanExecuteChangedFor(nameof(SignInAgainCommand))]
     private bool _isWorking;
 
     [ObservableProperty] private bool _canSaveAnyway;
@@ -486,6 +487,10 @@ public sealed partial class AccountEditorViewModel : ObservableObject
             // The buttons re-enable and the progress text clears.
             IsWorking = false;
             Progress = string.Empty;
+            // The connection is over, so its deadline timer goes; Cancel and StopWaiting then
+            // have nothing to cancel.
+            _cts.Dispose();
+            _cts = null;
         }
     }
 

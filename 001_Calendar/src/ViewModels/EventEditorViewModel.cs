@@ -254,8 +254,9 @@ public sealed partial class EventEditorViewModel : ObservableObject
             start = sd.Date + st;
             end = ed.Date + et;
         }
-        // An end equal to the start is accepted, so an event of zero length can be saved.
-        if (end < start) { error = "The event ends before it starts."; return false; }
+        // An end equal to the start is accepted for a timed event, so an event of zero length can
+        // be saved; an all-day event ends at least a day after it starts.
+        if (end < start || (IsAllDay && end == start)) { error = "The event ends before it starts."; return false; }
 
         var rule = BuildRule(start, out error);
         // BuildRule reports a problem through error and returns null, so a null rule alone doesn't

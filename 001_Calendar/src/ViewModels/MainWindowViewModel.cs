@@ -377,12 +377,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var busy = new HashSet<DateTime>();
             foreach (var o in vms)
-                for (var d = o.Start.Date; d < o.End || d == o.Start.Date; d = d.AddDays(1))
+                // The walk starts at the year's first day for an event that began before it.
+                for (var d = o.Start.Date < start ? start : o.Start.Date; d < o.End || d == o.Start.Date; d = d.AddDays(1))
                 {
                     busy.Add(d);
                     // This only stops the inner loop for the current occurrence. It caps the days
                     // walked for a very long event, not the set as a whole.
-                    if (busy.Count > 400) break;
+                    if ((d - start).Days > 400) break;
                 }
             // BusyDays is recomputed only in year view; other views leave the last set in place.
             BusyDays = busy;
@@ -957,7 +958,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Rebuild();
             return;
         }
-        var draft = EventDraft.From(occurrence) with { Start = start, End = end };
+        // The event open in the editor moves with the changes made there, so they aren't lost.
+        var draft = (Editor is { } open && open.Occurrence?.Key == vm.Key && open.TryDraft(out var edited, out _) ? edited : EventDraft.From(occurrence))
+            with { Start = start, End = end };
         var scope = EditScope.AllEvents;
         if (occurrence.IsRecurring)
         {
@@ -1096,6 +1099,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (remove is not ("Remove" or "Unsubscribe")) return;
         // The editor closes first, so no open editor points into an account that no longer exists.
         if (Editor?.Calendar.Account == account || Editor?.Occurrence?.Calendar.Account == account) CloseEditor();
+        // A sync of the account still running finishes first, so it can't save the data again
+        // after it is deleted below.
+        await account.Gate.WaitAsync();
+        account.Gate.Release();
         Accounts.Remove(account);
         _state.Accounts.Remove(account.Settings);
         // Local data and stored secrets go with the account, so adding the same server again

@@ -78,9 +78,8 @@ public partial class MainWindow : Window
 
     private void AddStyles()
     {
-        // Styles added later win over earlier ones of equal specificity, but these compact
-        // selectors are more specific anyway, so each pair of base and compact rules can be
-        // reordered without changing which one applies.
+        // Styles added later win over earlier ones that set the same property, whatever their
+        // selectors, so each compact rule comes after its base rule.
         Styles.Add(new Style(x => x.OfType<Border>().Class("navPane"))
         {
             Setters = { new Setter(Layoutable.WidthProperty, 248d) },
@@ -95,10 +94,6 @@ public partial class MainWindow : Window
                 new Setter(Layoutable.WidthProperty, double.NaN),
                 new Setter(Border.PaddingProperty, new Thickness(10)),
             },
-        });
-        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Border>().Class("calRow"))
-        {
-            Setters = { new Setter(Layoutable.HeightProperty, 44d) },
         });
         Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Button>().Class("sideCommand"))
         {
@@ -160,13 +155,8 @@ public partial class MainWindow : Window
                 new Setter(Layoutable.MinHeightProperty, 36d),
             },
         });
-        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Button>().Class("today"))
-        {
-            Setters = { new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 8, 12, 8)) },
-        });
         // This is a second style for the same search selector as the margin-only one above. Both
-        // apply together, and the compact margin rule still outranks this one through its more
-        // specific selector.
+        // apply together, and as this one sets no margin, the compact margin rule still applies.
         Styles.Add(new Style(x => x.OfType<TextBox>().Class("search"))
         {
             Setters =
@@ -213,6 +203,10 @@ public partial class MainWindow : Window
         {
             Setters = { new Setter(Border.BackgroundProperty, new DynamicResourceExtension("NavHover")) },
         });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Border>().Class("calRow"))
+        {
+            Setters = { new Setter(Layoutable.HeightProperty, 44d) },
+        });
         // Transparent background for the same hit-testing reason as calendar rows. The compact
         // style for "today" only overrides the padding.
         Styles.Add(new Style(x => x.OfType<Button>().Class("today"))
@@ -225,6 +219,10 @@ public partial class MainWindow : Window
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 4, 12, 4)),
                 new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(4)),
             },
+        });
+        Styles.Add(new Style(x => x.OfType<Grid>().Class("compact").Descendant().OfType<Button>().Class("today"))
+        {
+            Setters = { new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 8, 12, 8)) },
         });
         Styles.Add(new Style(x => x.OfType<Border>().Class("hairline"))
         {
@@ -352,7 +350,7 @@ public partial class MainWindow : Window
         searchBox.Bind(IsVisibleProperty, new Binding("ShowsSearch"));
         // Handled is included for direct and bubbling key events so the handler still runs when
         // the TextBox itself handles a key first.
-        searchBox.AddHandler(InputElement.KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        searchBox.AddHandler(InputElement.KeyDownEvent, OnSearchKeyDown, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: true);
         AutomationProperties.SetName(searchBox, "Search events");
 
         // The ring is drawn as an arc ending 0.01 short of its start because an arc whose

@@ -337,7 +337,10 @@ public sealed class CalDavClient
 
         var text = await response.Content.ReadAsStringAsync(ct);
         // Relative hrefs resolve against the last hop's address, not the address first asked for.
-        return (XDocument.Parse(text), response.RequestMessage?.RequestUri ?? uri);
+        // A web page instead of a multistatus document (a 200 HTML page at the well-known address)
+        // is an AppException, so discovery goes on to the next candidate.
+        try { return (XDocument.Parse(text), response.RequestMessage?.RequestUri ?? uri); }
+        catch (System.Xml.XmlException e) { throw new AppException($"{uri.Host} didn't answer as a CalDAV server. Check the server address.", e); }
     }
 
     private static StringContent XmlContent(XDocument body)
@@ -403,9 +406,12 @@ public sealed class CalDavClient
                 var next = location.IsAbsoluteUri ? location : new Uri(current, location);
                 response.Dispose();
 
-                // Anything that redirects *off* the server the user named is refused: the
-                // credentials we presented go to the address the user entered, and nothing else.
-                if (!SameSite(uri, next) || (uri.Scheme == "https" && next.Scheme != "https"))
+                // Anything that redirects *off* the server the user named, or below it, is refused:
+                // the credentials we presented go to the address the user entered, and nothing else.
+                // A sibling host is refused too, since it may belong to another tenant of a shared
+                // domain (one.example.co.uk → other.example.co.uk).
+                if (!(next.Host.Equals(uri.Host, StringComparison.OrdinalIgnoreCase) || next.Host.EndsWith("." + uri.Host, StringComparison.OrdinalIgnoreCase))
+                    || (uri.Scheme == "https" && next.Scheme != "https"))
                     throw new AppException($"{uri.Host} sent Calendar to another server ({next.Host}). Enter that address instead.");
 
                 current = next;

@@ -98,8 +98,9 @@ public sealed class SubscriptionAccount : ICalendarAccount
                     throw FriendlyErrors.ForStatus(response.StatusCode, current.Host, "send the calendar");
 
                 var body = await response.Content.ReadAsStringAsync(ct);
-                // Validators are saved before parsing, so they are stored even when the body turns
-                // out not to be a calendar.
+                // Validators are saved before parsing; a body that turns out not to be a calendar
+                // clears them again, so the next sync fetches the feed whole instead of being told
+                // that nothing changed.
                 data.ETag = response.Headers.ETag?.ToString();
                 data.LastModified = response.Content.Headers.LastModified?.ToString("R");
 
@@ -107,6 +108,7 @@ public sealed class SubscriptionAccount : ICalendarAccount
                 try { whole = CalParser.ParseCalendar(body); }
                 catch (CalendarFormatException)
                 {
+                    data.ETag = data.LastModified = null;
                     // Web servers answer a dead feed with an HTML page rather than an error,
                     // so a 200 proves nothing and the reader would otherwise see "unreadable".
                     throw new AppException($"{url.Host} didn't send a calendar. Check the address.");

@@ -214,7 +214,8 @@ public sealed class RecurrenceRule
       while (until is not { } e2 || t <= e2)
       {
         yield return t;
-        if (Count is { } existing2 && ++produced >= existing2)
+        produced++;
+        if (Count is { } existing2 && produced >= existing2)
         {
           yield break;
         }

@@ -3,13 +3,13 @@ namespace Calendar.Core;
 /// <summary>
 ///   The application's settings, kept as a small JSON file in the user's Application Data.
 /// </summary>
+/// <remarks>
+/// Deserialization builds the object through the parameterless constructor. Any property
+/// missing from a stored file therefore keeps the initializer value shown here, as on first
+/// run.
+/// </remarks>
 public sealed class AppState
 {
-    /// <summary>
-    /// Deserialization builds the object through the parameterless constructor. Any property
-    /// missing from a stored file therefore keeps the initializer value shown here, as on first
-    /// run.
-    /// </summary>
     public int Version { get; set; } = 1;
 
     /// <summary>

@@ -49,13 +49,12 @@ public static class CalendarColors
         }
         // Example: "#abc" becomes "#AABBCC", and "#11223344" becomes "#112233". Any other length
         // yields null.
-        string full = hex.Length switch
+        return hex.Length switch
         {
             3 => "#" + string.Concat(hex.Select(ch => $"{ch}{ch}")).ToUpperInvariant(),
             6 => "#" + hex.ToUpperInvariant(),
             8 => "#" + hex[..6].ToUpperInvariant(), // drop alpha
-            _ => null!,
+            _ => null,
         };
-        return full;
     }
 }

@@ -16,7 +16,7 @@ public sealed class CalendarInfo
     /// </summary>
     public string? CTag { get; set; }
 
-    /// <summary>True for calendars fed from an Internet subscription rather than a sync service.</summary>
+    /// <summary>True when the calendar can't be written to: a subscription, or a synced calendar the server marks read-only.</summary>
     public bool ReadOnly { get; set; }
 
     /// <summary>

@@ -111,7 +111,7 @@ public static class EventEditing
             {
                 // This has to run before the master is cloned, because it caps the master's rule
                 // and removes changed instances and extra dates from the split on.
-                var endedAt = EndSeriesBefore(resource, occurrence.OriginalStart, local);
+                var remaining = EndSeriesBefore(resource, occurrence.OriginalStart, local);
 
                 // Everything from here on is a new event, under a new identity —
                 // the original is what says how it ends, so it keeps its own.
@@ -131,10 +131,10 @@ public static class EventEditing
                 // A COUNT is carried forward only when frequency and interval still match the old
                 // rule; otherwise the old count says nothing about the new series. For example,
                 // COUNT=10 split after 4 instances leaves 6 for the new series.
-                if (rule is not null && rule.Count is int count && endedAt is int used && SameRule(rule, master.Rule))
+                if (rule is not null && rule.Count is not null && remaining is int left && SameRule(rule, master.Rule))
                 {
                     // Just the part still left of the copy
-                    rule.Count = Math.Max(1, used);
+                    rule.Count = Math.Max(1, left);
                 }
                 first.Rule = rule;
                 resource.EnsureTimeZones();
@@ -234,12 +234,12 @@ public static class EventEditing
         }
         // Without a template, or with an all-day template, there is no frame to keep, so the value
         // goes in the local zone.
-        if (template is not { IsDate: false } base_)
+        if (template is not { IsDate: false } existing)
         {
             return CalDateTime.InZone(localTime, local);
         }
         CalDateTime value;
-        switch (base_.Kind)
+        switch (existing.Kind)
         {
             case CalTimeKind.Floating:
                 value = new CalDateTime(DateTime.SpecifyKind(localTime, DateTimeKind.Unspecified), CalTimeKind.Floating);
@@ -252,11 +252,11 @@ public static class EventEditing
                 // Keep the zone the event already had, converting the wall time
                 // from the local zone into it — which is what "move this to
                 // 9am" means when the event has a zone of its own.
-                if (zones.Resolve(base_.TzId) is { } zone)
+                if (zones.Resolve(existing.TzId) is { } zone)
                 {
                     var utc = TimeZones.ToUtc(localTime, local);
                     var inZone = TimeZoneInfo.ConvertTimeFromUtc(utc, zone);
-                    value = new CalDateTime(DateTime.SpecifyKind(inZone, DateTimeKind.Unspecified), CalTimeKind.Zoned, base_.TzId);
+                    value = new CalDateTime(DateTime.SpecifyKind(inZone, DateTimeKind.Unspecified), CalTimeKind.Zoned, existing.TzId);
                 }
                 else
                 {

@@ -1,5 +1,3 @@
-using Calendar.Core.ICal;
-
 namespace Calendar.Core;
 
 /// <summary>
@@ -119,8 +117,7 @@ public sealed class EventResource
         {
             // UNTIL is expressed in the frame the instances are produced in, so the recurrence
             // ends at the same instant.
-            var span = UntilInFrame(rule, start, local);
-            foreach (var candidate in rule.Expand(start.Value, span))
+            foreach (var candidate in rule.Expand(start.Value, UntilInFrame(rule, start, local)))
             {
                 // Expansion is assumed to come in ascending order; the first candidate past the
                 // limit ends it, which also stops an unbounded rule.

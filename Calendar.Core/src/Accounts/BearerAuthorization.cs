@@ -1,7 +1,3 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace Calendar.Core.Accounts;
 
 /// <summary>A bearer access token in an HTTP <c>Authorization</c> header.</summary>

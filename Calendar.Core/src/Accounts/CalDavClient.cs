@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Xml.Linq;
 using RedCedar;
 
@@ -95,14 +94,14 @@ public sealed class CalDavClient
                     if (principal != null)
                     {
                         var principalUri = Resolve(at, principal);
-                        var (doc2, at2) = await PropfindAsync(principalUri, 0, Props(CalDav + "calendar-home-set"), ct);
+                        var (principalDoc, principalAt) = await PropfindAsync(principalUri, 0, Props(CalDav + "calendar-home-set"), ct);
 
-                        var home2 = Responses(doc2)
+                        var principalHome = Responses(principalDoc)
                             .Select(r => Href(OkProps(r).Element(CalDav + "calendar-home-set")))
                             .FirstOrDefault(h => h != null);
 
-                        if (home2 != null)
-                            return Resolve(at2, home2);
+                        if (principalHome != null)
+                            return Resolve(principalAt, principalHome);
                     }
                 }
             }
@@ -112,7 +111,8 @@ public sealed class CalDavClient
             }
         }
 
-        // This is reached when no candidate throws but none yields a home either.
+        // The last error is rethrown; the generic message is for when no candidate failed yet none
+        // yielded a home.
         throw last ?? new AppException($"Calendar couldn't find any calendars at {start.Host}. Check the server address.");
     }
 
@@ -422,8 +422,9 @@ public sealed class CalDavClient
         }
     }
 
-    // Compares the last two labels of each host, so that two hosts of one domain aren't counted
-    // as a redirect elsewhere (calendar.google.com → www.google.com).
+    // Compares the last two labels of each host, so that an href on another host of the same
+    // domain (calendar.google.com → www.google.com) is kept as given rather than re-based on this
+    // server.
     private static bool SameSite(Uri a, Uri b)
     {
         // For example, "calendar.example.com" becomes "example.com". A host with two labels or

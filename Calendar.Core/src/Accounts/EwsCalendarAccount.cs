@@ -34,10 +34,10 @@ public sealed class EwsCalendarAccount(AccountSettings settings, string password
         // GetFolder answers once per requested id in request order, so the first reply is the
         // default calendar and the second is Deleted Items; a failed reply yields null in its slot
         // without shifting the other.
-        var bits = reply.Descendants(M + "GetFolderResponseMessage")
+        var folderIds = reply.Descendants(M + "GetFolderResponseMessage")
             .Select(r => r.Attribute("ResponseClass")?.Value == "Success"
                 ? r.Descendants(T + "FolderId").FirstOrDefault()?.Attribute("Id")?.Value : null).ToList();
-        string? defaultId = bits.ElementAtOrDefault(0), deletedId = bits.ElementAtOrDefault(1);
+        string? defaultId = folderIds.ElementAtOrDefault(0), deletedId = folderIds.ElementAtOrDefault(1);
 
         var all = (await CallAsync(new XElement(M + "FindFolder",
             new XAttribute("Traversal", "Deep"),
@@ -229,7 +229,7 @@ public sealed class EwsCalendarAccount(AccountSettings settings, string password
 
     public string NewHref(CalendarInfo calendar, string uid) => "new:" + uid;
 
-    public async Task<SavedResource?> PutAsync(CalendarInfo calendar, string href, string ics, string? etag, bool isNew, CancellationToken ct)
+    public async Task<SavedResource> PutAsync(CalendarInfo calendar, string href, string ics, string? etag, bool isNew, CancellationToken ct)
     {
         var desired = EventResource.Parse(href, null, ics);
         var saved = isNew ? null
@@ -455,11 +455,11 @@ public sealed class EwsCalendarAccount(AccountSettings settings, string password
 
         // Occurrences without an id or original start are dropped, since they can't be matched to
         // the series.
-        var modified = (c.Element(T + "ModifiedOccurrences")?.Elements(T + "Occurrence")
+        var modified = c.Element(T + "ModifiedOccurrences")?.Elements(T + "Occurrence")
             .Select(o => (Id: o.Element(T + "ItemId")?.Attribute("Id")?.Value, Start: Utc(o.Element(T + "OriginalStart")?.Value)))
-            .Where(m => m.Id is not null && m.Start is not null).Select(m => (m.Id!, m.Start!.Value)).ToList()) ?? [];
-        var deleted = (c.Element(T + "DeletedOccurrences")?.Elements(T + "DeletedOccurrence")
-            .Select(d => Utc(d.Element(T + "Start")?.Value)).OfType<DateTime>().ToList()) ?? [];
+            .Where(m => m.Id is not null && m.Start is not null).Select(m => (m.Id!, m.Start!.Value)).ToList() ?? [];
+        var deleted = c.Element(T + "DeletedOccurrences")?.Elements(T + "DeletedOccurrence")
+            .Select(d => Utc(d.Element(T + "Start")?.Value)).OfType<DateTime>().ToList() ?? [];
         return new EwsItem(evt, modified, deleted);
     }
 
@@ -555,7 +555,7 @@ public sealed class EwsCalendarAccount(AccountSettings settings, string password
             ExPattern.AbsoluteMonthly => new XElement(T + "AbsoluteMonthlyRecurrence", interval, new XElement(T + "DayOfMonth", r.DayOfMonth)),
             ExPattern.RelativeMonthly => new XElement(T + "RelativeMonthlyRecurrence", interval, days, index),
             ExPattern.AbsoluteYearly => new XElement(T + "AbsoluteYearlyRecurrence", new XElement(T + "DayOfMonth", r.DayOfMonth), month),
-            _ => (XElement)new XElement(T + "RelativeYearlyRecurrence", days, index, month),
+            _ => new XElement(T + "RelativeYearlyRecurrence", days, index, month),
         };
         var start = new XElement(T + "StartDate", r.StartDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         // A positive count takes precedence over an end date; with neither the series has no end.

@@ -169,10 +169,10 @@ public sealed class GraphCalendarAccount : ICalendarAccount
                 new JsonObject { ["requests"] = batch }, ct);
             foreach (var response in answer?["responses"]?.AsArray().OfType<JsonNode>() ?? [])
             {
-                int status = response?["status"]?.GetValue<int>() ?? 0;
+                int status = response["status"]?.GetValue<int>() ?? 0;
                 // A failed response inside a batch is traced and skipped rather than thrown, so
                 // one missing event doesn't stop the others.
-                if (status is >= 200 and < 300 && response?["body"] is { } body) result.Add(ParseEvent(body));
+                if (status is >= 200 and < 300 && response["body"] is { } body) result.Add(ParseEvent(body));
                 else Trace.WriteLine($"Graph: event {part.ElementAtOrDefault(int.TryParse(Str(response, "id"), out int i) ? i : -1)} returned {status}");
             }
         }
@@ -479,7 +479,7 @@ public sealed class GraphCalendarAccount : ICalendarAccount
 
     /// <summary>
     /// An unknown or null name gives a null Hex, because the default tuple has null fields. The
-    /// caller then prefers hexColor.
+    /// caller reads hexColor first and only falls back to this name.
     /// </summary>
     private static string ColorOf(string name) => OutlookColors.FirstOrDefault(c => c.Name == name).Hex;
 
@@ -493,8 +493,8 @@ public sealed class GraphCalendarAccount : ICalendarAccount
         return OutlookColors.MinBy(c =>
         {
             (int r, int g, int b) = Rgb(c.Hex);
-            // This is squared RGB distance. For example, #0F6CBD against #038387 is 12²+23²+58²,
-            // which comes to 4037.
+            // This is squared RGB distance. For example, #0F6CBD against #038387 is 12²+23²+54²,
+            // which comes to 3589.
             return Math.Pow(r - target.r, 2) + Math.Pow(g - target.g, 2) + Math.Pow(b - target.b, 2);
         }).Name;
     }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http;
 using Calendar.Core.ICal;
 using RedCedar;
 

@@ -12,7 +12,7 @@ namespace Calendar.Core.Exchange;
 /// </summary>
 public static class ExConvert
 {
-    /// <summary>The PropertyTag the service assigns: what keeps a series stable across edits.</summary>
+    /// <summary>The iCalendar property that carries the service's item id on an override, so the override stays addressable across edits.</summary>
     public const string ItemIdProperty = "X-EXCHANGE-ID";
 
     // --------------------------------------------------------------- Exchange -> iCal
@@ -58,21 +58,21 @@ public static class ExConvert
             expected = new HashSet<string>(StringComparer.Ordinal);
             // The scan runs two days past each side of the shrunk window, so occurrences near the
             // edge still land in the expected set and are not turned into RDATEs by mistake.
-            foreach (var canned in result.Occurrences(wfrom.AddDays(-2), wto.AddDays(2), TimeZoneInfo.Utc))
+            foreach (var occurrence in result.Occurrences(wfrom.AddDays(-2), wto.AddDays(2), TimeZoneInfo.Utc))
             {
-                var day = canned.OriginalStart.IsDate
-                    ? canned.OriginalStart.Value
-                    : canned.OriginalStart.ToUtc(result.Zones, TimeZoneInfo.Utc);
+                var day = occurrence.OriginalStart.IsDate
+                    ? occurrence.OriginalStart.Value
+                    : occurrence.OriginalStart.ToUtc(result.Zones, TimeZoneInfo.Utc);
                 // All-day originals are already naive dates, so the key takes them as they are
                 // instead of moving them through the series' zone again.
-                var key = KeyOf(day, primary, canned.OriginalStart.IsDate);
+                var key = KeyOf(day, primary, occurrence.OriginalStart.IsDate);
                 expected.Add(key);
                 // Only occurrences inside the trimmed window and with no stored item count as
                 // removed; anything outside it or covered by an item keeps its rule-produced
                 // place.
                 if (day < wfrom || day >= wto || items.ContainsKey(key))
                     continue;
-                master.AddExDate(canned.OriginalStart);
+                master.AddExDate(occurrence.OriginalStart);
             }
         }
 
@@ -107,7 +107,7 @@ public static class ExConvert
         return result;
     }
 
-    /// <summary>The exception a stored item answers for and a moved occurrence's RECURRENCE-ID.</summary>
+    /// <summary>The key that matches a stored item to its occurrence: the date for an all-day series, the UTC minute otherwise.</summary>
     private static string KeyOf(DateTime utcOrDate, ExEvent series, bool alreadyFrame = false) =>
         series.IsAllDay
             ? (alreadyFrame ? utcOrDate.Date : DayOf(utcOrDate, series.Zone)).ToString("yyyyMMdd", CultureInfo.InvariantCulture)
@@ -296,7 +296,7 @@ public static class ExConvert
         return e;
     }
 
-    /// <summary>A value's wall time in the label's zone.</summary>
+    /// <summary>A value's wall time in the given zone.</summary>
     private static DateTime WallIn(CalDateTime value, TimeZoneInfo zone, TimeZoneResolver zones) => value.Kind switch
     {
         CalTimeKind.Date or CalTimeKind.Floating => value.Value, // no zone to convert from
@@ -455,9 +455,8 @@ public static class ExConvert
             }
 
             var after = FromVEvent(evt, next.Zones, service, withRecurrence: false);
-            var diff = (before is { IsCancelled: false } ? FromVEvent(before, old!.Zones, service, withRecurrence: false) : InstanceOf(master, masterZones, id, service)) is var o
-                ? Diff(o, after) & ~ExFields.Body // the note belongs to the series
-                : ExFields.None;
+            var diff = Diff(before is { IsCancelled: false } ? FromVEvent(before, old!.Zones, service, withRecurrence: false) : InstanceOf(master, masterZones, id, service), after)
+                & ~ExFields.Body; // the note belongs to the series
             if (diff != ExFields.None)
                 changes.Add(new ExInstanceChange(original, itemId, after, diff));
         }

@@ -1,8 +1,4 @@
-#nullable disable
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 
 namespace Calendar.Core.ICal;
@@ -194,7 +190,7 @@ public sealed class RecurrenceRule
     }
     yield return start;
     produced++;
-    if (Count is { } existing && produced >= existing)
+    if (Count is { } count && produced >= count)
     {
       yield break;
     }
@@ -211,11 +207,11 @@ public sealed class RecurrenceRule
         yield break; // refuse to expand a rule that would generate millions of instances
       }
       var t = start + step;
-      while (until is not { } e2 || t <= e2)
+      while (until is not { } e || t <= e)
       {
         yield return t;
         produced++;
-        if (Count is { } existing2 && produced >= existing2)
+        if (Count is { } limit && produced >= limit)
         {
           yield break;
         }
@@ -255,7 +251,7 @@ public sealed class RecurrenceRule
         }
         any = true;
         yield return when;
-        if (Count is { } existing3 && ++produced >= existing3)
+        if (Count is { } limit && ++produced >= limit)
         {
           yield break;
         }

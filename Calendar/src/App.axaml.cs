@@ -1,11 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Net.Http;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using Calendar.Converters;
 using Calendar.Core;
 using Calendar.Core.Accounts;
 using Calendar.Services;
@@ -20,7 +16,7 @@ namespace Calendar;
 
 // The composition root: it wires the data store, the secret store, the accounts service,
 // and the services' UI seams, then hands the main window its view model.
-public class App : Avalonia.Application
+public class App : Application
 {
 	private MainWindowViewModel? _vm;
 	private OpenRequests? _openRequests;

@@ -1,8 +1,6 @@
-using System;
 using Avalonia;
 using Calendar.Core;
 using Calendar.Core.Accounts;
-using RedCedar;
 using RedCedar.UI;
 
 namespace Calendar;

@@ -50,19 +50,19 @@ public sealed class WindowUiServices : IUiServices
     public async Task<string> PickCalendarFileAsync()
     {
         var provider = this.ActiveWindow().StorageProvider;
-        var options = new Avalonia.Platform.Storage.FilePickerOpenOptions
+        var options = new FilePickerOpenOptions
         {
             Title = "Import events",
             AllowMultiple = false,
             FileTypeFilter =
             [
-                new Avalonia.Platform.Storage.FilePickerFileType("Calendar files")
+                new FilePickerFileType("Calendar files")
                 {
                     Patterns = ["*.ics", "*.ical", "*.ifb", "*.icalendar"],
                     MimeTypes = ["text/calendar"],
                     AppleUniformTypeIdentifiers = ["com.apple.ical.ics"],
                 },
-                Avalonia.Platform.Storage.FilePickerFileTypes.All,
+                FilePickerFileTypes.All,
             ],
         };
 
@@ -107,13 +107,13 @@ public sealed class WindowUiServices : IUiServices
     }
 
     /// <inheritdoc />
-    public Task<CalendarInfoResult?> EditCalendarAsync(string title, string name, string color, System.Collections.Generic.IReadOnlyList<AccountViewModel> accounts, AccountViewModel? account)
+    public Task<CalendarInfoResult?> EditCalendarAsync(string title, string name, string color, IReadOnlyList<AccountViewModel> accounts, AccountViewModel? account)
     {
         return CalendarInfoDialog.ShowAsync(this.ActiveWindow(), title, name, color, accounts, account);
     }
 
     /// <inheritdoc />
-    public Task<CalendarViewModel?> ChooseCalendarAsync(string title, string message, System.Collections.Generic.IReadOnlyList<CalendarViewModel> calendars, CalendarViewModel? selected)
+    public Task<CalendarViewModel?> ChooseCalendarAsync(string title, string message, IReadOnlyList<CalendarViewModel> calendars, CalendarViewModel? selected)
     {
         return CalendarInfoDialog.ChooseAsync(this.ActiveWindow(), title, message, calendars, selected);
     }
@@ -127,7 +127,7 @@ public sealed class WindowUiServices : IUiServices
     }
 
     /// <inheritdoc />
-    public async Task OpenUrlAsync(System.Uri uri)
+    public async Task OpenUrlAsync(Uri uri)
     {
         // Uses the designated window's launcher even when a dialog is active.
         await this.window.Launcher.LaunchUriAsync(uri);

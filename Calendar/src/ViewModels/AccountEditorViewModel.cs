@@ -1,8 +1,3 @@
-using System;
-using System.Diagnostics.CodeAnalysis;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using Calendar.Core;
 using Calendar.Core.Accounts;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -169,7 +164,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(IsCalDav), nameof(IsSubscription), nameof(Title), nameof(Help))]
     private AccountKind _kind;
 
-    /// <summary>Developer builds only: sign in with your own OAuth client.</summary>
+    /// <summary>Whether this is a developer build.</summary>
     public bool IsDevelopment => _development;
     /// <summary>The account's own client, saved with it (developer builds).</summary>
     private bool HasOwnClient => Settings.Kind == Kind && !string.IsNullOrEmpty(Settings.ClientId);
@@ -273,7 +268,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject
           : "Sign In"
         : "Save";
 
-    /// <summary>Google's unavailable reason, when its sign-in isn't wired up in this build; otherwise null.</summary>
+    /// <summary>Why Google or Microsoft sign-in isn't available in this build; otherwise null.</summary>
     public string? Unavailable => IsGoogle && !IsGoogleAvailable
         ? "This copy of Calendar was built without a Google client ID, so it can't sign in to Google yet. The README explains how to add one."
         : IsMicrosoft && !IsMicrosoftAvailable
@@ -359,7 +354,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject
                 // The account is checked against the fresh sign-in result. If it lists no
                 // calendars, the method returns before RefreshToken is set, so no token from a
                 // failed attempt reaches the view.
-                if ((await Task.Run(() => account.VerifyAsync(_cts!.Token))).Count == 0)
+                if ((await Task.Run(() => account.VerifyAsync(_cts.Token))).Count == 0)
                 {
                     Error = "Signed in, but Google didn't list any calendars.";
                     return;
@@ -382,7 +377,7 @@ public sealed partial class AccountEditorViewModel : ObservableObject
 
                 Progress = "Finding your calendars…";
                 var account = (GraphCalendarAccount)_factory.Create(candidate);
-                if (await Task.Run(() => account.VerifyAsync(_cts!.Token)) == 0)
+                if (await Task.Run(() => account.VerifyAsync(_cts.Token)) == 0)
                 {
                     Error = "Signed in, but this account has no calendars.";
                     return;
@@ -401,11 +396,11 @@ public sealed partial class AccountEditorViewModel : ObservableObject
                     Progress = "Looking up your Exchange server…";
                     // The user name is passed twice, as the address to look up and as the sign-in
                     // name.
-                    var found0 = await Task.Run(() => ExchangeAutodiscover.FindAsync(
+                    var discovered = await Task.Run(() => ExchangeAutodiscover.FindAsync(
                         candidate.UserName!, candidate.UserName!, EffectivePassword, _cts.Token));
-                    if (found0 is not null)
+                    if (discovered is not null)
                     {
-                        candidate.ServerUrl = found0.AbsoluteUri;
+                        candidate.ServerUrl = discovered.AbsoluteUri;
                         found = true;
                         // A found server is written back to the field, so a later retry or Save
                         // Anyway uses it instead of guessing again.

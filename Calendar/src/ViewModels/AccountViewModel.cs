@@ -61,9 +61,9 @@ public sealed partial class AccountViewModel : ObservableObject
 
     public string Icon => Settings.Kind switch
     {
-        AccountKind.Local => "M3,5 L21,5 L21,16 L3,16 Z M9,20 L15,20 M12,16 L12,20",
-        AccountKind.Subscription => "M5,19 L5,18.9 M5,12 C8.9,12 12,15.1 12,19 M5,5 C12.7,5 19,11.3 19,19",
-        _ => "M7,18 C4.8,18 3,16.2 3,14 C3,11.9 4.6,10.2 6.7,10 C7.3,7.2 9.4,5 12.5,5 C15.5,5 18,7.4 18.3,10.3 C20.3,10.7 21.5,12.3 21.5,14.2 C21.5,16.3 19.8,18 17.7,18 Z",
+        AccountKind.Local => Icons.Computer,
+        AccountKind.Subscription => Icons.Subscribe,
+        _ => Icons.Cloud,
     };
 
     public bool HasError => !string.IsNullOrEmpty(Error);

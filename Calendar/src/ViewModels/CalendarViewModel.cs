@@ -43,7 +43,7 @@ public sealed partial class CalendarViewModel : ObservableObject
     /// <summary>
     /// An unreadable calendar colour falls back to a fixed blue, so brushes can always be built.
     /// </summary>
-    public Color Color => Color.TryParse(Info.Color, out var c) ? c : Color.Parse("#0F6CBD");
+    public Color Color => Color.TryParse(Info.Color, out var c) ? c : Color.Parse(CalendarColors.Default);
     public IBrush Brush => new SolidColorBrush(Color);
 
     public bool IsReadOnly => Info.ReadOnly || Account.IsSubscription;

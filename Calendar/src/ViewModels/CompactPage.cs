@@ -4,6 +4,6 @@ namespace Calendar.ViewModels;
 public enum CompactPage
 {
     Calendars,   // the calendar/account tree
-    View,        // calendar week/month or to-do list
-    Event        // selected event or to-do detail
+    View,        // the calendar view (day, week, month or year)
+    Event        // the selected event's details
 }

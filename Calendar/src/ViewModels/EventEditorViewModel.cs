@@ -1,8 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Calendar.Core;
@@ -185,21 +181,21 @@ public sealed partial class EventEditorViewModel : ObservableObject
             return;
         }
         var start = StartDate ?? DateTime.Today;
-        var now = start.Date + t;
-        StartTime = Fmt.Time(now);
+        var newStart = start.Date + t;
+        StartTime = Fmt.Time(newStart);
 
         // Keep the end where it put itself: Apple moves the end by the same amount as the start, so a
         // 45-minute stand-up stays 45 minutes — and since an all-day event's end is its last day, that
         // carries across a day boundary cleanly too.
         if (previous is null || !Fmt.TryParseTime(previous, out var prevT)
-            || EndDate is not { } end0 || !Fmt.TryParseTime(EndTime, out var endT)) return;
+            || EndDate is not { } endDate || !Fmt.TryParseTime(EndTime, out var endT)) return;
         // Measured against the start date as it now stands, which was not changed here, so the
         // shift is exactly the change of time of day: moving 9:00 to 10:30 pushes an end of 9:45
         // to 11:15, and an end of 23:30 rolls over to the next date.
         var prevStart = (StartDate ?? DateTime.Today).Date + prevT;
         // Adding to the full end date and time lets the shift cross midnight in either direction,
         // and EndDate picks up the new day.
-        var shifted = end0.Date + endT + (now - prevStart);
+        var shifted = endDate.Date + endT + (newStart - prevStart);
         EndDate = shifted.Date;
         EndTime = Fmt.Time(shifted);
     }
@@ -430,7 +426,7 @@ public sealed partial class EventEditorViewModel : ObservableObject
             // Tue, Wed, Thu, Fri".
             s += rule.BySetPos is [var pos]
                 ? $" on the {(pos == -1 ? "last" : pos switch { 1 => "first", 2 => "second", 3 => "third", 4 => "fourth", _ => $"{pos}th" })} of {string.Join(", ", days)}"
-                : $" on " + string.Join(", ", days);
+                : " on " + string.Join(", ", days);
         }
         if (rule.ByMonthDay.Count > 0)
             s += $" on day {string.Join(", ", rule.ByMonthDay.Select(d => d == -1 ? "last" : d.ToString(CultureInfo.CurrentCulture)))}";

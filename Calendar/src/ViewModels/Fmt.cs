@@ -139,7 +139,7 @@ public static class Fmt
         // Full designators are tried before the one-letter forms, so "pm" is removed whole and not
         // just its final letter. Empty designators are skipped, because every string ends with an
         // empty string.
-        foreach (var (suffix, value) in (IEnumerable<(string Suffix, bool Value)>)new[] { (pm, true), (am, false), ("pm", true), ("am", false), ("p", true), ("a", false) })
+        foreach (var (suffix, value) in new[] { (pm, true), (am, false), ("pm", true), ("am", false), ("p", true), ("a", false) })
         {
             if (suffix.Length > 0 && trimmed.EndsWith(suffix, StringComparison.Ordinal))
             {

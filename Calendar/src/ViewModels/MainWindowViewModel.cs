@@ -2,8 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -11,7 +9,6 @@ using Calendar.Core;
 using Calendar.Core.Accounts;
 using Calendar.Core.ICal;
 using Calendar.Services;
-using Calendar.Views;
 using RedCedar;
 using RedCedar.Updates;
 using RedCedar.UI;
@@ -54,10 +51,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public const double CompactWidth = 720;
 
+    private CalendarViewMode _wideViewMode;
     /// <summary>
     /// Until the window first goes compact, the compact mode is the enum's default value.
     /// </summary>
-    private CalendarViewMode _wideViewMode;
     private CalendarViewMode _compactViewMode;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(ShowsNav), nameof(ShowsCalendar), nameof(ShowsInspector), nameof(ShowsBack), nameof(ShowsSearch), nameof(CalendarMargin), nameof(InspectorMargin), nameof(InspectorWidth), nameof(ShowsSubtitle))]
     private bool _isCompact;
@@ -574,9 +571,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 {
                     // The next occurrence from today if there is one, otherwise the
                     // most recent past one.
-                    var found1 = resource.Occurrences(now.Date, now.Date.AddYears(2), TimeZoneInfo.Local).Where(o => Matches(o.Event, query)).MinBy(o => o.Start)
+                    var match = resource.Occurrences(now.Date, now.Date.AddYears(2), TimeZoneInfo.Local).Where(o => Matches(o.Event, query)).MinBy(o => o.Start)
                               ?? resource.Occurrences(now.Date.AddYears(-5), now.Date, TimeZoneInfo.Local).Where(o => Matches(o.Event, query)).MaxBy(o => o.Start);
-                    if (found1 is { } occurrence) found.Add(OccurrenceViewModel.From(occurrence, cal));
+                    if (match is { } occurrence) found.Add(OccurrenceViewModel.From(occurrence, cal));
                 }
                 catch (Exception e) when (e is ArgumentException or InvalidOperationException) { }
                 // This only leaves the current calendar's loop. The remaining calendars can still

@@ -2,9 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Interactivity;
 using Avalonia.Media;
-using Calendar.ViewModels;
 
 namespace Calendar.Views;
 

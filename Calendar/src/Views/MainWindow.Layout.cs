@@ -1,4 +1,3 @@
-using System;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;

@@ -1,9 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Styling;
-using System.Collections.Generic;
-using System.Linq;
-using System.Windows.Input;
 using Calendar.Core;
 using Calendar.ViewModels;
 

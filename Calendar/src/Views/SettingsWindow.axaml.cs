@@ -1,4 +1,3 @@
-using System.Linq;
 using Avalonia.LogicalTree;
 using Avalonia.Controls;
 using RedCedar.UI;

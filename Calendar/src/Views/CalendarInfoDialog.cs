@@ -25,7 +25,7 @@ internal static class CalendarInfoDialog
         var nameBox = new TextBox { Text = name, PlaceholderText = "Calendar name", MinWidth = DialogFit.ContentWidth(owner, 320) };
         // Falls back to a fixed default when Normalize gives null, so one swatch is always the
         // current choice to start.
-        var chosen = Core.CalendarColors.Normalize(color) ?? "#0F6CBD";
+        var chosen = Core.CalendarColors.Normalize(color) ?? Core.CalendarColors.Default;
         var swatches = new WrapPanel { Margin = new Thickness(-2, 0, 0, 0) };
         var rings = new List<(Border Ring, string Hex)>();
         foreach (var (colorName, hex) in Core.CalendarColors.Palette)

@@ -89,7 +89,7 @@ public partial class MainWindow : Window
 
         var error = new Avalonia.Controls.Shapes.Path
         {
-            Data = Geometry.Parse("M12,3 L22,20 L2,20 Z M12,9.5 L12,14 M12,17 L12,17.2"),
+            Data = Geometry.Parse(Icons.Warning),
         };
         error.Classes.Add("icon");
         error.Classes.Add("tiny");

@@ -6,10 +6,8 @@ using Avalonia.Media;
 
 namespace Calendar.Views;
 
-/// <summary>
-/// The calendar-list window, including row-level operations (toggle
-/// visibility, set default, open per-calendar editor, delete).
-/// </summary>
+// Rows of the calendar list, with their row-level operations (toggle
+// visibility, set default, open per-calendar editor, delete).
 public partial class MainWindow : Window
 {
     /// <summary>Builds one calendar row: a checkbox with the calendar name and a context menu.</summary>

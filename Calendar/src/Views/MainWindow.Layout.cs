@@ -192,7 +192,7 @@ public partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(Border.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                 new Setter(Border.CornerRadiusProperty, new CornerRadius(4)),
                 new Setter(Border.PaddingProperty, new Thickness(12, 0, 8, 0)),
                 new Setter(Layoutable.HeightProperty, 30d),
@@ -212,7 +212,7 @@ public partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(0x00FFFFFF)),
+                new Setter(TemplatedControl.BackgroundProperty, new ImmutableSolidColorBrush(Colors.Transparent)),
                 new Setter(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("PaneStroke")),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
                 new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 4, 12, 4)),
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         var paneToggle = new Button
         {
             Margin = new Thickness(2, 0, 8, 0),
-            Content = CreateIcon("M4,6.5 L20,6.5 M4,12 L20,12 M4,17.5 L20,17.5"),
+            Content = CreateIcon(Icons.Menu),
         };
         paneToggle.Classes.Add("header");
         paneToggle.Bind(Button.CommandProperty, new Binding("ToggleNavCommand"));
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
         backButton.Bind(IsVisibleProperty, new Binding("ShowsBack"));
         AutomationProperties.SetName(backButton, "Back");
         var backContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
-        backContent.Children.Add(CreateIcon("M15,6 L9,12 L15,18"));
+        backContent.Children.Add(CreateIcon(Icons.ChevronLeft));
         var backLabel = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
         // The ring is drawn as an arc ending 0.01 short of its start because an arc whose
         // endpoints coincide renders nothing. The same trick draws the circles in the about and
         // more icons.
-        var searchIcon = CreateIcon("M10.5,4 A6.5,6.5 0 1 1 10.49,4 Z M15.5,15.5 L20,20", "small");
+        var searchIcon = CreateIcon(Icons.Search, "small");
         searchIcon.Margin = new Thickness(10, 0, 2, 0);
         searchIcon.Opacity = 0.7;
         searchBox.InnerLeftContent = searchIcon;
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
         {
             Padding = new Thickness(6),
             Margin = new Thickness(0, 0, 2, 0),
-            Content = CreateIcon("M6,6 L18,18 M18,6 L6,18", "tiny"),
+            Content = CreateIcon(Icons.Close, "tiny"),
         };
         clearButton.Classes.Add("command");
         clearButton.Bind(Button.CommandProperty, new Binding("ClearSearchCommand"));
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
 
         var refreshButton = Register(names, new Button
         {
-            Content = CreateIcon("M19.5,12 A7.5,7.5 0 1 1 17.3,6.7 M18,2.8 L17.6,6.9 L13.5,6.5"),
+            Content = CreateIcon(Icons.Refresh),
         }, "RefreshButton");
         refreshButton.Classes.Add("header");
         refreshButton.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
@@ -395,7 +395,7 @@ public partial class MainWindow : Window
 
         var settingsButton = new Button
         {
-            Content = CreateIcon("M4,7 L14,7 M18,7 L20,7 M4,17 L6,17 M10,17 L20,17 M14,5 L14,9 M18,5 L18,9 M6,15 L6,19 M10,15 L10,19 M4,12 L20,12"),
+            Content = CreateIcon(Icons.Settings),
         };
         settingsButton.Classes.Add("header");
         settingsButton.Bind(Button.CommandProperty, new Binding("OpenSettingsCommand"));
@@ -406,7 +406,7 @@ public partial class MainWindow : Window
 
         var aboutButton = new Button
         {
-            Content = CreateIcon("M12,3 A9,9 0 1 1 11.99,3 Z M12,11 L12,16.5 M12,7.6 L12,7.9"),
+            Content = CreateIcon(Icons.Info),
         };
         aboutButton.Classes.Add("header");
         aboutButton.Click += OnAboutClick;
@@ -423,7 +423,7 @@ public partial class MainWindow : Window
         moreButton.Bind(IsVisibleProperty, new Binding("IsCompact"));
         // The dots are near-zero arcs with a thick stroke. Stretch.None keeps the 24-unit path
         // coordinates, and the Viewbox scales them down to 20.
-        var moreIcon = CreateIcon("M5.5,12 A1,1 0 1 1 5.49,12 Z M12,12 A1,1 0 1 1 11.99,12 Z M18.5,12 A1,1 0 1 1 18.49,12 Z");
+        var moreIcon = CreateIcon(Icons.More);
         moreIcon.Width = 24;
         moreIcon.Height = 24;
         moreIcon.Stretch = Stretch.None;
@@ -477,7 +477,7 @@ public partial class MainWindow : Window
         newEventButton.Bind(Button.CommandProperty, new Binding("NewEventCommand"));
         AutomationProperties.SetName(newEventButton, "New event");
         var newEventContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        newEventContent.Children.Add(CreateIcon("M4,7 C4,5.9 4.9,5 6,5 L18,5 C19.1,5 20,5.9 20,7 L20,11 M4,7 L4,18 C4,19.1 4.9,20 6,20 L11,20 M4,9.5 L20,9.5 M8.5,3 L8.5,6.5 M15.5,3 L15.5,6.5 M17.5,14 L17.5,21 M14,17.5 L21,17.5"));
+        newEventContent.Children.Add(CreateIcon(Icons.NewEvent));
         newEventContent.Children.Add(new TextBlock
         {
             Text = "New Event",
@@ -507,7 +507,7 @@ public partial class MainWindow : Window
         miniMonthTitle.Bind(TextBlock.TextProperty, new Binding("MiniMonthTitle"));
         miniMonthBar.Children.Add(miniMonthTitle);
 
-        var previousMonthButton = new Button { Content = CreateIcon("M15,6 L9,12 L15,18", "tiny") };
+        var previousMonthButton = new Button { Content = CreateIcon(Icons.ChevronLeft, "tiny") };
         Grid.SetColumn(previousMonthButton, 1);
         previousMonthButton.Classes.Add("round");
         previousMonthButton.Bind(Button.CommandProperty, new Binding("MiniPreviousCommand"));
@@ -515,7 +515,7 @@ public partial class MainWindow : Window
         AutomationProperties.SetName(previousMonthButton, "Previous month");
         miniMonthBar.Children.Add(previousMonthButton);
 
-        var nextMonthButton = new Button { Content = CreateIcon("M9,6 L15,12 L9,18", "tiny") };
+        var nextMonthButton = new Button { Content = CreateIcon(Icons.ChevronRight, "tiny") };
         Grid.SetColumn(nextMonthButton, 2);
         nextMonthButton.Classes.Add("round");
         nextMonthButton.Bind(Button.CommandProperty, new Binding("MiniNextCommand"));
@@ -554,13 +554,13 @@ public partial class MainWindow : Window
         DockPanel.SetDock(commands, Dock.Bottom);
         dock.Children.Add(commands);
 
-        var addAccountButton = CreateSideCommand("M12,5 L12,19 M5,12 L19,12", "Add Account");
+        var addAccountButton = CreateSideCommand(Icons.Add, "Add Account");
         addAccountButton.Bind(Button.CommandProperty, new Binding("AddAccountCommand"));
         ToolTip.SetTip(addAccountButton, "Add an iCloud, Google, Microsoft 365, Exchange or CalDAV account");
         AutomationProperties.SetName(addAccountButton, "Add account");
         commands.Children.Add(addAccountButton);
 
-        var subscribeButton = CreateSideCommand("M5,19 L5,18.9 M5,12 C8.9,12 12,15.1 12,19 M5,5 C12.7,5 19,11.3 19,19", "Subscribe to Calendar");
+        var subscribeButton = CreateSideCommand(Icons.Subscribe, "Subscribe to Calendar");
         subscribeButton.Bind(Button.CommandProperty, new Binding("AddSubscriptionCommand"));
         ToolTip.SetTip(subscribeButton, "Subscribe to a published calendar (.ics or webcal://)");
         AutomationProperties.SetName(subscribeButton, "Subscribe to a calendar");
@@ -661,7 +661,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(navigation, 2);
         viewBar.Children.Add(navigation);
 
-        var previousButton = Register(names, new Button { Content = CreateIcon("M15,6 L9,12 L15,18", "small") }, "PreviousButton");
+        var previousButton = Register(names, new Button { Content = CreateIcon(Icons.ChevronLeft, "small") }, "PreviousButton");
         previousButton.Classes.Add("round");
         previousButton.Bind(Button.CommandProperty, new Binding("PreviousCommand"));
         AutomationProperties.SetName(previousButton, "Previous");
@@ -672,7 +672,7 @@ public partial class MainWindow : Window
         todayButton.Bind(Button.CommandProperty, new Binding("TodayCommand"));
         navigation.Children.Add(todayButton);
 
-        var nextButton = Register(names, new Button { Content = CreateIcon("M9,6 L15,12 L9,18", "small") }, "NextButton");
+        var nextButton = Register(names, new Button { Content = CreateIcon(Icons.ChevronRight, "small") }, "NextButton");
         nextButton.Classes.Add("round");
         nextButton.Bind(Button.CommandProperty, new Binding("NextCommand"));
         AutomationProperties.SetName(nextButton, "Next");
@@ -797,7 +797,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(status, 1);
         status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         status.Classes.Add("muted");
-        // With no fallback, the "error" class is removed whenever IsStatusError is false or
+        // With no fallback, the "error" class is removed whenever StatusIsError is false or
         // unavailable.
         status.BindClass("error", new Binding("StatusIsError"), null);
         status.Bind(ToolTip.TipProperty, new Binding("StatusText"));

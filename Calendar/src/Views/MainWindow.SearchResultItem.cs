@@ -14,7 +14,7 @@ public partial class MainWindow : Window
     // title and detail line, then date and calendar name right-aligned.
     private Control BuildSearchResultItem()
     {
-        // Both children overlap in one Panel; the IsHeader and IsResult bindings keep only one
+        // Both children overlap in one Panel; the IsHeading and IsItem bindings keep only one
         // visible per item.
         var root = new Panel();
 

@@ -11,7 +11,7 @@ public partial class MainWindow : Window
     {
         // Command is the primary modifier on macOS and Control elsewhere, so every gesture and
         // tooltip below follows the platform.
-        var primary = System.OperatingSystem.IsMacOS()
+        var primary = OperatingSystem.IsMacOS()
             ? KeyModifiers.Meta : KeyModifiers.Control;
 
         Shortcut[] shortcuts = new[]
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
         // On macOS the gestures come from the native menu items, so they are not also added as key
         // bindings; elsewhere only the key bindings exist.
-        if (System.OperatingSystem.IsMacOS())
+        if (OperatingSystem.IsMacOS())
         {
             // On macOS the menu belongs in the native (Cocoa) menu bar.
             var bar = new NativeMenu();

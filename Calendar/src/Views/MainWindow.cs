@@ -145,7 +145,7 @@ public partial class MainWindow : Window
         if (Vm is not { } vm) return;
         // Before the first measure, Bounds.Width is 0, so the window counts as wide until it has a
         // real size.
-        var compact = Bounds.Width > 0 && Bounds.Width < 720;
+        var compact = Bounds.Width > 0 && Bounds.Width < MainWindowViewModel.CompactWidth;
         // Skips the work when nothing would change. The column count is also checked, so the first
         // call still builds the grid even if IsCompact already matches.
         if (compact == vm.IsCompact
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnSearchResultTapped(object sender, Avalonia.Input.TappedEventArgs e)
+    private void OnSearchResultTapped(object sender, TappedEventArgs e)
     {
         if (Vm is { } vm && (sender as Control)?.DataContext is SearchResultViewModel { Item: { } item })
             _ = OpenSearchResultAsync(vm, item);

@@ -215,17 +215,15 @@ public sealed class MonthGrid : Control
         {
             // The weekday labels rotate from FirstDayOfWeek. For example, with Monday as the first
             // day, i = 6 wraps to (1 + 6) % 7 = 0, which is Sunday.
-            var day = (DayOfWeek)((((int)FirstDayOfWeek) + i) % 7);
+            var day = (DayOfWeek)(((int)FirstDayOfWeek + i) % 7);
             var label = CalendarDrawing.Text(day.InitialDay(), 11, subtle, FontWeight.SemiBold);
             context.DrawText(label, new Point(i * cell + (cell - label.Width) / 2, top + (WeekdayHeight - label.Height) / 2));
         }
 
         var start = FirstCell;
         var highlightBrush = CalendarDrawing.Brush(this, "NavHover", null);
-        if (HighlightStart is { } hs && HighlightEnd is { } he)
+        if (HighlightStart is { } first && HighlightEnd is { } last)
         {
-            var first = hs;
-            var last = he;
             // Only the overlapping stretch of each of the six week-rows.
             for (var row = 0; row < 6; row++)
             {

@@ -16,7 +16,7 @@ namespace Calendar.Views;
 ///
 /// Double-tapping an account row opens it for editing.
 /// </summary>
-public partial class SettingsWindow : Avalonia.Controls.Window
+public partial class SettingsWindow : Window
 {
     public SettingsWindow()
     {
